@@ -14,7 +14,7 @@ namespace MelmeRen
 
         public DatabaseConnector()
         {
-            urlLaravel = "https://test.example/db_connector/";
+            urlLaravel = Properties.Settings.Default.db_connector_url;
             client = new HttpClient();
         }
 

@@ -342,7 +342,7 @@ namespace MelmeRen
         /// </summary>
         static private int checkPorts()
         {
-            int httpPort = checkHttpPort("http://test.example/port_test/portCheck.html", false);
+            int httpPort = checkHttpPort(Settings.Default.port_test_url, false);
 
             if (httpPort > 0)
             {

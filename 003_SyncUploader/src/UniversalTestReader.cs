@@ -3,24 +3,10 @@ using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.IO;
 using System.Net;
+using MelmeRen;
 
 namespace SyncUploader
 {
-    public struct DataRecord
-    {
-        public int test_id;
-        public string path; // path to test root directory/file
-        public string name;
-        public int type;
-        public int status;
-        public string duration;
-        public string deadline;
-        public string version;
-        public string test_description;
-        public int attempt_count;
-        public string start_task_name;
-    }
-
     public class UniversalTestReader
     {
         public const int BASIC_USER = 0;

@@ -1,26 +1,12 @@
 using System;
 using System.IO;
 using System.Net;
+using MelmeRen;
 using System.Security.Cryptography;
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace TaskUploader
 {
-    public struct DataRecord
-    {
-        public int test_id;
-        public String path;
-        public String name;
-        public int type;
-        public int status;
-        public String duration;
-        public String deadline;
-        public String version;
-        public String test_description;
-        public int attempt_count;
-        public String start_task_name;
-    }
-
     public class UniversalTestReader
     {
         public const int BASIC_USER = 0;
