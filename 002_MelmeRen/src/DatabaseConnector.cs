@@ -315,6 +315,16 @@ namespace MelmeRen
             return deadline;
         }
 
+        public int getStatusForUser(string usr, int test_id)
+        {
+            int status = -1;
+            string queryToExecute = "SELECT aux_test_status_id FROM tester_has_test WHERE tester_username = '" + escapeSql(usr) + "' AND test_id = " + test_id;
+            string resp = responseTo(queryToExecute);
+            dynamic arrayParsed = JArray.Parse(resp);
+            status = Convert.ToInt32(arrayParsed[0]["aux_test_status_id"]);
+            return status;
+        }
+
         public bool setStatus(string usr, int test_id, int status)
         {
             string queryToExecute = "UPDATE tester_has_test SET aux_test_status_id = " + status + " WHERE test_id = " + test_id + " AND tester_username = '" + escapeSql(usr) + "'";
