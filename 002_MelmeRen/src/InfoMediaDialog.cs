@@ -187,6 +187,11 @@ namespace MelmeRen
             get { return startTaskName; }
         }
 
+        public int TestId
+        {
+            get { return testId; }
+        }
+
         /// <summary>
         /// Requires the Owner to be a Form1; any other owner makes the cast throw.
         /// </summary>
@@ -472,7 +477,7 @@ namespace MelmeRen
 
                     }
                 }
-                if (task.HasAttribute("output"))
+                if (foundTask && task.HasAttribute("output"))
                     startTaskName = task.GetAttribute("output");
             }
         }

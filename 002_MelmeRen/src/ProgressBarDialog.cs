@@ -461,6 +461,8 @@ namespace MelmeRen
             string correctedGazeFilePathOld = resultsDir + "\\" + Path.GetFileNameWithoutExtension(correctedGazeFilePath) + "_old.csv";
             string emotionsFilePathOld = resultsDir + "\\" + Path.GetFileNameWithoutExtension(emotionsFilePath) + "_old.csv";
             string clicksFilePathOld = resultsDir + "\\" + Path.GetFileNameWithoutExtension(clicksFilePath) + "_old.csv";
+            // The stimuli are registered for the test being run, found by its id among the tester's tests.
+            int key = Array.FindIndex(universalTestReader.DbData, d => d.test_id == ((InfoMediaDialog)Owner).TestId);
 
             StreamReader gazeStreamReader = null, correctedGazeStreamReader = null, emotionsStreamReader = null, clicksStreamReader = null;
 
@@ -547,7 +549,7 @@ namespace MelmeRen
                     // timestamps.Count entries.
                     for (int i = 1; i < timestamps.Count; i++)
                     {
-                        urlOutputName = universalTestReader.InsertOrSpliceFreeBrowsingStimuli(0, urls[i - 1], i, taskName);
+                        urlOutputName = universalTestReader.InsertOrSpliceFreeBrowsingStimuli(key, urls[i - 1], i, taskName);
                         // When no name comes back, the streams are not advanced, so this segment's
                         // lines end up in the next segment's files.
                         if (urlOutputName != "")
@@ -564,7 +566,7 @@ namespace MelmeRen
                         }
                     }
 
-                    urlOutputName = universalTestReader.InsertOrSpliceFreeBrowsingStimuli(0, urls[timestamps.Count - 1], timestamps.Count, taskName);
+                    urlOutputName = universalTestReader.InsertOrSpliceFreeBrowsingStimuli(key, urls[timestamps.Count - 1], timestamps.Count, taskName);
                     if (urlOutputName != "")
                     {
 

@@ -164,6 +164,7 @@ namespace MelmeRen
             this.Name = "WebCamCheckDialog";
             this.TopMost = true;
             this.Shown += new System.EventHandler(this.WebCamCheckDialog_Shown);
+            this.Resize += new System.EventHandler(this.WebCamCheckDialog_Resize);
             ((System.ComponentModel.ISupportInitialize)(this.webCamPictureBox)).EndInit();
             this.groupBox1.ResumeLayout(false);
             this.groupBox1.PerformLayout();

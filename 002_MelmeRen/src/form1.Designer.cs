@@ -144,6 +144,7 @@ namespace MelmeRen
 			this.testListView.View = System.Windows.Forms.View.Details;
 			this.testListView.DoubleClick += new System.EventHandler(this.testListView_DoubleClick);
 			this.testListView.MouseClick += new System.Windows.Forms.MouseEventHandler(this.testListView_MouseClick);
+			this.testListView.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.testListView_KeyPress);
 			// 
 			// columnHeader1
 			// 

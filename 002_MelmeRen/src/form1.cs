@@ -245,7 +245,7 @@ namespace MelmeRen
 			if (recVideo != null)
 			{
 				PlayRecordedVideoDialog playRecordedVideoDialog = new PlayRecordedVideoDialog(recVideo);
-				playRecordedVideoDialog.ShowDialog();
+				playRecordedVideoDialog.ShowDialog(this);
 			}
 		}
 
@@ -547,7 +547,7 @@ namespace MelmeRen
 									webPageLink = webPageLink.Trim() + "?" + "pt_user=" + universalTestReader.User;
 								}
 								
-								if(auxPanelId < 113 && auxPanelId > 116){
+								if(auxPanelId < 113 || auxPanelId > 116){
 									
 									bool linkOpened = false;
 									
