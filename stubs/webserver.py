@@ -4,8 +4,8 @@
 POST /db_connector/ with form fields query0..queryN runs each query on the MariaDB database
 `melmeren`: a query that returns rows answers a JSON array of row objects (column names as keys,
 dates as "YYYY-MM-DD HH:MM:SS"), any other answers its affected row count as plain text (several
-queries: their sum). Every other GET is served from the www/ folder beside this script
-(port_test/portCheck.html, the sample panel, speedster, web and survey pages).
+queries: their sum; an UPDATE counts the rows it matched). GET is served from the www/ folder
+beside this script (port_test/portCheck.html, the sample panel, speedster, web and survey pages).
 """
 import datetime
 import decimal
@@ -18,7 +18,7 @@ from http.server import SimpleHTTPRequestHandler, ThreadingHTTPServer
 import pymysql
 
 DB = dict(unix_socket="/run/mysqld/mysqld.sock", user="melmeren", password="melmeren", database="melmeren",
-          charset="utf8mb4", autocommit=True)
+          charset="utf8mb4", autocommit=True, client_flag=pymysql.constants.CLIENT.FOUND_ROWS)
 
 
 def jsonValue(value):
@@ -34,12 +34,14 @@ def jsonValue(value):
 
 
 class Handler(SimpleHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"   # keeps the connection open as Mono's HttpClient expects
+
     def do_POST(self):
+        length = int(self.headers.get("Content-Length", 0))
+        form = urllib.parse.parse_qs(self.rfile.read(length).decode("utf-8"), keep_blank_values=True)
         if self.path.rstrip("/") != "/db_connector":
             self.send_error(404)
             return
-        length = int(self.headers.get("Content-Length", 0))
-        form = urllib.parse.parse_qs(self.rfile.read(length).decode("utf-8"), keep_blank_values=True)
         rows, count = None, 0
         try:
             with pymysql.connect(**DB) as conn, conn.cursor(pymysql.cursors.DictCursor) as cur:

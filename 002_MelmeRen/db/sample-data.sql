@@ -35,3 +35,15 @@ INSERT INTO stimuli (id, name, src_path, url) VALUES
 INSERT INTO test_has_stimuli (test_id, stimuli_id, task_name) VALUES (1, 1, 'watch'), (1, 2, 'click'), (1, 3, 'web');
 
 INSERT INTO tester_has_stimuli (tester_username, stimuli_id) VALUES ('tester', 1), ('tester', 2), ('tester', 3);
+
+-- The other stimuli of the sample test (stubs/sample-test/test.xml): the second click screen, the
+-- video, the second web page and the web recorder page.
+INSERT INTO stimuli (id, name, src_path, url) VALUES
+    (4, 'click_2', 'stimuli/click_2.jpg', ''),
+    (5, 'video_1', 'stimuli/video_1.avi', ''),
+    (6, 'web_2', '', 'http://127.0.0.1:8088/sample/page2.html'),
+    (7, 'webrec_1', '', 'http://127.0.0.1:8088/sample/page2.html');
+
+INSERT INTO test_has_stimuli (test_id, stimuli_id, task_name) VALUES (1, 4, 'click'), (1, 5, 'video'), (1, 6, 'web'), (1, 7, 'webrec');
+
+INSERT INTO tester_has_stimuli (tester_username, stimuli_id) VALUES ('tester', 4), ('tester', 5), ('tester', 6), ('tester', 7);

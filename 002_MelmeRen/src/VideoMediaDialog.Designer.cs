@@ -51,7 +51,6 @@ namespace MelmeRen
             this.Controls.Add(this.pictureBox1);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
             this.Name = "VideoMediaDialog";
-            this.ShowInTaskbar = false;
             this.Text = "Video task";
             this.TopMost = true;
             this.WindowState = System.Windows.Forms.FormWindowState.Maximized;

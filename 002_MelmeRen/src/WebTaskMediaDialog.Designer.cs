@@ -48,6 +48,7 @@ namespace MelmeRen
             this.Name = "WebTaskMediaDialog";
             this.WindowState = System.Windows.Forms.FormWindowState.Maximized;
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.WebTaskMediaDialog_FormClosing);
+            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.WebTaskMediaDialog_FormClosed);
             this.Shown += new System.EventHandler(this.WebTaskMediaDialog_Shown);
             this.ResumeLayout(false);
 

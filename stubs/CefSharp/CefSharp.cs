@@ -54,13 +54,15 @@ namespace CefSharp
 
 namespace CefSharp.WinForms
 {
-    public class ChromiumWebBrowser : Control, IBrowser
+    public class ChromiumWebBrowser : Panel, IBrowser
     {
         private readonly List<string> history = new List<string>();
         private readonly Dictionary<string, object> jsObjects = new Dictionary<string, object>();
         private readonly TextBox view = new TextBox();
         private readonly SynchronizationContext ui;
         private bool goBackAsked;
+        private bool starting;
+        private string pending;
 
         public event EventHandler<FrameLoadStartEventArgs> FrameLoadStart;
         public event EventHandler<FrameLoadEndEventArgs> FrameLoadEnd;
@@ -103,7 +105,9 @@ namespace CefSharp.WinForms
 
         public void Load(string url)
         {
-            ui.Post(delegate { Navigate(url); }, null);
+            // A Load asked before the first page has started replaces that page, as in CefSharp.
+            pending = url;
+            ui.Post(delegate { if (url == pending || history.Count > 0) Navigate(url); }, null);
         }
 
         public void Back()
@@ -113,7 +117,13 @@ namespace CefSharp.WinForms
 
         public void GoBack()
         {
-            goBackAsked = true;
+            // Asked while a navigation starts, going back cancels it; with nothing to go back to,
+            // the page loads all the same.
+            if (starting)
+            {
+                goBackAsked = history.Count > 0;
+                return;
+            }
             if (history.Count > 1)
             {
                 history.RemoveAt(history.Count - 1);
@@ -132,7 +142,9 @@ namespace CefSharp.WinForms
             goBackAsked = false;
             if (FrameLoadStart != null)
             {
+                starting = true;
                 FrameLoadStart(this, new FrameLoadStartEventArgs(this, url));
+                starting = false;
             }
             if (goBackAsked || IsDisposed)
             {
