@@ -368,10 +368,11 @@ namespace MelmeRen
         }
 
         /// <summary>
-        /// Fits the raw gaze of the samples taken since the last call to their points. Gives the
-        /// number of outliers (samples more than a tenth of the screen height off) and the mean
-        /// reprojection error in pixels; returns 10 with fewer than 3 distinct points, 11 when the
-        /// fit fails, 17 when the mean error is over a tenth of the screen height.
+        /// Fits the raw gaze of the samples taken since the last call to their points: each point
+        /// counts with the median of its samples (the fixation; the eye arrives late). Gives the
+        /// number of outlier samples (more than a tenth of the screen height off) and the mean
+        /// error of the fixations in pixels; returns 10 with fewer than 3 distinct points, 11 when
+        /// the fit fails, 17 when the mean error is over a tenth of the screen height.
         /// </summary>
         public static int doCalibrate(int mode, int debug, ref int candidatesCount, ref double calibReMean)
         {
@@ -379,12 +380,25 @@ namespace MelmeRen
             {
                 List<double[]> samples = calibSamples;
                 calibSamples = new List<double[]>();
-                HashSet<Point> points = new HashSet<Point>();
+                Dictionary<Point, List<double[]>> points = new Dictionary<Point, List<double[]>>();
                 foreach (double[] s in samples)
-                    points.Add(new Point((int)s[2], (int)s[3]));
+                {
+                    Point target = new Point((int)s[2], (int)s[3]);
+                    if (!points.ContainsKey(target))
+                        points[target] = new List<double[]>();
+                    points[target].Add(s);
+                }
                 if (points.Count < 3)
                     return CALIB_POINT_ERROR;
-                double[] fit = fitAffine(samples);
+                List<double[]> fixations = new List<double[]>();
+                foreach (KeyValuePair<Point, List<double[]>> p in points)
+                {
+                    List<double> xs = p.Value.ConvertAll(s => s[0]), ys = p.Value.ConvertAll(s => s[1]);
+                    xs.Sort();
+                    ys.Sort();
+                    fixations.Add(new double[] { xs[xs.Count / 2], ys[ys.Count / 2], p.Key.X, p.Key.Y });
+                }
+                double[] fit = fitAffine(fixations);
                 if (fit == null)
                     return CALIB_ERROR;
 
@@ -392,17 +406,22 @@ namespace MelmeRen
                 candidatesCount = 0;
                 foreach (double[] s in samples)
                 {
-                    double[] p = apply(fit, new double[] { s[0], s[1] });
-                    double error = Math.Sqrt((p[0] - s[2]) * (p[0] - s[2]) + (p[1] - s[3]) * (p[1] - s[3]));
-                    sum += error;
-                    if (error > limit)
+                    if (error(fit, s) > limit)
                         candidatesCount++;
                 }
-                calibReMean = sum / samples.Count;
+                foreach (double[] f in fixations)
+                    sum += error(fit, f);
+                calibReMean = sum / fixations.Count;
                 calibration = fit;
                 homography = null;
                 return calibReMean > limit ? CALIB_ACCURACY_ERROR : OK;
             }
+        }
+
+        private static double error(double[] fit, double[] pair)
+        {
+            double[] p = apply(fit, new double[] { pair[0], pair[1] });
+            return Math.Sqrt((p[0] - pair[2]) * (p[0] - pair[2]) + (p[1] - pair[3]) * (p[1] - pair[3]));
         }
 
         /// <summary>
