@@ -19,7 +19,7 @@ namespace Tests
         private static string workDir()
         {
             string dir = Run.TempDir();
-            File.Copy(Path.Combine(Run.Root, "stubs", "lame.exe"), Path.Combine(dir, "lame.exe"));
+            File.Copy(Path.Combine(Run.Root, "stubs", "bin", "lame.exe"), Path.Combine(dir, "lame.exe"));
             return dir;
         }
 

@@ -28,6 +28,8 @@ namespace MelmeRen
 
             // Owned by the task window, so it stays above the page
             this.Owner = parentDialog;
+            // The overlay goes with the task's window, however that window ends.
+            parentDialog.FormClosed += delegate { Dispose(); };
         }
 
         public void setMessage(string message)
