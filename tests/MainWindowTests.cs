@@ -20,6 +20,7 @@ namespace Tests
         public void WrongPasswordIsCountedThenTheRightOneShowsTheTestersTests()
         {
             int failures = loginFailures();
+            Ui.ResetSampleTest();
             var app = Ui.Start();
             Ui.Login("tester", "wrong");
             Assert.Contains("password", Ui.Answer());
@@ -53,7 +54,7 @@ namespace Tests
             var app = Ui.Start();
             LoginDialog login = Ui.WaitFor<LoginDialog>();
             Ui.Click(login, "cancelButton");
-            Assert.True(app.Join(30000));
+            Assert.True(app.WaitOne(30000));
             Assert.Empty(Ui.Forms().OfType<Form1>().Where(f => f.Visible));
         }
     }

@@ -94,6 +94,7 @@ namespace Tests
         [Fact]
         public void NewTestIsDownloadedThenRunThroughEveryStepAndFinished()
         {
+            Ui.ResetSampleTest();
             var app = Ui.Start();
             Form1 main = Ui.LoginToList();
 

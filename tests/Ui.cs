@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -17,9 +18,18 @@ namespace Tests
     static class Ui
     {
         public static string Dir;
+        // Every run shares one UI thread: Mono's WinForms keeps its thread for good.
+        private static readonly BlockingCollection<Action> runs = new BlockingCollection<Action>();
+        private static Thread uiThread;
+
+        /// <summary>Puts the sample test back as new, as the sample data has it.</summary>
+        public static void ResetSampleTest()
+        {
+            new DatabaseConnector().responseTo("UPDATE tester_has_test SET aux_test_status_id = 0, start_date = NULL, end_date = NULL, current_task = '' WHERE test_id = 1");
+        }
 
         /// <summary>Copies the output folder to a fresh install folder and starts Program.Main there.</summary>
-        public static Thread Start(bool autostart = false)
+        public static ManualResetEvent Start(bool autostart = false)
         {
             Dir = Run.TempDir();
             foreach (string f in Directory.GetFiles(Run.Bin))
@@ -32,11 +42,26 @@ namespace Tests
             }
             Environment.CurrentDirectory = Dir;
             MethodInfo main = typeof(Form1).Assembly.GetType("MelmeRen.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-            Thread t = new Thread(() => main.Invoke(null, null));
-            t.SetApartmentState(ApartmentState.STA);
-            t.IsBackground = true;
-            t.Start();
-            return t;
+            if (uiThread == null)
+            {
+                uiThread = new Thread(() =>
+                {
+                    foreach (Action run in runs.GetConsumingEnumerable())
+                    {
+                        run();
+                    }
+                });
+                uiThread.SetApartmentState(ApartmentState.STA);
+                uiThread.IsBackground = true;
+                uiThread.Start();
+            }
+            ManualResetEvent ended = new ManualResetEvent(false);
+            runs.Add(() =>
+            {
+                main.Invoke(null, null);
+                ended.Set();
+            });
+            return ended;
         }
 
         public static Form[] Forms()
@@ -139,14 +164,14 @@ namespace Tests
             });
         }
 
-        public static void Exit(Thread app)
+        public static void Exit(ManualResetEvent app)
         {
             WaitFor<Form1>(f => Forms().All(x => x is Form1 || !x.Visible));
             foreach (Form1 f in Forms().OfType<Form1>())
             {
                 Menu(f, "exitToolStripMenuItem");
             }
-            Assert.True(app.Join(30000), "MelmeRen did not end; open: " + string.Join(", ", Forms().Select(x => x.GetType().Name + (x.Visible ? "+" : "-"))) + " " + app.ThreadState);
+            Assert.True(app.WaitOne(30000), "MelmeRen did not end");
         }
     }
 }
