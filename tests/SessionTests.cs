@@ -1,9 +1,6 @@
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using MelmeRen;
@@ -18,77 +15,6 @@ namespace Tests
         private static JObject row(string sql)
         {
             return (JObject)JArray.Parse(new DatabaseConnector().responseTo(sql))[0];
-        }
-
-        /// <summary>The tester's eyes: the pointer follows the red calibration point on the screen.</summary>
-        private static Thread lookAtPoints()
-        {
-            Thread t = new Thread(() =>
-            {
-                Rectangle screen = Screen.PrimaryScreen.Bounds;
-                using (Bitmap shot = new Bitmap(screen.Width, screen.Height, PixelFormat.Format32bppArgb))
-                using (Graphics g = Graphics.FromImage(shot))
-                {
-                    int[] pixels = new int[screen.Width * screen.Height];
-                    while (true)
-                    {
-                        g.CopyFromScreen(0, 0, 0, 0, screen.Size);
-                        BitmapData data = shot.LockBits(screen, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-                        Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
-                        shot.UnlockBits(data);
-                        long x = 0, y = 0, n = 0;
-                        for (int p = 0; p < pixels.Length; p += 3)
-                        {
-                            Color c = Color.FromArgb(pixels[p]);
-                            if (c.R > 200 && c.G < 60 && c.B < 60) { x += p % screen.Width; y += p / screen.Width; n++; }
-                        }
-                        if (n > 0) Cursor.Position = new Point((int)(x / n), (int)(y / n));
-                        Thread.Sleep(20);
-                    }
-                }
-            });
-            t.IsBackground = true;
-            t.Start();
-            return t;
-        }
-
-        /// <summary>Clicks Continue whenever the session waits for it, Done in the webcam check,
-        /// Finish in the survey, and answers messages, until the session ends.</summary>
-        private static void runSession(InfoMediaDialog session, Func<bool> stop)
-        {
-            DateTime idleSince = DateTime.Now, start = DateTime.Now;
-            while (!session.IsDisposed && !stop())
-            {
-                Assert.True((DateTime.Now - start).TotalMinutes < 5, "the session did not end: " + string.Join(", ", Ui.Forms().Select(f => f.GetType().Name + (f.Visible ? "+" : "-") + (f.GetType().Name == "MessageBoxForm" ? Ui.Text(f) : ""))));
-                Form[] open = Ui.Forms().Where(f => f.Visible && !f.IsDisposed).ToArray();
-                WebCamCheckDialog check = open.OfType<WebCamCheckDialog>().FirstOrDefault();
-                SurveyDialog survey = open.OfType<SurveyDialog>().FirstOrDefault();
-                if (check != null && Ui.Get(check, () => Ui.Field<Button>(check, "button1").Enabled))
-                {
-                    Ui.Click(check, "button1");
-                }
-                else if (survey != null && (DateTime.Now - survey.start_time).TotalSeconds > 2)
-                {
-                    Ui.Click(survey, "finishButton");
-                }
-                else if (open.Any(f => f.GetType().Name == "MessageBoxForm" && !Ui.Text(f).Contains("done")))
-                {
-                    Ui.Answer();
-                }
-                if (open.All(f => f is Form1 || f is InfoMediaDialog))
-                {
-                    if ((DateTime.Now - idleSince).TotalSeconds > 2)
-                    {
-                        Ui.Click(session, "nextButton");
-                        idleSince = DateTime.Now;
-                    }
-                }
-                else
-                {
-                    idleSince = DateTime.Now;
-                }
-                Thread.Sleep(500);
-            }
         }
 
         [Fact]
@@ -106,14 +32,14 @@ namespace Tests
             string testFolder = Path.Combine(Ui.Dir, "repository", "tester", "Sample_1");
             Assert.True(File.Exists(Path.Combine(testFolder, "test.xml")));
 
-            Thread eyes = lookAtPoints();
+            Thread eyes = Ui.LookAtPoints();
             Ui.Open(main, 0);
             InfoMediaDialog session = Ui.WaitFor<InfoMediaDialog>();
             string done = null;
             Thread answer = new Thread(() => done = Ui.Answer("done", 600));
             answer.IsBackground = true;
             answer.Start();
-            runSession(session, () => done != null);
+            Ui.RunSession(session, () => done != null);
             Assert.True(answer.Join(60000));
 
             string rec = Path.Combine(testFolder, "rec");

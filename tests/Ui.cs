@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using MelmeRen;
@@ -21,16 +24,25 @@ namespace Tests
         // Every run shares one UI thread: Mono's WinForms keeps its thread for good.
         private static readonly BlockingCollection<Action> runs = new BlockingCollection<Action>();
         private static Thread uiThread;
+        private static ManualResetEvent last;
 
         /// <summary>Puts the sample test back as new, as the sample data has it.</summary>
         public static void ResetSampleTest()
         {
-            new DatabaseConnector().responseTo("UPDATE tester_has_test SET aux_test_status_id = 0, start_date = NULL, end_date = NULL, current_task = '' WHERE test_id = 1");
+            new DatabaseConnector().responseTo("UPDATE tester_has_test SET aux_test_status_id = 0, start_date = NULL, end_date = NULL, current_task = '', attempt_count = 0 WHERE test_id = 1");
         }
 
         /// <summary>Copies the output folder to a fresh install folder and starts Program.Main there.</summary>
         public static ManualResetEvent Start(bool autostart = false)
         {
+            // What a failed test left open is closed first, so that the next one starts clean.
+            for (int i = 0; i < 20 && last != null && !last.WaitOne(1000); i++)
+            {
+                foreach (Form f in Forms().Where(x => x.Visible))
+                {
+                    Do(f, f.Close);
+                }
+            }
             Dir = Run.TempDir();
             foreach (string f in Directory.GetFiles(Run.Bin))
             {
@@ -55,10 +67,15 @@ namespace Tests
                 uiThread.IsBackground = true;
                 uiThread.Start();
             }
-            ManualResetEvent ended = new ManualResetEvent(false);
+            ManualResetEvent ended = last = new ManualResetEvent(false);
             runs.Add(() =>
             {
                 main.Invoke(null, null);
+                // A quit asked with no loop running (Abort at the port check) would end the next
+                // run's first window: a short loop takes it.
+                Form drain = new Form();
+                drain.Shown += delegate { drain.Close(); };
+                Application.Run(drain);
                 ended.Set();
             });
             return ended;
@@ -93,12 +110,13 @@ namespace Tests
             throw new TimeoutException(typeof(T).Name + " did not show; open: " + string.Join(", ", Forms().Select(x => x.GetType().Name)));
         }
 
-        /// <summary>Waits for a message box and answers it with its first button; returns its text.</summary>
-        public static string Answer(string contains = "", int seconds = 60)
+        /// <summary>Waits for a message box and answers it with its first button, or the one
+        /// reading button; returns its text.</summary>
+        public static string Answer(string contains = "", int seconds = 60, string button = null)
         {
             Form box = WaitFor<Form>(x => x.GetType().Name == "MessageBoxForm" && Text(x).Contains(contains), seconds);
             string text = Text(box);
-            Do(box, () => box.Controls.OfType<Button>().OrderBy(b => b.Left).First().PerformClick());
+            Do(box, () => box.Controls.OfType<Button>().OrderBy(b => b.Left).First(b => button == null || b.Text.Replace("&", "") == button).PerformClick());
             return text;
         }
 
@@ -167,11 +185,86 @@ namespace Tests
         public static void Exit(ManualResetEvent app)
         {
             WaitFor<Form1>(f => Forms().All(x => x is Form1 || !x.Visible));
-            foreach (Form1 f in Forms().OfType<Form1>())
+            for (int i = 0; i < 6 && !app.WaitOne(0); i++)
             {
-                Menu(f, "exitToolStripMenuItem");
+                foreach (Form1 f in Forms().OfType<Form1>().Where(x => x.Visible))
+                {
+                    Menu(f, "exitToolStripMenuItem");
+                }
+                app.WaitOne(5000);
             }
-            Assert.True(app.WaitOne(30000), "MelmeRen did not end");
+            Assert.True(app.WaitOne(0), "MelmeRen did not end");
+        }
+
+        /// <summary>The tester's eyes: the pointer follows the red calibration point on the screen.</summary>
+        public static Thread LookAtPoints()
+        {
+            Thread t = new Thread(() =>
+            {
+                Rectangle screen = Screen.PrimaryScreen.Bounds;
+                using (Bitmap shot = new Bitmap(screen.Width, screen.Height, PixelFormat.Format32bppArgb))
+                using (Graphics g = Graphics.FromImage(shot))
+                {
+                    int[] pixels = new int[screen.Width * screen.Height];
+                    while (true)
+                    {
+                        g.CopyFromScreen(0, 0, 0, 0, screen.Size);
+                        BitmapData data = shot.LockBits(screen, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                        Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+                        shot.UnlockBits(data);
+                        long x = 0, y = 0, n = 0;
+                        for (int p = 0; p < pixels.Length; p += 3)
+                        {
+                            Color c = Color.FromArgb(pixels[p]);
+                            if (c.R > 200 && c.G < 60 && c.B < 60) { x += p % screen.Width; y += p / screen.Width; n++; }
+                        }
+                        if (n > 0) Cursor.Position = new Point((int)(x / n), (int)(y / n));
+                        Thread.Sleep(20);
+                    }
+                }
+            });
+            t.IsBackground = true;
+            t.Start();
+            return t;
+        }
+
+        /// <summary>Clicks Continue whenever the session waits for it, Done in the webcam check,
+        /// Finish in the survey, and answers messages, until the session ends.</summary>
+        public static void RunSession(InfoMediaDialog session, Func<bool> stop)
+        {
+            DateTime idleSince = DateTime.Now, start = DateTime.Now;
+            while (!session.IsDisposed && !stop())
+            {
+                Assert.True((DateTime.Now - start).TotalMinutes < 5, "the session did not end: " + string.Join(", ", Forms().Select(f => f.GetType().Name + (f.Visible ? "+" : "-") + (f.GetType().Name == "MessageBoxForm" ? Text(f) : ""))));
+                Form[] open = Forms().Where(f => f.Visible && !f.IsDisposed).ToArray();
+                WebCamCheckDialog check = open.OfType<WebCamCheckDialog>().FirstOrDefault();
+                SurveyDialog survey = open.OfType<SurveyDialog>().FirstOrDefault();
+                if (check != null && Get(check, () => Field<Button>(check, "button1").Enabled))
+                {
+                    Click(check, "button1");
+                }
+                else if (survey != null && (DateTime.Now - survey.start_time).TotalSeconds > 2)
+                {
+                    Click(survey, "finishButton");
+                }
+                else if (open.Any(f => f.GetType().Name == "MessageBoxForm" && !Text(f).Contains("done")))
+                {
+                    Answer();
+                }
+                if (open.All(f => f is Form1 || f is InfoMediaDialog))
+                {
+                    if ((DateTime.Now - idleSince).TotalSeconds > 2)
+                    {
+                        Click(session, "nextButton");
+                        idleSince = DateTime.Now;
+                    }
+                }
+                else
+                {
+                    idleSince = DateTime.Now;
+                }
+                Thread.Sleep(500);
+            }
         }
     }
 }

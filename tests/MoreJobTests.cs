@@ -1,0 +1,108 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using MelmeRen;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Deadlines and an interrupted test (job 9).</summary>
+    public class MoreJobTests
+    {
+        internal static ApplicationSettingsBase settings()
+        {
+            return (ApplicationSettingsBase)typeof(Form1).Assembly.GetType("MelmeRen.Properties.Settings").GetProperty("Default").GetValue(null);
+        }
+
+        private static JObject row(string sql)
+        {
+            return (JObject)JArray.Parse(new DatabaseConnector().responseTo(sql))[0];
+        }
+
+        private static void waitReady()
+        {
+            Ui.WaitFor<Form1>(f => Ui.Get(f, () => Ui.Field<ListView>(f, "testListView").Items[0].SubItems[1].Text) == "ready");
+        }
+
+        /// <summary>Waits until only the main window is shown.</summary>
+        private static void settled()
+        {
+            Ui.WaitFor<Form1>(f => Ui.Forms().All(x => x is Form1 || !x.Visible));
+        }
+
+        private static bool idle()
+        {
+            return Ui.Forms().All(f => f is Form1 || f is InfoMediaDialog || !f.Visible);
+        }
+
+        [Fact]
+        public void ExpiredTestShowsTheDeadlineAndDoneTestTheDoneMessage()
+        {
+            var app = Ui.Start();
+            Form1 main = Ui.LoginToList();
+            Ui.Open(main, 3);
+            Assert.Contains("deadline", Ui.Answer());
+            settled();
+            Ui.Open(main, 2);
+            Assert.Contains("done", Ui.Answer());
+            Ui.Exit(app);
+        }
+
+        [Fact]
+        public void InterruptedTestKeepsItsStatusStartTaskAndStimuli()
+        {
+            Ui.ResetSampleTest();
+            var app = Ui.Start();
+            Form1 main = Ui.LoginToList();
+            Ui.Open(main, 0);
+            waitReady();
+            Thread eyes = Ui.LookAtPoints();
+
+            // Run up to the pause after the click and video tasks, then close the window.
+            Ui.Open(main, 0);
+            InfoMediaDialog session = Ui.WaitFor<InfoMediaDialog>();
+            Ui.RunSession(session, () => Ui.Get(session, () => session.StartTaskName) == "video" && idle());
+            Ui.Do(session, session.Close);
+            Ui.Answer("stop the test", button: "Yes");
+            Assert.Contains("interrupted", Ui.Answer("interrupted"));
+            settled();
+            JObject kept = row("SELECT aux_test_status_id, current_task FROM tester_has_test WHERE test_id = 1");
+            Assert.Equal(1, (int)kept["aux_test_status_id"]);
+            Assert.Equal("video", (string)kept["current_task"]);
+            Assert.True(File.Exists(Path.Combine(Ui.Dir, "stimuliIds_1.bin")));
+
+            Ui.Exit(app);
+        }
+    }
+
+    /// <summary>
+    /// The port check (job 4). Its Abort ends WinForms for the rest of the process under Mono, so
+    /// the orderer in AssemblyInfo.cs runs it last.
+    /// </summary>
+    public class PortCheckTests
+    {
+        [Fact]
+        public void UnreachablePortTestPageShowsThePortCheckAndAbortQuits()
+        {
+            object url = MoreJobTests.settings()["port_test_url"];
+            try
+            {
+                MoreJobTests.settings()["port_test_url"] = "http://127.0.0.1:1/none";
+                var app = Ui.Start();
+                PortCheckMessageDialog check = Ui.WaitFor<PortCheckMessageDialog>();
+                Ui.Click(check, "abortButton");
+                Assert.True(app.WaitOne(30000));
+                Assert.DoesNotContain(Ui.Forms(), f => f is LoginDialog && f.Visible);
+            }
+            finally
+            {
+                MoreJobTests.settings()["port_test_url"] = url;
+            }
+        }
+    }
+}
