@@ -78,6 +78,27 @@ namespace Tests
 
             Ui.Exit(app);
         }
+
+        [Fact]
+        public void AutostartOpensTheFirstTestAndAsksBeforeClosing()
+        {
+            Ui.ResetSampleTest();
+            var app = Ui.Start(autostart: true);
+            Ui.Login("tester", "tester");
+            for (int i = 0; i < 60 && (int)row("SELECT aux_test_status_id FROM tester_has_test WHERE test_id = 1")["aux_test_status_id"] != 1; i++)
+            {
+                Thread.Sleep(1000);
+            }
+            Form1 main = Ui.WaitFor<Form1>();
+            settled();
+            Assert.Equal(1, (int)row("SELECT aux_test_status_id FROM tester_has_test WHERE test_id = 1")["aux_test_status_id"]);
+            Ui.Menu(main, "exitToolStripMenuItem");
+            Ui.Answer("", button: "No");
+            Assert.False(app.WaitOne(2000));
+            Ui.Menu(main, "exitToolStripMenuItem");
+            Ui.Answer("", button: "Yes");
+            Assert.True(app.WaitOne(30000));
+        }
     }
 
     /// <summary>
