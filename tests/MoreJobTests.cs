@@ -19,22 +19,6 @@ namespace Tests
             return (ApplicationSettingsBase)typeof(Form1).Assembly.GetType("MelmeRen.Properties.Settings").GetProperty("Default").GetValue(null);
         }
 
-        private static JObject row(string sql)
-        {
-            return (JObject)JArray.Parse(new DatabaseConnector().responseTo(sql))[0];
-        }
-
-        private static void waitReady()
-        {
-            Ui.WaitFor<Form1>(f => Ui.Get(f, () => Ui.Field<ListView>(f, "testListView").Items[0].SubItems[1].Text) == "ready");
-        }
-
-        /// <summary>Waits until only the main window is shown.</summary>
-        private static void settled()
-        {
-            Ui.WaitFor<Form1>(f => Ui.Forms().All(x => x is Form1 || !x.Visible));
-        }
-
         private static bool idle()
         {
             return Ui.Forms().All(f => f is Form1 || f is InfoMediaDialog || !f.Visible);
@@ -47,7 +31,7 @@ namespace Tests
             Form1 main = Ui.LoginToList();
             Ui.Open(main, 3);
             Assert.Contains("deadline", Ui.Answer());
-            settled();
+            Ui.Settled();
             Ui.Open(main, 2);
             Assert.Contains("done", Ui.Answer());
             Ui.Exit(app);
@@ -60,7 +44,7 @@ namespace Tests
             var app = Ui.Start();
             Form1 main = Ui.LoginToList();
             Ui.Open(main, 0);
-            waitReady();
+            Ui.WaitReady();
             Thread eyes = Ui.LookAtPoints();
 
             // Run up to the pause after the click and video tasks, then close the window.
@@ -70,8 +54,8 @@ namespace Tests
             Ui.Do(session, session.Close);
             Ui.Answer("stop the test", button: "Yes");
             Assert.Contains("interrupted", Ui.Answer("interrupted"));
-            settled();
-            JObject kept = row("SELECT aux_test_status_id, current_task FROM tester_has_test WHERE test_id = 1");
+            Ui.Settled();
+            JObject kept = Ui.Row("SELECT aux_test_status_id, current_task FROM tester_has_test WHERE test_id = 1");
             Assert.Equal(1, (int)kept["aux_test_status_id"]);
             Assert.Equal("video", (string)kept["current_task"]);
             Assert.True(File.Exists(Path.Combine(Ui.Dir, "stimuliIds_1.bin")));
@@ -85,13 +69,13 @@ namespace Tests
             Ui.ResetSampleTest();
             var app = Ui.Start(autostart: true);
             Ui.Login("tester", "tester");
-            for (int i = 0; i < 60 && (int)row("SELECT aux_test_status_id FROM tester_has_test WHERE test_id = 1")["aux_test_status_id"] != 1; i++)
+            for (int i = 0; i < 60 && (int)Ui.Row("SELECT aux_test_status_id FROM tester_has_test WHERE test_id = 1")["aux_test_status_id"] != 1; i++)
             {
                 Thread.Sleep(1000);
             }
             Form1 main = Ui.WaitFor<Form1>();
-            settled();
-            Assert.Equal(1, (int)row("SELECT aux_test_status_id FROM tester_has_test WHERE test_id = 1")["aux_test_status_id"]);
+            Ui.Settled();
+            Assert.Equal(1, (int)Ui.Row("SELECT aux_test_status_id FROM tester_has_test WHERE test_id = 1")["aux_test_status_id"]);
             Ui.Menu(main, "exitToolStripMenuItem");
             Ui.Answer("", button: "No");
             Assert.False(app.WaitOne(2000));

@@ -12,11 +12,6 @@ namespace Tests
     /// <summary>A tester opens the sample test, runs its every step, and the test is finished (jobs 7, 8, 9).</summary>
     public class SessionTests
     {
-        private static JObject row(string sql)
-        {
-            return (JObject)JArray.Parse(new DatabaseConnector().responseTo(sql))[0];
-        }
-
         [Fact]
         public void NewTestIsDownloadedThenRunThroughEveryStepAndFinished()
         {
@@ -25,8 +20,8 @@ namespace Tests
             Form1 main = Ui.LoginToList();
 
             Ui.Open(main, 0);
-            Ui.WaitFor<Form1>(f => Ui.Get(f, () => Ui.Field<ListView>(f, "testListView").Items[0].SubItems[1].Text) == "ready");
-            JObject opened = row("SELECT aux_test_status_id, start_date FROM tester_has_test WHERE test_id = 1");
+            Ui.WaitReady();
+            JObject opened = Ui.Row("SELECT aux_test_status_id, start_date FROM tester_has_test WHERE test_id = 1");
             Assert.Equal(1, (int)opened["aux_test_status_id"]);
             Assert.Equal(DateTime.Today, ((DateTime)opened["start_date"]).Date);
             string testFolder = Path.Combine(Ui.Dir, "repository", "tester", "Sample_1");
@@ -48,10 +43,10 @@ namespace Tests
             {
                 Assert.Contains(task + ":", File.ReadAllText(Path.Combine(rec, "main.log")));
             }
-            JObject finished = row("SELECT aux_test_status_id, end_date FROM tester_has_test WHERE test_id = 1");
+            JObject finished = Ui.Row("SELECT aux_test_status_id, end_date FROM tester_has_test WHERE test_id = 1");
             Assert.Equal(3, (int)finished["aux_test_status_id"]);
             Assert.Equal(DateTime.Today, ((DateTime)finished["end_date"]).Date);
-            Assert.Equal(5, (int)row("SELECT ordinal_no FROM tester_has_stimuli WHERE stimuli_id = 7")["ordinal_no"]);
+            Assert.Equal(5, (int)Ui.Row("SELECT ordinal_no FROM tester_has_stimuli WHERE stimuli_id = 7")["ordinal_no"]);
 
             // The link is handed to the tester's browser, and the uploads reach the FTP server.
             Thread.Sleep(15000);

@@ -10,6 +10,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using MelmeRen;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -30,6 +31,24 @@ namespace Tests
         public static void ResetSampleTest()
         {
             new DatabaseConnector().responseTo("UPDATE tester_has_test SET aux_test_status_id = 0, start_date = NULL, end_date = NULL, current_task = '', attempt_count = 0 WHERE test_id = 1");
+        }
+
+        /// <summary>The first row of a query's answer.</summary>
+        public static JObject Row(string sql)
+        {
+            return (JObject)JArray.Parse(new DatabaseConnector().responseTo(sql))[0];
+        }
+
+        /// <summary>Waits until the first test of the list reads "ready" (downloaded).</summary>
+        public static void WaitReady()
+        {
+            WaitFor<Form1>(f => Get(f, () => Field<ListView>(f, "testListView").Items[0].SubItems[1].Text) == "ready");
+        }
+
+        /// <summary>Waits until only the main window is shown.</summary>
+        public static void Settled()
+        {
+            WaitFor<Form1>(f => Forms().All(x => x is Form1 || !x.Visible));
         }
 
         /// <summary>Copies the output folder to a fresh install folder and starts Program.Main there.</summary>
@@ -184,7 +203,7 @@ namespace Tests
 
         public static void Exit(ManualResetEvent app)
         {
-            WaitFor<Form1>(f => Forms().All(x => x is Form1 || !x.Visible));
+            Settled();
             for (int i = 0; i < 6 && !app.WaitOne(0); i++)
             {
                 foreach (Form1 f in Forms().OfType<Form1>().Where(x => x.Visible))
