@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using MelmeRen;
 using Xunit;
@@ -45,6 +46,44 @@ namespace Tests
             AboutBox1 about = Ui.WaitFor<AboutBox1>();
             Assert.Equal("MelmeRen", Ui.Get(about, () => Ui.Field<Label>(about, "labelProductName").Text));
             Ui.Click(about, "okButton");
+            Ui.Exit(app);
+        }
+
+        [Fact]
+        public void WebcamIsSelectedThenRecordedAndTheRecordingPlayed()
+        {
+            var app = Ui.Start();
+            Form1 main = Ui.LoginToList();
+
+            // Options > Select webcam keeps the chosen camera's id across runs.
+            var settings = MoreJobTests.settings();
+            settings["webCamId"] = 3;
+            settings.Save();
+            Ui.Menu(main, "selectWebcamManualyToolStripMenuItem");
+            Ui.Click(Ui.WaitFor<WebCamSelectDialog>(), "okButton");
+            Ui.Settled();
+            settings.Reload();
+            Assert.Equal(0, (int)settings["webCamId"]);
+
+            // Options > Test webcam: Play, Rec into a file, Stop.
+            string video = Path.Combine(Ui.Dir, "check.avi");
+            Ui.Menu(main, "testWebcamToolStripMenuItem");
+            WebCamTestDialog test = Ui.WaitFor<WebCamTestDialog>();
+            Ui.Click(test, "playButton");
+            Ui.WaitFor<WebCamTestDialog>(d => Ui.Get(d, () => Ui.Field<bool>(d, "isWebCameraStreaming")));
+            Ui.Click(test, "recButton");
+            Ui.ChooseFile(video);
+            Thread.Sleep(3000);
+            Ui.Click(test, "stopButton");
+            Ui.Do(test, test.Close);
+            Ui.Settled();
+            Assert.True(new FileInfo(video).Length > 0);
+
+            // Options > Play recorded video shows its frames, and closes at its end.
+            Ui.Menu(main, "playRecordedVideoToolStripMenuItem");
+            Ui.ChooseFile(video);
+            Ui.WaitFor<PlayRecordedVideoDialog>(d => Ui.Get(d, () => Ui.Field<PictureBox>(d, "recVideoPictureBox").Image != null));
+            Ui.Settled();
             Ui.Exit(app);
         }
 

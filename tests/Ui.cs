@@ -165,6 +165,18 @@ namespace Tests
             Do(f, () => Field<Button>(f, button).PerformClick());
         }
 
+        /// <summary>Waits for a file dialog, types the path as its file name and presses Open or Save.</summary>
+        public static void ChooseFile(string path)
+        {
+            Form form = WaitFor<Form>(x => x.GetType().Name == "DialogForm");
+            object dialog = form.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            Do(form, () =>
+            {
+                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).Text = path;
+                ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
+            });
+        }
+
         public static void Login(string user, string password)
         {
             LoginDialog d = WaitFor<LoginDialog>();
@@ -212,7 +224,7 @@ namespace Tests
                 }
                 app.WaitOne(5000);
             }
-            Assert.True(app.WaitOne(0), "MelmeRen did not end");
+            Assert.True(app.WaitOne(0), "MelmeRen did not end; open: " + string.Join(", ", Forms().Select(f => f.GetType().Name + (f.Visible ? "+" : "-"))));
         }
 
         /// <summary>The tester's eyes: the pointer follows the red calibration point on the screen.</summary>

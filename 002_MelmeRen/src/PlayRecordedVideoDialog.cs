@@ -144,7 +144,13 @@ namespace MelmeRen
                 this.Invoke(d);
             }
             else
-                base.Dispose();
+            {
+                // Closes rather than disposing itself, as WebCamTestDialog does; its caller
+                // disposes it.
+                lock (this)
+                    videoStopped = true;
+                Close();
+            }
         }
 
         private void PlayRecordedVideoDialog_FormClosing(object sender, FormClosingEventArgs e)
@@ -152,18 +158,13 @@ namespace MelmeRen
             if (!videoStoppedSync)
             {
                 // Closing waits for the playback thread, whose finally releases the capture and
-                // disposes the dialog.
+                // closes the dialog.
                 e.Cancel = true;
                 lock (this)
                 {
                     videoStopped = true;
                     clickAndStop = false;
                 }
-            }
-            else
-            {
-                e.Cancel = true;
-                base.Dispose();
             }
         }
 

@@ -113,7 +113,9 @@ namespace MelmeRen
         }
 
         /// <summary>
-        /// Dispose must run on the UI thread, so calls from the frame thread are marshalled there.
+        /// Closing must run on the UI thread, so calls from the frame thread are marshalled there.
+        /// The dialog closes rather than disposing itself, since a modal dialog disposed without
+        /// closing leaves its owner disabled under Mono; its caller disposes it.
         /// </summary>
         void disposeDialog() {
             if (this.InvokeRequired)
@@ -122,7 +124,7 @@ namespace MelmeRen
                 this.Invoke(d);
             }
             else
-               Dispose();
+               Close();
 
         }
 
@@ -281,8 +283,8 @@ namespace MelmeRen
 
         /// <summary>
         /// While frames stream, closing is cancelled and only the flag is cleared. With stopClicked
-        /// false, the frame thread's finally then disposes the dialog. Without a streaming thread
-        /// the dialog disposes itself. With no reader yet, the form closes normally.
+        /// false, the frame thread's finally then closes the dialog. Without a streaming thread,
+        /// or with no reader yet, the form closes normally.
         /// </summary>
         private void WebCamTestDialog_FormClosing(object sender, FormClosingEventArgs e)
         {
@@ -306,11 +308,6 @@ namespace MelmeRen
                         stopClicked = false;
                     }
 
-                }
-                else
-                {
-                    e.Cancel = true;
-                    this.Dispose();
                 }
             }
 

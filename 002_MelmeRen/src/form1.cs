@@ -221,6 +221,7 @@ namespace MelmeRen
 		{
 			WebCamTestDialog webCamTestDialog = new WebCamTestDialog();
 			webCamTestDialog.ShowDialog(this);
+			webCamTestDialog.Dispose();
 		}
 
 		void playRecordedVideoToolStripMenuItem_Click(object sender, EventArgs e)
@@ -246,6 +247,7 @@ namespace MelmeRen
 			{
 				PlayRecordedVideoDialog playRecordedVideoDialog = new PlayRecordedVideoDialog(recVideo);
 				playRecordedVideoDialog.ShowDialog(this);
+				playRecordedVideoDialog.Dispose();
 			}
 		}
 
