@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Deadlines and an interrupted test (job 9).</summary>
+    /// <summary>Deadlines, and an interrupted test that resumes at its start task (job 9).</summary>
     public class MoreJobTests
     {
         internal static ApplicationSettingsBase settings()
@@ -38,7 +38,7 @@ namespace Tests
         }
 
         [Fact]
-        public void InterruptedTestKeepsItsStatusStartTaskAndStimuli()
+        public void InterruptedTestKeepsItsStatusStartTaskAndStimuliAndResumesThere()
         {
             Ui.ResetSampleTest();
             var app = Ui.Start();
@@ -60,6 +60,14 @@ namespace Tests
             Assert.Equal("video", (string)kept["current_task"]);
             Assert.True(File.Exists(Path.Combine(Ui.Dir, "stimuliIds_1.bin")));
 
+            // Reopened, it calibrates again and goes on at the video task.
+            Ui.Open(main, 0);
+            session = Ui.WaitFor<InfoMediaDialog>();
+            Ui.RunSession(session, () => Ui.Get(session, () => session.StartTaskName) == "web" && idle());
+            Assert.Equal(new[] { "CALIBRATION", "/video_1" }, File.ReadAllLines(Path.Combine(Ui.Dir, "repository", "tester", "Sample_1", "rec", "sequence.csv")));
+            Ui.Do(session, session.Close);
+            Ui.Answer("stop the test", button: "Yes");
+            Ui.Answer("interrupted");
             Ui.Exit(app);
         }
 

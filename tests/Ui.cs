@@ -45,9 +45,12 @@ namespace Tests
             WaitFor<Form1>(f => Get(f, () => Field<ListView>(f, "testListView").Items[0].SubItems[1].Text) == "ready");
         }
 
-        /// <summary>Waits until only the main window is shown.</summary>
+        /// <summary>Waits until only the main window is shown, and still is a moment later (a
+        /// message may be followed by the upload's progress).</summary>
         public static void Settled()
         {
+            WaitFor<Form1>(f => Forms().All(x => x is Form1 || !x.Visible));
+            Thread.Sleep(2000);
             WaitFor<Form1>(f => Forms().All(x => x is Form1 || !x.Visible));
         }
 
@@ -224,7 +227,7 @@ namespace Tests
                 }
                 app.WaitOne(5000);
             }
-            Assert.True(app.WaitOne(0), "MelmeRen did not end; open: " + string.Join(", ", Forms().Select(f => f.GetType().Name + (f.Visible ? "+" : "-"))));
+            Assert.True(app.WaitOne(0), "MelmeRen did not end; open: " + string.Join(", ", Forms().Select(f => f.GetType().Name + (f.Visible ? "+" : "-") + (f.GetType().Name == "MessageBoxForm" ? Text(f) : ""))));
         }
 
         /// <summary>The tester's eyes: the pointer follows the red calibration point on the screen.</summary>
