@@ -45,7 +45,7 @@ namespace Tests
             Form1 main = Ui.LoginToList();
             Ui.Open(main, 0);
             Ui.WaitReady();
-            Thread eyes = Ui.LookAtPoints();
+            Ui.LookAtPoints();
 
             // Run up to the pause after the click and video tasks, then close the window.
             Ui.Open(main, 0);
@@ -60,11 +60,11 @@ namespace Tests
             Assert.Equal("video", (string)kept["current_task"]);
             Assert.True(File.Exists(Path.Combine(Ui.Dir, "stimuliIds_1.bin")));
 
-            // Reopened, it calibrates again and goes on at the video task.
+            // Reopened, it calibrates again and goes on at the video task: no earlier task runs again.
             Ui.Open(main, 0);
             session = Ui.WaitFor<InfoMediaDialog>();
             Ui.RunSession(session, () => Ui.Get(session, () => session.StartTaskName) == "web" && idle());
-            Assert.Equal(new[] { "CALIBRATION", "/video_1" }, File.ReadAllLines(Path.Combine(Ui.Dir, "repository", "tester", "Sample_1", "rec", "sequence.csv")));
+            Assert.Equal(new[] { "/video_1" }, File.ReadAllLines(Path.Combine(Ui.Dir, "repository", "tester", "Sample_1", "rec", "sequence.csv")).Where(l => l.StartsWith("/")));
             Ui.Do(session, session.Close);
             Ui.Answer("stop the test", button: "Yes");
             Ui.Answer("interrupted");

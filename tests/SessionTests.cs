@@ -28,7 +28,7 @@ namespace Tests
             string testFolder = Path.Combine(Ui.Dir, "repository", "tester", "Sample_1");
             Assert.True(File.Exists(Path.Combine(testFolder, "test.xml")));
 
-            Thread eyes = Ui.LookAtPoints();
+            Ui.LookAtPoints();
             Ui.Open(main, 0);
             InfoMediaDialog session = Ui.WaitFor<InfoMediaDialog>();
             string done = null;

@@ -26,6 +26,7 @@ namespace Tests
         private static readonly BlockingCollection<Action> runs = new BlockingCollection<Action>();
         private static Thread uiThread;
         private static ManualResetEvent last;
+        private static Thread eyes;
 
         /// <summary>Puts the sample test back as new, as the sample data has it.</summary>
         public static void ResetSampleTest()
@@ -230,10 +231,15 @@ namespace Tests
             Assert.True(app.WaitOne(0), "MelmeRen did not end; open: " + string.Join(", ", Forms().Select(f => f.GetType().Name + (f.Visible ? "+" : "-") + (f.GetType().Name == "MessageBoxForm" ? Text(f) : ""))));
         }
 
-        /// <summary>The tester's eyes: the pointer follows the red calibration point on the screen.</summary>
-        public static Thread LookAtPoints()
+        /// <summary>The tester's eyes: the pointer follows the red calibration point on the screen.
+        /// One thread serves every test: two would fight for the machine and fall behind.</summary>
+        public static void LookAtPoints()
         {
-            Thread t = new Thread(() =>
+            if (eyes != null)
+            {
+                return;
+            }
+            Thread t = eyes = new Thread(() =>
             {
                 Rectangle screen = Screen.PrimaryScreen.Bounds;
                 using (Bitmap shot = new Bitmap(screen.Width, screen.Height, PixelFormat.Format32bppArgb))
@@ -259,7 +265,6 @@ namespace Tests
             });
             t.IsBackground = true;
             t.Start();
-            return t;
         }
 
         /// <summary>Clicks Continue whenever the session waits for it, Done in the webcam check,
