@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -17,32 +16,12 @@ namespace MelmeRen
     /// gaze and emotion rows while a video plays, as ImageMediaDialog does for images. Fields
     /// shared between them are guarded by lock(this).
     /// </summary>
-    public partial class VideoMediaDialog : Form
+    public partial class VideoMediaDialog : WebCamAnalysisDialog
     {
-        private const int CP_NOCLOSE_BUTTON = 0x200;
-
-        protected override CreateParams CreateParams
-        {
-            get
-            {
-                CreateParams myCp = base.CreateParams;
-                // Disables the window's Close button; the form closes through CloseForm when
-                // analysis ends.
-                myCp.ClassStyle = myCp.ClassStyle | CP_NOCLOSE_BUTTON;
-                return myCp;
-            }
-        }
-
-        // ui thread
-        private SynchronizationContext synchronizationContext;
-
         /// <summary>
         /// Pulsed by analyzeOnline when it ends, so playVideos stops waiting for the next frame.
         /// </summary>
         private object sleeper;
-
-        private int screenWidth;
-        private int screenHeight;
 
         // size of the video playing now
         private int videoWidth;
@@ -53,143 +32,21 @@ namespace MelmeRen
 
         private List<XmlElement> videoElementList;
 
-        private WebCamReader webCamReader;
-
         private Thread videosThread;
-        private Thread algoThread;
 
-        private string csvFilePrefix;
-        private string csvFilePath;
-        private string csvCorrectedFilePath;
-        private string csvEmotionFilePath;
-        private string recVideoFilePath;
-        private string recAudioFilePath;
-
-        // tells analyzeOnline to start new video and audio files on the paths above
-        private bool isNewStimuli;
-
-        private int log_errors;
-
-        public DateTime start_time;
-        public double image_quality_min;
-        public double image_quality_sum;
-        public int image_quality_count;
-        public double head_movement_max;
-        public double head_movement_sum;
-        public int head_movement_count;
-        public double head_size_ratio_max;
-        public double head_size_ratio_sum;
-        public int head_size_ratio_count;
-
-        // 0/1, as TesterAlgo.analyzeImageEmo takes them
-        private int _recordVideo;
-        private int _recordAudio;
-        private int _eyeGaze;
-        private int _emotionDetection;
-
-        private List<InfoMediaDialog.StimuliInfo> stimuliInfo;
-
-        #region Sync properties
-        private bool analysisStarted;
-        private bool analysisStartedSync
-        {
-            get { lock (this) { return analysisStarted; } }
-            set { lock (this) { analysisStarted = value; } }
-        }
-
-        private bool writeEyegazeToXml;
-        private bool writeEyegazeToXmlSync
-        {
-            get { lock (this) { return writeEyegazeToXml; } }
-            set { lock (this) { writeEyegazeToXml = value; } }
-        }
-
-        private DateTime stimuliStartTime;
-        private DateTime StimuliStartTimeSync
-        {
-            get { lock (this) { return stimuliStartTime; } }
-            set { lock (this) { stimuliStartTime = value; } }
-        }
-
-        private WebCamReader webCamReaderSync
-        {
-            get { lock (this) { return webCamReader; } }
-        }
-
-        private string errMessage;
-        public string errorMessage
-        {
-            get { lock (this) { return errMessage; } }
-            private set { lock (this) { errMessage = value; } }
-        }
-
-        private string warnMessage;
-        public string warningMessage
-        {
-            get { lock (this) { return warnMessage; } }
-            private set { lock (this) { warnMessage = value; } }
-        }
-
-        private int activeImageIndex;
-        /// <summary>
-        /// Index of the first video not completed with analysis running; the caller resumes there.
-        /// </summary>
-        public int ActiveImageIndex
-        {
-            get { lock (this) { return activeImageIndex; } }
-        }
-
-        public List<InfoMediaDialog.StimuliInfo> StimuliInfo
-        {
-            get { lock (this) { return stimuliInfo; } }
-        }
-        #endregion
-
-        /// <param name="showCursor">The caller hides the cursor for the dialog's lifetime when this
-        /// is false; the dialog itself shows no cursor of its own.</param>
         public VideoMediaDialog(List<XmlElement> imageElements, string path, string resultsPath, int startIndex, string outputName,
             WebCamReader camReader, bool recordVideo, bool recordAudio, bool eyeGaze, bool emotionDetection,
             int _screenWidth, int _screenHeight, bool showCursor)
+            : base(resultsPath, startIndex, camReader, recordVideo, recordAudio, eyeGaze, emotionDetection, _screenWidth, _screenHeight)
         {
             InitializeComponent();
 
             sleeper = new object();
-            synchronizationContext = SynchronizationContext.Current;
-
-            screenWidth = _screenWidth;
-            screenHeight = _screenHeight;
             pictureBox1.Size = new Size(screenWidth, screenHeight);
 
             localPath = path;
             videoElementList = imageElements;
-            webCamReader = camReader;
-            csvFilePrefix = resultsPath + "\\";
-
-            _recordVideo = recordVideo ? 1 : 0;
-            _recordAudio = recordAudio ? 1 : 0;
-            _eyeGaze = eyeGaze ? 1 : 0;
-            _emotionDetection = emotionDetection ? 1 : 0;
-
-            log_errors = Properties.Settings.Default.debug_mode ? 1 : 0;
-
-            errMessage = "";
-            warnMessage = "";
-            activeImageIndex = startIndex;
-            stimuliInfo = new List<InfoMediaDialog.StimuliInfo>();
-
-            start_time = DateTime.Now;
-            // Starts above any expected quality, so the first analysed frame sets the minimum.
-            image_quality_min = 1000;
-            image_quality_sum = 0;
-            image_quality_count = 0;
-            head_movement_max = 0;
-            head_movement_sum = 0;
-            head_movement_count = 0;
-            head_size_ratio_max = 0;
-            head_size_ratio_sum = 0;
-            head_size_ratio_count = 0;
         }
-
         /// <summary>
         /// Maps a screen point to video pixels, the video being scaled to fit the screen with
         /// equal bands on two sides (the picture box zooms), as ImageMediaDialog.scaleGaze does.
@@ -210,9 +67,9 @@ namespace MelmeRen
             }
         }
 
-        private void CloseForm(object state)
+        protected override Point gazeOnStimulus(Point gaze)
         {
-            Close();
+            return scaleGaze(gaze, videoWidth, videoHeight, screenWidth, screenHeight);
         }
 
         private void SetImage(object frame)
@@ -382,29 +239,8 @@ namespace MelmeRen
 
         private void analyzeOnline()
         {
-            AudioRecorder audioRec = new AudioRecorder();
-            bool videoRecording = false;
-            bool audioRecording = false;
-
             try
             {
-                int left_pupil_x = -1;
-                int left_pupil_y = -1;
-                int right_pupil_x = -1;
-                int right_pupil_y = -1;
-
-                double image_quality = 0;
-                double head_movement = 0;
-                double head_size_ratio = 0;
-
-                double emotion_happy = 0.0;
-                double emotion_angry = 0.0;
-                double emotion_sad = 0.0;
-                double emotion_surprise = 0.0;
-                double emotion_scared = 0.0;
-                double emotion_disgust = 0.0;
-                double emotion_neutral = 0.0;
-
                 while (analysisStartedSync)
                 {
                     webCamReaderSync.nextImage();
@@ -420,108 +256,23 @@ namespace MelmeRen
                         recVideo = recVideoFilePath;
                         recAudio = recAudioFilePath;
                     }
-                    if (newStimuli && (_recordVideo == 1))
+                    if (newStimuli)
                     {
-                        if (videoRecording)
-                        {
-                            webCamReaderSync.stopRec();
-                        }
-                        webCamReaderSync.startRec(recVideo);
-                        videoRecording = true;
-                    }
-                    if (newStimuli && (_recordAudio == 1))
-                    {
-                        if (audioRecording)
-                        {
-                            audioRec.stopAudioRecording();
-                        }
-                        audioRec.startAudioRecording(recAudio);
-                        audioRecording = true;
+                        switchRecordings(recVideo, recAudio);
                     }
 
                     // Frames are analysed only while attempts remain and videos are playing.
                     if ((((InfoMediaDialog)Owner).BasicUserAttemptCount < Properties.Settings.Default.basic_user_max_attempt_count) && videosThread.IsAlive
                         && ((_eyeGaze == 1) || (_emotionDetection == 1)))
                     {
-                        IntPtr currentImagePtr = webCamReaderSync.CurrentImagePtr;
-                        if (currentImagePtr == IntPtr.Zero)
-                        {
-                            deleteResultFiles();
-                            throw new Exception(Properties.Resources.webCamException);
-                        }
-
-                        int a = TesterAlgo.analyzeImageEmo(currentImagePtr, _eyeGaze, _emotionDetection, 0,
-                            ref left_pupil_x, ref left_pupil_y, ref right_pupil_x, ref right_pupil_y, log_errors,
-                            ref image_quality, ref head_movement, ref head_size_ratio,
-                            ref emotion_happy, ref emotion_angry, ref emotion_sad, ref emotion_surprise,
-                            ref emotion_scared, ref emotion_disgust, ref emotion_neutral);
-
-                        // The session statistics count every analysed frame.
-                        image_quality_sum += image_quality;
-                        ++image_quality_count;
-                        if (image_quality_min > image_quality)
-                        {
-                            image_quality_min = image_quality;
-                        }
-                        head_movement_sum += head_movement;
-                        ++head_movement_count;
-                        if (head_movement_max < head_movement)
-                        {
-                            head_movement_max = head_movement;
-                        }
-                        // Stored as |1 - ratio|; a ratio of 0 never sets the maximum.
-                        head_size_ratio_sum += Math.Abs(1.0 - head_size_ratio);
-                        ++head_size_ratio_count;
-                        if ((head_size_ratio_max < Math.Abs(1.0 - head_size_ratio)) && (head_size_ratio != 0))
-                        {
-                            head_size_ratio_max = Math.Abs(1.0 - head_size_ratio);
-                        }
-
-                        if (a != 0)
-                        {
-                            deleteResultFiles();
-                            // Reported as a warning by the caller.
-                            throw new TesterAlgoException(a);
-                        }
-
-                        if (writeEyegazeToXmlSync)
-                        {
-                            lock (this)
-                            {
-                                int ms = (int)DateTime.Now.Subtract(stimuliStartTime).TotalMilliseconds;
-                                if (_eyeGaze == 1)
-                                {
-                                    // "ms;X;Y": the left pupil to the plain CSV, the right pupil
-                                    // to the corrected CSV.
-                                    Point left = scaleGaze(new Point(left_pupil_x, left_pupil_y), videoWidth, videoHeight, screenWidth, screenHeight);
-                                    Point right = scaleGaze(new Point(right_pupil_x, right_pupil_y), videoWidth, videoHeight, screenWidth, screenHeight);
-                                    File.AppendAllText(csvFilePath, ms + ";" + left.X + ";" + left.Y + Environment.NewLine);
-                                    File.AppendAllText(csvCorrectedFilePath, ms + ";" + right.X + ";" + right.Y + Environment.NewLine);
-                                }
-                                if (_emotionDetection == 1)
-                                {
-                                    File.AppendAllText(csvEmotionFilePath, ms + ";" +
-                                        emotion_happy.ToString("0.000") + ";" +
-                                        emotion_angry.ToString("0.000") + ";" +
-                                        emotion_sad.ToString("0.000") + ";" +
-                                        emotion_surprise.ToString("0.000") + ";" +
-                                        emotion_scared.ToString("0.000") + ";" +
-                                        emotion_disgust.ToString("0.000") + ";" +
-                                        emotion_neutral.ToString("0.000") + ";" +
-                                        Environment.NewLine);
-                                }
-                            }
-                        }
+                        analyzeFrame();
                     }
                     else
                     {
                         Thread.Sleep(10);
                     }
 
-                    if (videoRecording)
-                    {
-                        webCamReaderSync.writeToAvi();
-                    }
+                    recordFrame();
                 }
             }
             catch (TesterAlgoException e)
@@ -536,14 +287,7 @@ namespace MelmeRen
             {
                 try
                 {
-                    if (videoRecording)
-                    {
-                        webCamReaderSync.stopRec();
-                    }
-                    if (audioRecording)
-                    {
-                        audioRec.stopAudioRecording();
-                    }
+                    stopRecordings();
                 }
                 catch (Exception e)
                 {
@@ -559,39 +303,6 @@ namespace MelmeRen
                 Thread.Sleep(10);
                 synchronizationContext.Send(new SendOrPostCallback(CloseForm), null);
             }
-        }
-
-        private void deleteResultFiles()
-        {
-            try
-            {
-                lock (this)
-                {
-                    File.Delete(csvFilePath);
-                    File.Delete(csvCorrectedFilePath);
-                    File.Delete(csvEmotionFilePath);
-                }
-            }
-            catch
-            {
-            }
-        }
-
-        /// <summary>
-        /// A background thread with the test language's culture, unless it is "default".
-        /// </summary>
-        private Thread createThread(ThreadStart start)
-        {
-            Thread thread = new Thread(start);
-            thread.IsBackground = true;
-            string lang = ((InfoMediaDialog)Owner).UniversalTestRdr.GetLanguage();
-            if (lang.CompareTo("default") != 0)
-            {
-                CultureInfo culture = new CultureInfo(lang);
-                thread.CurrentCulture = culture;
-                thread.CurrentUICulture = culture;
-            }
-            return thread;
         }
 
         private void VideoMediaDialog_Shown(object sender, EventArgs e)
@@ -612,23 +323,9 @@ namespace MelmeRen
             int _head_movement_count, double _head_size_ratio_max, double _head_size_ratio_sum, int _head_size_ratio_count,
             string _error)
         {
-            // Each mean falls back to 0 when nothing was counted.
-            double image_quality_mean = (_image_quality_count > 0) ? _image_quality_sum / _image_quality_count : 0;
-            double head_movement_mean = (_head_movement_count > 0) ? _head_movement_sum / _head_movement_count : 0;
-            double head_size_ratio_mean = (_head_size_ratio_count > 0) ? _head_size_ratio_sum / _head_size_ratio_count : 0;
-
-            File.AppendAllText(filePath,
-                Environment.NewLine +
-                "VIDEOTASK: " + taskName + Environment.NewLine +
-                "Start time: " + _start_time.ToString("dd.MM.yyyy HH-mm-ss") + Environment.NewLine +
-                "End time: " + DateTime.Now.ToString("dd.MM.yyyy HH-mm-ss") + Environment.NewLine +
-                "Image quality minimum value: " + _image_quality_min + Environment.NewLine +
-                "Image quality mean value: " + image_quality_mean + Environment.NewLine +
-                "Head movement maximum value: " + _head_movement_max + Environment.NewLine +
-                "Head movement mean value: " + head_movement_mean + Environment.NewLine +
-                "Head size ratio maximum value: " + _head_size_ratio_max + Environment.NewLine +
-                "Head size ratio mean value: " + head_size_ratio_mean + Environment.NewLine +
-                "Error: " + _error + Environment.NewLine);
+            logTask("VIDEOTASK: ", filePath, taskName, _start_time, _image_quality_min, _image_quality_sum, _image_quality_count,
+                _head_movement_max, _head_movement_sum, _head_movement_count, _head_size_ratio_max, _head_size_ratio_sum,
+                _head_size_ratio_count, _error);
         }
     }
 }
