@@ -2,7 +2,8 @@
 """Stands in for the maker's web server on 127.0.0.1:8088.
 
 POST /db_connector/ with form fields query0..queryN runs each query on the MariaDB database
-`melmeren`: a query that returns rows answers a JSON array of row objects (column names as keys,
+`melmeren`, with the values of its ? placeholders from the field paramsN (a JSON array) when
+there is one: a query that returns rows answers a JSON array of row objects (column names as keys,
 dates as "YYYY-MM-DD HH:MM:SS"), any other answers its affected row count as plain text (several
 queries: their sum; an UPDATE counts the rows it matched). GET is served from the www/ folder
 beside this script (port_test/portCheck.html, the sample panel, speedster, web and survey pages).
@@ -47,7 +48,11 @@ class Handler(SimpleHTTPRequestHandler):
             with pymysql.connect(**DB) as conn, conn.cursor(pymysql.cursors.DictCursor) as cur:
                 i = 0
                 while "query%d" % i in form:
-                    cur.execute(form["query%d" % i][0])
+                    if "params%d" % i in form:
+                        query = form["query%d" % i][0].replace("%", "%%").replace("?", "%s")
+                        cur.execute(query, json.loads(form["params%d" % i][0]))
+                    else:
+                        cur.execute(form["query%d" % i][0])
                     if cur.description:
                         rows = cur.fetchall()
                     else:

@@ -101,10 +101,11 @@ namespace MelmeRen
             return value == null ? null : value.Replace("\\", "\\\\").Replace("'", "''");
         }
 
-        public string responseTo(string queryToExecute)
+        public string responseTo(string queryToExecute, params object[] values)
         {
             var mutipart = new Dictionary<string, string>();
             mutipart.Add("query0", queryToExecute);
+            if (values.Length > 0) mutipart.Add("params0", JsonConvert.SerializeObject(values));
             FormUrlEncodedContent content = new FormUrlEncodedContent(mutipart);
 
             var response = client.PostAsync(urlLaravel, content).Result;
@@ -318,8 +319,8 @@ namespace MelmeRen
         public int getStatusForUser(string usr, int test_id)
         {
             int status = -1;
-            string queryToExecute = "SELECT aux_test_status_id FROM tester_has_test WHERE tester_username = '" + escapeSql(usr) + "' AND test_id = " + test_id;
-            string resp = responseTo(queryToExecute);
+            string queryToExecute = "SELECT aux_test_status_id FROM tester_has_test WHERE tester_username = ? AND test_id = ?";
+            string resp = responseTo(queryToExecute, usr, test_id);
             dynamic arrayParsed = JArray.Parse(resp);
             status = Convert.ToInt32(arrayParsed[0]["aux_test_status_id"]);
             return status;
