@@ -22,5 +22,14 @@ namespace Tests
             Assert.Equal(2, db.getStatusForUser("tester", 3));
             db.setStatus("tester", 3, 3);
         }
+
+        [Fact]
+        public void FtpPasswordIsStoredEncryptedAndReadBack()
+        {
+            DatabaseConnector db = new DatabaseConnector();
+            Assert.True(db.setFtpPass("tester", "ftppass"));
+            Assert.DoesNotContain("ftppass", db.responseTo("SELECT ftp_pass FROM tester WHERE username = 'tester'"));
+            Assert.Equal(new[] { "ftpuser", "ftppass" }, db.getFtpCredentials("tester"));
+        }
     }
 }

@@ -1,18 +1,24 @@
 -- Sample data for the README example and the tests (load after schema.sql).
 -- Tester "tester", password "tester": password = upper-case hex SHA-512 of 'tester' + salt.
--- The FTP account ftpuser/ftppass is the one stubs/services.sh gives the local FTP server.
+-- The FTP account ftpuser/ftppass is the one stubs/services.sh gives the local FTP server; the
+-- password is stored as setFtpPass stores it: AES-128-CBC, with its key and IV, all in Base64.
 
 INSERT INTO aux_test_type (id, type) VALUES (0, 'mixed'), (1, 'watch'), (2, 'click');
 
 INSERT INTO aux_test_status (id, name) VALUES (0, 'new'), (1, 'ready'), (2, 'ready to upload'), (3, 'done');
 
-INSERT INTO tester (username, password, salt, ftp_user, ftp_pass, insight_code, aux_user_type_id, app_language,
+INSERT INTO tester (username, password, salt, ftp_user, ftp_pass, ftp_key, ftp_salt, insight_code, aux_user_type_id, app_language,
                     aux_panel_id, panel_link, speedster_link, survey_args, tester_browser)
 VALUES ('tester',
         'C23038849BA368AEC7E408565144B8A2BC90CD3194D8EFC3D3752449B3DE9EBC88909C3E04422AD483D77E5F5891FDB3A089D54E6252BB6E05D2C2DD3C9A5DB6',
-        'k3Yq9sPz', 'ftpuser', 'ftppass', 'SAMPLE-INSIGHT', 0, 'default',
+        'k3Yq9sPz', 'ftpuser', 'Ch8ShGlBKMmkzKs/a3WdHg==', 'R9RgjgL9lMEJk2nHYjYYHg==', 'S+idQ46B8yZMgVnMeWmPFg==',
+        'SAMPLE-INSIGHT', 0, 'default',
         1, 'http://127.0.0.1:8088/panel.html', 'http://127.0.0.1:8088/speedster.html',
         'webtaskRecUser=recorder&webtaskRecPass=recorder', 'firefox');
+
+-- A tester with no tests yet (password "tester" too).
+INSERT INTO tester (username, password, salt, ftp_user, insight_code)
+SELECT 'newcomer', password, salt, ftp_user, insight_code FROM tester WHERE username = 'tester';
 
 INSERT INTO test (id, name, aux_test_type_id, duration, test_path, version, description) VALUES
     (1, 'Sample', 0, '15 min', 'tests/sample.zip', '1.0', 'Sample test with one step of every type'),

@@ -66,12 +66,12 @@ namespace MelmeRen
 
             }
 
-            return System.Text.Encoding.UTF8.GetString(encrypted);
+            return Convert.ToBase64String(encrypted);
         }
 
         private string decryptStringWithRijndael(string cipherString, byte[] Key, byte[] IV)
         {
-            byte[] cipherText = System.Text.Encoding.UTF8.GetBytes(cipherString);
+            byte[] cipherText = Convert.FromBase64String(cipherString);
             if (cipherText == null || cipherText.Length <= 0) { throw new ArgumentNullException("cipherText"); }
             if (Key == null || Key.Length <= 0) { throw new ArgumentNullException("Key"); }
             if (IV == null || IV.Length <= 0) { throw new ArgumentNullException("Key"); }
@@ -121,7 +121,14 @@ namespace MelmeRen
 
         public bool testConnection()
         {
-            return responseTo("SELECT * FROM test WHERE archived=0") != null;
+            try
+            {
+                return responseTo("SELECT * FROM test WHERE archived=0") != null;
+            }
+            catch (AggregateException)
+            {
+                return false;
+            }
         }
 
         public bool passwordOk(string usr, string pass)
@@ -148,12 +155,16 @@ namespace MelmeRen
 
         public bool setFtpPass(string usr, string pass)
         {
-            System.Security.Cryptography.Rijndael crypt=  System.Security.Cryptography.Rijndael.Create();
-            crypt.KeySize = 128;
-            crypt.GenerateKey();
-            crypt.GenerateIV();
-            string encryptedPass = encryptStringWithRijndael(pass, crypt.Key, crypt.IV);
-            string queryToExecute = "UPDATE tester SET ftp_pass = '" + escapeSql(encryptedPass) + "', ftp_key = '" + escapeSql(System.Text.Encoding.UTF8.GetString(crypt.Key)) + "', ftp_salt = '" + escapeSql(System.Text.Encoding.UTF8.GetString(crypt.IV)) + "' WHERE archived=0 AND username='" + escapeSql(usr) + "'";
+            string queryToExecute;
+            using (System.Security.Cryptography.Rijndael crypt = System.Security.Cryptography.Rijndael.Create())
+            {
+                crypt.KeySize = 128;
+                crypt.GenerateKey();
+                crypt.GenerateIV();
+                string encryptedPass = encryptStringWithRijndael(pass, crypt.Key, crypt.IV);
+                // Cipher text, key and IV are stored as Base64, so no byte is lost in the text columns.
+                queryToExecute = "UPDATE tester SET ftp_pass = '" + escapeSql(encryptedPass) + "', ftp_key = '" + escapeSql(Convert.ToBase64String(crypt.Key)) + "', ftp_salt = '" + escapeSql(Convert.ToBase64String(crypt.IV)) + "' WHERE archived=0 AND username='" + escapeSql(usr) + "'";
+            }
             string resp = responseTo(queryToExecute);
             return Convert.ToInt32(resp) > 0;
         }
@@ -167,7 +178,8 @@ namespace MelmeRen
             if (arrayParsed[0].ftp_user != null && arrayParsed[0].ftp_pass != null) // if not null
             {
                 credentials[0] = arrayParsed[0]["ftp_user"];
-                credentials[1] = arrayParsed[0]["ftp_pass"];
+                // The password is stored encrypted by setFtpPass, with its key and IV beside it.
+                credentials[1] = decryptStringWithRijndael((string)arrayParsed[0]["ftp_pass"], Convert.FromBase64String((string)arrayParsed[0]["ftp_key"]), Convert.FromBase64String((string)arrayParsed[0]["ftp_salt"]));
             }
             else
             {
