@@ -75,6 +75,8 @@ namespace Tests
             Ui.ChooseFile(video);
             Thread.Sleep(3000);
             Ui.Click(test, "stopButton");
+            // Stop releases the camera; Play would open it again.
+            Ui.WaitFor<WebCamTestDialog>(d => !Ui.Get(d, () => Ui.Field<WebCamReader>(d, "webCamReader").WebCamStarted), 10);
             Ui.Do(test, test.Close);
             Ui.Settled();
             Assert.True(new FileInfo(video).Length > 0);
@@ -85,6 +87,19 @@ namespace Tests
             Ui.WaitFor<PlayRecordedVideoDialog>(d => Ui.Get(d, () => Ui.Field<PictureBox>(d, "recVideoPictureBox").Image != null));
             Ui.Settled();
             Ui.Exit(app);
+        }
+
+        [Fact]
+        public void TesterWithoutTestsSeesAnEmptyListAndExits()
+        {
+            var app = Ui.Start();
+            Ui.Login("newcomer", "tester");
+            Ui.Click(Ui.WaitFor<StartupDialog>(), "okButton");
+            Form1 main = Ui.WaitFor<Form1>(f => !Ui.Forms().OfType<StartupDialog>().Any());
+            Assert.Equal(0, Ui.Get(main, () => Ui.Field<ListView>(main, "testListView").Items.Count));
+            // One File > Exit is enough.
+            Ui.Menu(main, "exitToolStripMenuItem");
+            Assert.True(app.WaitOne(30000));
         }
 
         [Fact]

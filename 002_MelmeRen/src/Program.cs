@@ -166,7 +166,7 @@ namespace MelmeRen
             try
             {
                 FtpWebRequest ListRequest = (FtpWebRequest)WebRequest.Create(new Uri(uri));
-                ListRequest.Credentials = new NetworkCredential("updates_user@ftp.example", "<FTP_UPDATES_PASSWORD>");
+                ListRequest.Credentials = new NetworkCredential("updates_user@ftp.example", Settings.Default.ftp_updates_password);
                 ListRequest.KeepAlive = false;
 
                 //NLST lists the file names without hidden files (starting with a dot):
@@ -250,7 +250,7 @@ namespace MelmeRen
                 FtpWebRequest ListRequest = (FtpWebRequest)WebRequest.Create(new Uri(Settings.Default.ftp_path));
                 ListRequest.Method = WebRequestMethods.Ftp.ListDirectory;
 
-                ListRequest.Credentials = new NetworkCredential("porttest@ftp.example", "<FTP_PORTTEST_PASSWORD>");
+                ListRequest.Credentials = new NetworkCredential("porttest@ftp.example", Settings.Default.ftp_porttest_password);
                 ListRequest.UsePassive = true;
                 ListRequest.UseBinary = true;
                 ListRequest.KeepAlive = false;
@@ -319,8 +319,9 @@ namespace MelmeRen
                     }
                 }
             }
-            catch (WebException)
+            catch (WebException e)
             {
+                if (e.Response != null) e.Response.Close();
                 if (ssl)
                 {
                     //https

@@ -59,7 +59,8 @@ namespace MelmeRen
 				// Form1_FormClosed; Cef.Initialize may run only once per process.
 				CefSharp.Cef.Initialize(new CefSharp.CefSettings()
 				{
-					RemoteDebuggingPort = 8088,
+					// The debugging port (0 = off) is opened only in debug mode.
+					RemoteDebuggingPort = Properties.Settings.Default.debug_mode ? 8088 : 0,
 					CachePath = "cache"
 				});
 
@@ -1025,7 +1026,8 @@ namespace MelmeRen
 		void Form1_FormClosing(object sender, FormClosingEventArgs e){
 			// Autostart always works on the first row, so its status decides whether closing needs
 			// confirmation.
-			int testStatus = universalTestReader.DbData[0].status;
+			// A tester with no tests has no first row; nothing then needs confirmation.
+			int testStatus = universalTestReader.DbData.Length > 0 ? universalTestReader.DbData[0].status : 3;
 			// The user is asked only in autostart mode, while that test is not done (status 3).
 			// Answering No cancels the close.
 			if(autoStart && testStatus!=3 && e.CloseReason == CloseReason.UserClosing){

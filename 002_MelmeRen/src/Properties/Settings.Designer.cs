@@ -366,5 +366,22 @@ namespace MelmeRen.Properties {
                 return ((double)(this["dataCleaning_halvesRatio"]));
             }
         }
+
+        // The FTP passwords have no built-in default: their values live in the config file only.
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        public string ftp_updates_password {
+            get {
+                return ((string)(this["ftp_updates_password"]));
+            }
+        }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        public string ftp_porttest_password {
+            get {
+                return ((string)(this["ftp_porttest_password"]));
+            }
+        }
     }
 }
