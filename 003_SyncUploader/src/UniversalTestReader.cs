@@ -122,7 +122,8 @@ namespace SyncUploader
                 // success, since that is how an already existing folder is reported; any other
                 // status returns false.
                 response = (FtpWebResponse)ex.Response; //Folder already exists!
-                return response.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable;
+                // A network failure brings no response.
+                return response != null && response.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable;
             }
             finally
             {
@@ -183,23 +184,23 @@ namespace SyncUploader
                 byte[] buff = new byte[buffLength];
 
                 // Opens a file to read
-                FileStream fs = fileInf.OpenRead();
-
+                using (FileStream fs = fileInf.OpenRead())
                 // Stream to which is file to be written
-                Stream strm = request.GetRequestStream();
-
-                // Reads from file and writes to FTP stream
-                int contentLen = fs.Read(buff, 0, buffLength);
-                while (contentLen != 0)
+                using (Stream strm = request.GetRequestStream())
                 {
-                    strm.Write(buff, 0, contentLen);
-                    contentLen = fs.Read(buff, 0, buffLength);
-                }
+                    // Reads from file and writes to FTP stream
+                    int contentLen = fs.Read(buff, 0, buffLength);
+                    while (contentLen != 0)
+                    {
+                        strm.Write(buff, 0, contentLen);
+                        contentLen = fs.Read(buff, 0, buffLength);
+                    }
 
-                // The request stream must be closed before GetResponse, otherwise the server never
-                // sees the end of the file.
-                strm.Close();
-                fs.Close();
+                    // The request stream must be closed before GetResponse, otherwise the server
+                    // never sees the end of the file.
+                    strm.Close();
+                    fs.Close();
+                }
 
                 // Gets an FTP response and return a success or failure indicator
                 response = (FtpWebResponse)request.GetResponse();
@@ -264,7 +265,8 @@ namespace SyncUploader
             catch (WebException ex)
             {
                 response = (FtpWebResponse)ex.Response;
-                File.AppendAllText("syncUploader_err.log", Environment.NewLine + "status: [" + response.StatusCode + "]  " + response.StatusDescription);
+                // A network failure brings no response, only the exception's message.
+                File.AppendAllText("syncUploader_err.log", Environment.NewLine + (response != null ? "status: [" + response.StatusCode + "]  " + response.StatusDescription : ex.Message));
                 return false;
             }
             finally

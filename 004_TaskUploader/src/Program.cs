@@ -226,6 +226,7 @@ namespace TaskUploader
             p.EnableRaisingEvents = true;
             p.Start();
             p.WaitForExit();
+            p.Close();
         }
     }
 }

@@ -75,8 +75,9 @@ namespace TaskUploader
             {
                 response = (FtpWebResponse)ex.Response;
                 // A MakeDirectory refused with ActionNotTakenFileUnavailable is counted as
-                // success, so a folder that already exists lets the upload go on.
-                return (response.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable);
+                // success, so a folder that already exists lets the upload go on. A network
+                // failure brings no response.
+                return (response != null && response.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable);
             }
             finally
             {
@@ -120,17 +121,19 @@ namespace TaskUploader
                 int buffLength = 2048;
                 byte[] buff = new byte[buffLength];
                 int contentLen;
-                FileStream fs = outFileInfo.OpenRead();
-                Stream strm = reqFTP.GetRequestStream();
-                contentLen = fs.Read(buff, 0, buffLength);
-
-                while (contentLen != 0)
+                using (FileStream fs = outFileInfo.OpenRead())
+                using (Stream strm = reqFTP.GetRequestStream())
                 {
-                    strm.Write(buff, 0, contentLen);
                     contentLen = fs.Read(buff, 0, buffLength);
+
+                    while (contentLen != 0)
+                    {
+                        strm.Write(buff, 0, contentLen);
+                        contentLen = fs.Read(buff, 0, buffLength);
+                    }
+                    strm.Close();
+                    fs.Close();
                 }
-                strm.Close();
-                fs.Close();
 
                 // The server only reports the final status once the request stream is closed, so
                 // the response is read after it.
@@ -180,9 +183,10 @@ namespace TaskUploader
             catch (WebException ex)
             {
                 response = (FtpWebResponse)ex.Response;
-                File.AppendAllText("taskUploader_err.log", Environment.NewLine + "status: [" +
+                // A network failure brings no response, only the exception's message.
+                File.AppendAllText("taskUploader_err.log", Environment.NewLine + (response != null ? "status: [" +
                                  response.StatusCode.ToString() + "]  " +
-                                 response.StatusDescription);
+                                 response.StatusDescription : ex.Message));
                 return false;
             }
             finally
