@@ -6,7 +6,7 @@ POST /db_connector/ with form fields query0..queryN runs each query on the Maria
 there is one: a query that returns rows answers a JSON array of row objects (column names as keys,
 dates as "YYYY-MM-DD HH:MM:SS"), any other answers its affected row count as plain text (several
 queries: their sum; an UPDATE counts the rows it matched). GET is served from the www/ folder
-beside this script (port_test/portCheck.html, the sample panel, speedster, web and survey pages).
+beside this script (port_test/portCheck.html, the sample panel, speedster and web pages).
 """
 import datetime
 import decimal

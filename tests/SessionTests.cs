@@ -20,8 +20,14 @@ namespace Tests
             var app = Ui.Start();
             Form1 main = Ui.LoginToList();
 
+            // A larger archive left by an earlier download is replaced whole.
+            string ftpRoot = Environment.GetEnvironmentVariable("MELMEREN_FTP_ROOT") ?? "/tmp/melmeren-ftp";
+            string zip = Path.Combine(Ui.Dir, "repository", "tester", "Sample_1.zip");
+            Directory.CreateDirectory(Path.GetDirectoryName(zip));
+            File.WriteAllBytes(zip, new byte[1 << 20]);
             Ui.Open(main, 0);
             Ui.WaitReady();
+            Assert.Equal(new FileInfo(Path.Combine(ftpRoot, "tests", "sample.zip")).Length, new FileInfo(zip).Length);
             JObject opened = Ui.Row("SELECT aux_test_status_id, start_date FROM tester_has_test WHERE test_id = 1");
             Assert.Equal(1, (int)opened["aux_test_status_id"]);
             Assert.Equal(DateTime.Today, ((DateTime)opened["start_date"]).Date);
@@ -57,6 +63,8 @@ namespace Tests
             {
                 Assert.Contains(task + ":", File.ReadAllText(Path.Combine(rec, "main.log")));
             }
+            // The survey is a page of the test's own, opened with the tester's survey arguments.
+            Assert.Contains("survey.html?webtaskRecUser=recorder&webtaskRecPass=recorder&pt_user=tester", File.ReadAllText(Path.Combine(rec, "survey.csv")));
             foreach (string f in new[] { "web_1_urls.csv", "web_1_click.csv", "web_1.csv", "web_2.csv" })
             {
                 Assert.True(File.Exists(Path.Combine(rec, "web", f)), f);
@@ -69,7 +77,7 @@ namespace Tests
             // The link is handed to the tester's browser, and the uploads reach the FTP server.
             Thread.Sleep(15000);
             Assert.Contains("speedster.html?pt_user=tester", File.ReadAllText(Path.Combine(Ui.Dir, "browser-calls.log")));
-            string results = Path.Combine(Environment.GetEnvironmentVariable("MELMEREN_FTP_ROOT") ?? "/tmp/melmeren-ftp", "results", "tester", "Sample_1");
+            string results = Path.Combine(ftpRoot, "results", "tester", "Sample_1");
             foreach (string f in new[] { "watch.zip", "watch_1_audio.mp3", "click_1_click.csv", "video_1_emotions.csv", "web_1_urls.csv", "webrec_1.avi", "survey.csv", "main.log", "sequence.csv" })
             {
                 Assert.True(File.Exists(Path.Combine(results, f)), f);

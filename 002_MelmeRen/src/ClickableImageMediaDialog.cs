@@ -716,6 +716,8 @@ namespace MelmeRen
                                 recVideoFilePath = csvFilePrefix + stimuli_output + "_out.avi";
                                 recAudioFilePath = csvFilePrefix + stimuli_output + "_audio.wav";
                                 screenVideoFilePath = csvFilePrefix + stimuli_output + ".avi";
+                                // The recorders switch files only once this screen's paths are set.
+                                isNewStimuli = true;
                                 pictureBox1.Image = img;
                                 pictureBox1.Refresh();
                             }
@@ -792,18 +794,10 @@ namespace MelmeRen
                             if (isShuffle)
                             {
                                 index++;
-                                if (index < imageElementList.Count)
-                                {
-                                    isNewStimuli = true;
-                                }
                             }
                             else
                             {
                                 index = getIndexOfClickscreen(currentTargetId);
-                                if (index >= 0)
-                                {
-                                    isNewStimuli = true;
-                                }
                             }
                         }
 
@@ -825,10 +819,10 @@ namespace MelmeRen
                             {
                                 lock (this)
                                 {
-                                    File.Delete(csvFilePath);
-                                    File.Delete(csvCorrectedFilePath);
+                                    if (csvFilePath != null) File.Delete(csvFilePath);
+                                    if (csvCorrectedFilePath != null) File.Delete(csvCorrectedFilePath);
                                     File.Delete(csvClickFilePath);
-                                    File.Delete(csvEmotionFilePath);
+                                    if (csvEmotionFilePath != null) File.Delete(csvEmotionFilePath);
                                 }
                             }
                             catch { }
@@ -869,18 +863,10 @@ namespace MelmeRen
                             if (isShuffle)
                             {
                                 index++;
-                                if (index < imageElementList.Count)
-                                {
-                                    isNewStimuli = true;
-                                }
                             }
                             else
                             {
                                 index = getIndexOfClickscreen(currentTargetId);
-                                if (index >= 0)
-                                {
-                                    isNewStimuli = true;
-                                }
                             }
                         }
                     }
@@ -1075,10 +1061,10 @@ namespace MelmeRen
                                 {
                                     lock (this)
                                     {
-                                        File.Delete(csvFilePath);
-                                        File.Delete(csvCorrectedFilePath);
+                                        if (csvFilePath != null) File.Delete(csvFilePath);
+                                        if (csvCorrectedFilePath != null) File.Delete(csvCorrectedFilePath);
                                         File.Delete(csvClickFilePath);
-                                        File.Delete(csvEmotionFilePath);
+                                        if (csvEmotionFilePath != null) File.Delete(csvEmotionFilePath);
                                     }
                                 }
                                 catch { }
@@ -1361,6 +1347,7 @@ namespace MelmeRen
                     int y = p.Y - diameter / 2;
                     Pen blackPen = new Pen(Color.Blue, 2);
                     g.DrawEllipse(blackPen, new Rectangle(x, y, diameter, diameter));
+                    blackPen.Dispose();
                     diameter += 10;
                     Thread.Sleep(100);
                     pictureBox1.Refresh();

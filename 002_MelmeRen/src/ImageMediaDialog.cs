@@ -321,7 +321,7 @@ namespace MelmeRen
 
 			analysisStarted = false;
 
-			isNewStimuli = true;
+			isNewStimuli = false;
 
 			stimuliInfo = new List<InfoMediaDialog.StimuliInfo>();
 
@@ -438,6 +438,9 @@ namespace MelmeRen
 							// starts new recording files.
 							recVideoFilePath = csvFilePrefix + stimuli_output + "_out.avi";
 							recAudioFilePath = csvFilePrefix + stimuli_output + "_audio.wav";
+							// isNewStimuli tells analyzeOnline to start new video and audio files,
+							// so it is raised only once they are named.
+							isNewStimuli = true;
 						}
 
 						// set current image
@@ -500,9 +503,9 @@ namespace MelmeRen
 							{
 								lock (this)
 								{
-									File.Delete(csvFilePath);
-									File.Delete(csvCorrectedFilePath);
-									File.Delete(csvEmotionFilePath);
+									if (csvFilePath != null) File.Delete(csvFilePath);
+									if (csvCorrectedFilePath != null) File.Delete(csvCorrectedFilePath);
+									if (csvEmotionFilePath != null) File.Delete(csvEmotionFilePath);
 								}
 							}
 							catch
@@ -538,21 +541,11 @@ namespace MelmeRen
 								loop = true; // single image case
 							}
 						}
-						// isNewStimuli tells analyzeOnline to start new video and audio files. It
-						// is not raised after the last image.
 						++i;
-						if (i < list.Count)
-						{
-							isNewStimuli = true;
-						}
 					}
 					else // skip current image
 					{
 						++i;
-						if (i < list.Count)
-						{
-							isNewStimuli = true;
-						}
 					} // if (groupStimuliIds.Count == 0 || groupStimuliIds.Contains(stimuli_id))
 				} // while ((webCamReaderSync.CamOk) && (i < list.Count) && (loop != false))
 
@@ -581,10 +574,6 @@ namespace MelmeRen
 			{
 				int a = 0;
 				int nImages = 0;
-
-				// Set before the loop; playImages checks it after each image to learn whether
-				// analysis is still running.
-				analysisStartedSync = true;
 
 				int left_pupil_x = -1;
 				int left_pupil_y = -1;
@@ -615,7 +604,9 @@ namespace MelmeRen
 					{
 						recVideoFilePath_cur = recVideoFilePath;
 					}
-					webCamReaderSync.startRec(recVideoFilePath_cur);
+					// Before the first image is named, isNewStimuli starts the file later.
+					if (recVideoFilePath_cur.Length > 0)
+						webCamReaderSync.startRec(recVideoFilePath_cur);
 				}
 				if (_recordAudio == 1) // start recording
 				{
@@ -623,7 +614,8 @@ namespace MelmeRen
 					{
 						recAudioFilePath_cur = recAudioFilePath;
 					}
-					audioRec.startAudioRecording(recAudioFilePath_cur);
+					if (recAudioFilePath_cur.Length > 0)
+						audioRec.startAudioRecording(recAudioFilePath_cur);
 				}
 
 				while (analysisStartedSync)
@@ -726,9 +718,9 @@ namespace MelmeRen
 									{
 										lock (this)
 										{
-											File.Delete(csvFilePath);
-											File.Delete(csvCorrectedFilePath);
-											File.Delete(csvEmotionFilePath);
+											if (csvFilePath != null) File.Delete(csvFilePath);
+											if (csvCorrectedFilePath != null) File.Delete(csvCorrectedFilePath);
+											if (csvEmotionFilePath != null) File.Delete(csvEmotionFilePath);
 										}
 									}
 									catch
@@ -745,9 +737,9 @@ namespace MelmeRen
 								{
 									lock (this)
 									{
-										File.Delete(csvFilePath);
-										File.Delete(csvCorrectedFilePath);
-										File.Delete(csvEmotionFilePath);
+										if (csvFilePath != null) File.Delete(csvFilePath);
+										if (csvCorrectedFilePath != null) File.Delete(csvCorrectedFilePath);
+										if (csvEmotionFilePath != null) File.Delete(csvEmotionFilePath);
 									}
 								}
 								catch
@@ -914,6 +906,10 @@ namespace MelmeRen
 				imagesThread.CurrentUICulture = custCulture;
 			}
 
+			// Set before either thread starts: playImages checks it after each image to learn
+			// whether analysis is still running, and clears it when it ends, even before
+			// analyzeOnline has started.
+			analysisStartedSync = true;
 			imagesThread.Start(imageElementList);
 
 			// Gives playImages a head start to set the first recording paths, which analyzeOnline

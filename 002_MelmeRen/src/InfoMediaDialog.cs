@@ -1040,6 +1040,7 @@ namespace MelmeRen
             };
 
             p.Start();
+            p.Dispose();
         }
 
         /// <summary>
@@ -1879,6 +1880,7 @@ namespace MelmeRen
                         {
                             ProgressBarDialog prg2 = new ProgressBarDialog(UniversalTestRdr, dlg, output, curFilesPath, errorsLog);
                             prg2.ShowDialog(this);
+                            prg2.Dispose();
                             if (!dlg.isSpeedsterTask)
                                 nonSpeedsterCounter++;
                         }
@@ -2083,12 +2085,13 @@ namespace MelmeRen
                 if (src.Length > 0)
                 {
                     string url = "";
-                    // A src that names a file inside the script folder opens that file. Anything
-                    // else is passed to Uri as given, and a relative or malformed value makes the
-                    // Uri constructor throw.
-                    if (File.Exists(localPath + @"\"+src))
+                    // A src that names a file inside the script folder opens that file, with the
+                    // query that was added above. Anything else is passed to Uri as given, and a
+                    // relative or malformed value makes the Uri constructor throw.
+                    string srcFile = src.Split('?')[0];
+                    if (File.Exists(localPath + @"\" + srcFile))
                     {
-                        url = localPath + @"\" + src;
+                        url = new Uri(localPath + @"\" + srcFile).AbsoluteUri + src.Substring(srcFile.Length);
                     }
                     else
                     {
@@ -2760,20 +2763,20 @@ namespace MelmeRen
                             List<Point> sortedDataY = new List<Point>();
                             sortedDataX = csvData.OrderBy(p => p.X).ThenBy(p => p.Y).ToList();
                             sortedDataY = csvData.OrderBy(p => p.Y).ThenBy(p => p.X).ToList();
-                            // An even count averages the middle pair. An empty gaze file also
-                            // takes this branch and indexes -1, which throws into the outer catch.
-                            if (csvData.Count % 2 == 0)
+                            // An even count averages the middle pair. An empty gaze file keeps
+                            // the medians and means at 0.
+                            if (csvData.Count > 0 && csvData.Count % 2 == 0)
                             {
-                                medianX = (sortedDataX[sortedDataX.Count / 2 - 1].X + sortedDataX[sortedDataX.Count / 2].X) / 2;
-                                medianY = (sortedDataY[sortedDataY.Count / 2 - 1].Y + sortedDataY[sortedDataY.Count / 2].Y) / 2;
+                                medianX = (sortedDataX[sortedDataX.Count / 2 - 1].X + sortedDataX[sortedDataX.Count / 2].X) / 2.0;
+                                medianY = (sortedDataY[sortedDataY.Count / 2 - 1].Y + sortedDataY[sortedDataY.Count / 2].Y) / 2.0;
                             }
-                            else
+                            else if (csvData.Count > 0)
                             {
                                 medianX = sortedDataX[(sortedDataX.Count - 1) / 2].X;
                                 medianY = sortedDataY[(sortedDataY.Count - 1) / 2].Y;
                             }
-                            double avgValX = csvData.Average(d => d.X);
-                            double avgValY = csvData.Average(d => d.Y);
+                            double avgValX = csvData.Count > 0 ? csvData.Average(d => d.X) : 0;
+                            double avgValY = csvData.Count > 0 ? csvData.Average(d => d.Y) : 0;
                             
                             // Root mean square distance from the median. The mean minimizes the
                             // sum of squared distances, so this value is never below the plain

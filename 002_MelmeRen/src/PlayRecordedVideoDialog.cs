@@ -129,8 +129,12 @@ namespace MelmeRen
             }
             else
             {
+                // Each frame is a new bitmap; the one it replaces is released.
+                Image previous = picBox.Image;
                 picBox.Image = image;
                 picBox.Refresh();
+                if (previous != null)
+                    previous.Dispose();
             }
         }
 
@@ -166,6 +170,12 @@ namespace MelmeRen
                     clickAndStop = false;
                 }
             }
+            else if (clickAndStopSync)
+            {
+                // Paused: the playback thread has ended and kept the capture, so it is released
+                // here.
+                OpenCVCamera.disposeCaptureVideo();
+            }
         }
 
         private void recVideoPictureBox_Click(object sender, EventArgs e)    
@@ -179,8 +189,9 @@ namespace MelmeRen
                 }
                 Thread.Sleep(10);
             }
-            else
+            else if (!recVideoThread.IsAlive)
             {
+                // Resuming waits until the paused thread has ended, so only one thread plays.
                 lock (this)
                 {
                     videoStopped = false;

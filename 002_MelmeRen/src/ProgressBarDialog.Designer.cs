@@ -10,6 +10,11 @@ namespace MelmeRen
             {
                 components.Dispose();
             }
+            // The named mutex opened in ProgressBarDialog_Shown.
+            if (disposing && ftpMutex != null)
+            {
+                ftpMutex.Dispose();
+            }
             base.Dispose(disposing);
         }
 

@@ -671,7 +671,10 @@ namespace MelmeRen
                         // indexed in parallel.
                         if (Properties.Settings.Default.createHeatMaps)
                         {
-                            createHeatMap(imd.HeatMasks[i], imd.Images[i], -1).Save(activeDir + "\\" + imd.ImageNames[i] + ".jpg", ImageFormat.Jpeg);
+                            using (Bitmap heatMap = createHeatMap(imd.HeatMasks[i], imd.Images[i], -1))
+                            {
+                                heatMap.Save(activeDir + "\\" + imd.ImageNames[i] + ".jpg", ImageFormat.Jpeg);
+                            }
                         }
                         else if (Properties.Settings.Default.createOnlyHeatMaps)
                         {
@@ -685,7 +688,10 @@ namespace MelmeRen
                     {
                         if (Properties.Settings.Default.createHeatMaps)
                         {
-                            createHeatMap(cimd.HeatMasks[i], cimd.Images[i], -1).Save(activeDir + "\\" + cimd.ImageNames[i] + ".jpg", ImageFormat.Jpeg);
+                            using (Bitmap heatMap = createHeatMap(cimd.HeatMasks[i], cimd.Images[i], -1))
+                            {
+                                heatMap.Save(activeDir + "\\" + cimd.ImageNames[i] + ".jpg", ImageFormat.Jpeg);
+                            }
                         }
                         else if (Properties.Settings.Default.createOnlyHeatMaps)
                         {

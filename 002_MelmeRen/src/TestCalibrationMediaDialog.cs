@@ -384,10 +384,10 @@ namespace MelmeRen {
                                     eX = Convert.ToInt32((dist1 * dist1 - dist2 * dist2 + calibDistance * calibDistance) / (2 * calibDistance));
                                     int y_sol_1 = Convert.ToInt32(Math.Sqrt(dist1 * dist1 - eX * eX));
                                     int y_sol_2 = -y_sol_1;
-                                    // Of the two mirror solutions, the one whose score against the
-                                    // third vertex (d/2, d·1.732/2) in this frame lies closer to
-                                    // dist3 is kept.
-                                    if (Math.Abs((calibDistance / 2 - eX) * (calibDistance / 2 - eX) + (calibDistance * 1.732 / 2 - y_sol_1) * (calibDistance * 1.732 / 2 - y_sol_1) - dist3) < Math.Abs((calibDistance / 2 - eX) * (calibDistance / 2 - eX) + (calibDistance * 1.732 / 2 - y_sol_2) * (calibDistance * 1.732 / 2 - y_sol_2) - dist3))
+                                    // Of the two mirror solutions, the one whose squared distance to
+                                    // the third vertex (d/2, d·1.732/2) in this frame lies closer to
+                                    // dist3 squared is kept.
+                                    if (Math.Abs((calibDistance / 2 - eX) * (calibDistance / 2 - eX) + (calibDistance * 1.732 / 2 - y_sol_1) * (calibDistance * 1.732 / 2 - y_sol_1) - dist3 * dist3) < Math.Abs((calibDistance / 2 - eX) * (calibDistance / 2 - eX) + (calibDistance * 1.732 / 2 - y_sol_2) * (calibDistance * 1.732 / 2 - y_sol_2) - dist3 * dist3))
                                     {
                                         eY = y_sol_1;
                                     }
@@ -452,12 +452,14 @@ namespace MelmeRen {
                                     System.Drawing.Color semiTransRed = System.Drawing.Color.FromArgb(50, System.Drawing.Color.Blue);
                                     System.Drawing.Brush semiTransRedBrush = new System.Drawing.SolidBrush(semiTransRed);
                                     g.FillEllipse(semiTransRedBrush, recX - 15, recY - 15, 30, 30);
+                                    semiTransRedBrush.Dispose();
 
                                     if (debugTCwithTriangulation == true)
                                     {
                                         System.Drawing.Color semiTransRed2 = System.Drawing.Color.FromArgb(50, System.Drawing.Color.Red);
                                         System.Drawing.Brush semiTransRedBrush2 = new System.Drawing.SolidBrush(semiTransRed2);
                                         g.FillEllipse(semiTransRedBrush2, eX - 15, eY - 15, 30, 30);
+                                        semiTransRedBrush2.Dispose();
                                     }
                                 }
 
@@ -714,6 +716,7 @@ namespace MelmeRen {
             }
             finally
             {
+                g.Dispose();
                 if (isOnlineAnalysis)
                 {
                     analysisStartedSync = false;
@@ -859,7 +862,7 @@ namespace MelmeRen {
                                     recX = Convert.ToInt32((dist1 * dist1 - dist2 * dist2 + calibDistance * calibDistance) / (2 * calibDistance));
                                     int y_sol_1 = Convert.ToInt32(Math.Sqrt(dist1 * dist1 - recX * recX));
                                     int y_sol_2 = -y_sol_1;
-                                    if (Math.Abs((calibDistance / 2 - recX) * (calibDistance / 2 - recX) + (calibDistance * 1.732 / 2 - y_sol_1) * (calibDistance * 1.732 / 2 - y_sol_1) - dist3) < Math.Abs((calibDistance / 2 - recX) * (calibDistance / 2 - recX) + (calibDistance * 1.732 / 2 - y_sol_2) * (calibDistance * 1.732 / 2 - y_sol_2) - dist3))
+                                    if (Math.Abs((calibDistance / 2 - recX) * (calibDistance / 2 - recX) + (calibDistance * 1.732 / 2 - y_sol_1) * (calibDistance * 1.732 / 2 - y_sol_1) - dist3 * dist3) < Math.Abs((calibDistance / 2 - recX) * (calibDistance / 2 - recX) + (calibDistance * 1.732 / 2 - y_sol_2) * (calibDistance * 1.732 / 2 - y_sol_2) - dist3 * dist3))
                                     {
                                         recY = y_sol_1;
                                     }
@@ -928,6 +931,7 @@ namespace MelmeRen {
                                        
                                       
                                         g.FillEllipse(semiTransRedBrush, recX - 15, recY - 15, 30, 30);
+                                        semiTransRedBrush.Dispose();
 
                                     }
 
@@ -1160,6 +1164,7 @@ namespace MelmeRen {
             }
             finally
             {
+                g.Dispose();
                 if (isOnlineAnalysis)
                 {
                     analysisStartedSync = false;

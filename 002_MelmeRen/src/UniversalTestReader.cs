@@ -366,27 +366,29 @@ namespace MelmeRen
         byte[] buff = new byte[buffLength];
         int contentLen;
 
-        FileStream fs = dstFile.OpenWrite();
-
-        FtpWebResponse response = (FtpWebResponse)tFtpWebRequest.GetResponse();
-        Stream strm = response.GetResponseStream();
-        contentLen = strm.Read(buff, 0, buffLength);
-
-        while (contentLen != 0)
+        // Create truncates a file already there, so no old bytes stay behind the download.
+        using (FileStream fs = dstFile.Create())
+        using (FtpWebResponse response = (FtpWebResponse)tFtpWebRequest.GetResponse())
+        using (Stream strm = response.GetResponseStream())
         {
-          fs.Write(buff, 0, contentLen);
           contentLen = strm.Read(buff, 0, buffLength);
+
+          while (contentLen != 0)
+          {
+            fs.Write(buff, 0, contentLen);
+            contentLen = strm.Read(buff, 0, buffLength);
+          }
+
+          strm.Close();
+          fs.Close();
+
+          String respond = response.StatusDescription;
+
+          if (respond.Substring(0, 3) == "226")
+            return true;
+
+          return false;
         }
-
-        strm.Close();
-        fs.Close();
-
-        String respond = response.StatusDescription;
-
-        if (respond.Substring(0, 3) == "226")
-          return true;
-
-        return false;
       }
       catch (Exception ex)
       {
@@ -464,6 +466,10 @@ namespace MelmeRen
       {
         FtpWebResponse response = (FtpWebResponse)ex.Response;
 
+        // A network failure brings no response at all.
+        if (response == null)
+          return false;
+
         if (response.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable)
         {
           response.Close();
@@ -512,29 +518,31 @@ namespace MelmeRen
         byte[] buff = new byte[buffLength];
         int contentLen;
 
-        FileStream fs = dstFile.OpenRead();
-
-        Stream strm = tFtpWebRequest.GetRequestStream();
-        contentLen = fs.Read(buff, 0, buffLength);
-
-        while (contentLen != 0)
+        using (FileStream fs = dstFile.OpenRead())
+        using (Stream strm = tFtpWebRequest.GetRequestStream())
         {
-          strm.Write(buff, 0, contentLen);
           contentLen = fs.Read(buff, 0, buffLength);
+
+          while (contentLen != 0)
+          {
+            strm.Write(buff, 0, contentLen);
+            contentLen = fs.Read(buff, 0, buffLength);
+          }
+
+          strm.Close();
+          fs.Close();
         }
 
-        strm.Close();
-        fs.Close();
+        using (FtpWebResponse response = (FtpWebResponse)tFtpWebRequest.GetResponse())
+        {
+          String respond = response.StatusDescription;
 
-        FtpWebResponse response = (FtpWebResponse)tFtpWebRequest.GetResponse();
+          // Only a 226 reply counts as a completed upload.
+          if (respond.Substring(0, 3) == "226")
+            return true;
 
-        String respond = response.StatusDescription;
-
-        // Only a 226 reply counts as a completed upload.
-        if (respond.Substring(0, 3) == "226")
-          return true;
-
-        return false;
+          return false;
+        }
       }
       catch (Exception ex)
       {

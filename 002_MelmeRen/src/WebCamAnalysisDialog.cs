@@ -350,9 +350,9 @@ namespace MelmeRen
             {
                 lock (this)
                 {
-                    File.Delete(csvFilePath);
-                    File.Delete(csvCorrectedFilePath);
-                    File.Delete(csvEmotionFilePath);
+                    if (csvFilePath != null) File.Delete(csvFilePath);
+                    if (csvCorrectedFilePath != null) File.Delete(csvCorrectedFilePath);
+                    if (csvEmotionFilePath != null) File.Delete(csvEmotionFilePath);
                 }
             }
             catch

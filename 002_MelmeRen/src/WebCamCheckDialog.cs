@@ -162,10 +162,11 @@ namespace MelmeRen
                 // Owner must be an InfoMediaDialog. Otherwise the cast throws, the general handler
                 // shows it, and the dialog closes.
                 TesterAlgo.InitializeTestFace(((InfoMediaDialog)Owner).LocalResultsPath, 640, 480, "data//", Settings.Default.image_min_quality_live);
+                // Set before the button can be clicked, so a click's false is never overwritten.
+                IsVideoStarted = true;
                 // Send is synchronous: the worker waits until the UI thread has applied the
                 // change.
                 synchronizationContext.Send(delegate { button1.Enabled = true; }, null);
-                IsVideoStarted = true;
                 Bitmap bmp = null;
                 IntPtr curPtr;
                 int error1 = 0;

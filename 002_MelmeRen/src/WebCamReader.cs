@@ -139,7 +139,6 @@ namespace MelmeRen
                     camCheckStarted = false;
                     camOk = true;
                     testedRecFps = Properties.Settings.Default.min_rec_video_fps;
-                    testedRecFps = 20;
                 }
 
             }
@@ -170,11 +169,12 @@ namespace MelmeRen
             }
 
             endMsec = DateTime.Now.Hour * 3600000 + DateTime.Now.Minute * 60000 + DateTime.Now.Second * 1000 + DateTime.Now.Millisecond;
-            recVideoFps = 15000 / (endMsec - startMsec);
+            // At least 1 ms, as a reader that grabs nothing takes no time.
+            recVideoFps = 15000 / Math.Max(1, endMsec - startMsec);
 
             if (recVideoFps < Properties.Settings.Default.min_rec_video_fps)
             {
-                camOk = false;
+                lock (this) { camOk = false; }
                 throw new WebCamReaderException(Properties.Resources.webcamReader_fpsWarning, 0);
             }
         }
@@ -371,6 +371,7 @@ namespace MelmeRen
                     else
                         MessageBox.Show(emptyForm, wcr.Message, Properties.Resources.error_caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     File.AppendAllText(Properties.Settings.Default.errorsLogFileName, DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + " " + wcr.Message + " " + wcr.StackTrace + Environment.NewLine);
+                    emptyForm.Dispose();
                 }
                 catch (Exception e)
                 {
@@ -379,6 +380,7 @@ namespace MelmeRen
                     emptyForm.TopMost = true;
                     MessageBox.Show(emptyForm, e.Message, Properties.Resources.error_caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     File.AppendAllText(Properties.Settings.Default.errorsLogFileName, DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + " " + e.Message + " " + e.StackTrace + Environment.NewLine);
+                    emptyForm.Dispose();
                 }
             }
 

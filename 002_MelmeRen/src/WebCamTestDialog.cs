@@ -178,13 +178,13 @@ namespace MelmeRen
             }
             finally
             {
-                // After Stop the dialog stays open for another Play. Closing the form or an error
-                // releases the capture and disposes the dialog.
+                // The capture is released on every exit; Play opens it again. After Stop the
+                // dialog stays open for another Play. Closing the form or an error closes the
+                // dialog.
+                if (webCamReader != null)
+                    webCamReader.closeWebCamStream();
                 if (!stopClickedSync)
                 {
-                         
-                    if (webCamReader != null)
-                        webCamReader.closeWebCamStream();
                     disposeDialog();
                 }
 
@@ -194,6 +194,10 @@ namespace MelmeRen
 
         private void playButton_Click(object sender, EventArgs e)
         {
+            // Play waits until the stopped frame thread has ended, so it can't close the new
+            // reader or the dialog.
+            if (webCamVideoThread != null && webCamVideoThread.IsAlive)
+                return;
             webCamVideoThread = new Thread(new ThreadStart(playWebCam));
             webCamVideoThread.IsBackground = true;
 

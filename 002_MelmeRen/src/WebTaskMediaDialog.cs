@@ -175,6 +175,9 @@ namespace MelmeRen
 
         // overlayDialogSleeper
         private Object overlayDialogSleeper;
+        // Set with the pulses sent while the page is set up, which may come before
+        // closeAllProcessor waits.
+        private bool closeAllRequested;
         private BasicMessageBox overlayDialog;   
         private Thread closeAllThread;
 
@@ -417,6 +420,12 @@ namespace MelmeRen
             catch(Exception ex)
             { 
                 errorMessage += Environment.NewLine + ex.Message + Environment.NewLine + "    " + ex.StackTrace;            
+                // Without a page the task ends at once.
+                lock (overlayDialogSleeper)
+                {
+                    closeAllRequested = true;
+                    Monitor.Pulse(overlayDialogSleeper);
+                }
             }
         }
         #endregion
@@ -691,10 +700,10 @@ namespace MelmeRen
                     // removed. Delete errors are swallowed, and a failing delete skips the ones
                     // after it.
                     try {
-                        File.Delete(csvFilePath);
-                        File.Delete(csvCorrectedFilePath);
+                        if (csvFilePath != null) File.Delete(csvFilePath);
+                        if (csvCorrectedFilePath != null) File.Delete(csvCorrectedFilePath);
                         File.Delete(csvClickFilePath);
-                        File.Delete(csvEmotionFilePath);
+                        if (csvEmotionFilePath != null) File.Delete(csvEmotionFilePath);
                     } catch {
                     }
                 }
@@ -744,6 +753,7 @@ namespace MelmeRen
                 // ends.
                 lock (overlayDialogSleeper)
                 {                   
+                    closeAllRequested = true;
                     Monitor.Pulse(overlayDialogSleeper);
                     
                 }
@@ -807,9 +817,9 @@ namespace MelmeRen
                     urls.Add(lastUrlValue);
 
                     double ds = 0;
-                    // The inner video time is in seconds and is parsed with the current culture;
-                    // an unparsable value becomes 0. Example: "12.5" becomes 12500 ms.
-                    Double.TryParse(innerVideoTime, out ds);
+                    // The page reports the inner video time in seconds with a dot, whatever the
+                    // culture; an unparsable value becomes 0. Example: "12.5" becomes 12500 ms.
+                    Double.TryParse(innerVideoTime, NumberStyles.Float, CultureInfo.InvariantCulture, out ds);
                     urlNormalizedStartTimestamps.Add((int) (ds*1000)); // milliseconds
                 }
 
@@ -1008,10 +1018,10 @@ namespace MelmeRen
                     try {
                         lock (this)
                         {
-                            File.Delete(csvFilePath);
-                            File.Delete(csvCorrectedFilePath);
+                            if (csvFilePath != null) File.Delete(csvFilePath);
+                            if (csvCorrectedFilePath != null) File.Delete(csvCorrectedFilePath);
                             File.Delete(csvClickFilePath);
-                            File.Delete(csvEmotionFilePath);
+                            if (csvEmotionFilePath != null) File.Delete(csvEmotionFilePath);
                         }
                     } catch {
                     }
@@ -1389,9 +1399,8 @@ namespace MelmeRen
         /// </summary>
         private void jsTimerEventProcessor(Object myObject, EventArgs myEventArgs) {
             jsTimer.Stop();
-            // A polled value counts as a new click only when both X and Y differ from the previous
-            // click. A second click on the same row or column is not passed on.
-            if (jsBound.clickX != jsBound.oldClickX && jsBound.clickY != jsBound.oldClickY) {
+            // A polled value counts as a new click when X or Y differs from the previous click.
+            if (jsBound.clickX != jsBound.oldClickX || jsBound.clickY != jsBound.oldClickY) {
                 processClick(jsBound.clickX, jsBound.clickY);
                 jsBound.oldClickX = jsBound.clickX;
                 jsBound.oldClickY = jsBound.clickY;
@@ -1472,10 +1481,11 @@ namespace MelmeRen
             lock(overlayDialogSleeper)
             {                          
                 // Blocks until something pulses overlayDialogSleeper: a final target, the stimulus
-                // timeout, a "finish" video id, or an empty page list. A Pulse wakes only a thread
-                // already inside Wait and is not remembered, so a pulse sent before this thread
-                // reaches Wait has no effect.
-                Monitor.Wait(overlayDialogSleeper);                
+                // timeout, a "finish" video id, an empty page list or a failed page setup. A Pulse
+                // wakes only a thread already inside Wait, so the last two, which may come before
+                // this thread gets here, also set closeAllRequested.
+                if (!closeAllRequested)
+                    Monitor.Wait(overlayDialogSleeper);                
             }
 
             analysisStartedSync = false;
@@ -1503,7 +1513,10 @@ namespace MelmeRen
                 urlNormalizedStartTimestamps.Add(0);
             }
 
-            if (overlayDialog.DialogResult == System.Windows.Forms.DialogResult.OK) {
+            // Without a page there is no browsing-links file, and no analysis that closes the form.
+            if (csvBrowsingLinksFilePath == null) {
+                synchronizationContext.Send(new SendOrPostCallback(this.CloseForm), null);
+            } else if (overlayDialog.DialogResult == System.Windows.Forms.DialogResult.OK) {
                 // The end marker is appended without a trailing newline. It is "finished" for OK,
                 // "abandoned" for Abort, and "canceled" for any other result, such as the default
                 // None.
@@ -1760,10 +1773,10 @@ namespace MelmeRen
                                 {
                                     lock (this)
                                     {
-                                        File.Delete(csvFilePath);
-                                        File.Delete(csvCorrectedFilePath);
+                                        if (csvFilePath != null) File.Delete(csvFilePath);
+                                        if (csvCorrectedFilePath != null) File.Delete(csvCorrectedFilePath);
                                         File.Delete(csvClickFilePath);
-                                        File.Delete(csvEmotionFilePath);
+                                        if (csvEmotionFilePath != null) File.Delete(csvEmotionFilePath);
                                     }
                                 }
                                 catch 
