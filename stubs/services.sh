@@ -1,7 +1,7 @@
 #!/bin/bash
 # Starts what stands in for the maker's servers on this machine:
 #  - MariaDB (Debian's mariadb-server) with the database `melmeren`, made anew from
-#    002_MelmeRen/db/schema.sql and sample-data.sql on every call, and the user melmeren/melmeren;
+#    MelmeRen/db/schema.sql and sample-data.sql on every call, and the user melmeren/melmeren;
 #  - the FTP server (Debian's python3-pyftpdlib) on 127.0.0.1:2121, account ftpuser/ftppass, root
 #    $MELMEREN_FTP_ROOT (default /tmp/melmeren-ftp); stubs/sample-test/ is zipped to tests/sample.zip
 #    there when it exists, and results/ is emptied;
@@ -10,7 +10,7 @@
 # three. Logs: /tmp/melmeren-ftp.log, /tmp/melmeren-web.log.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
-db="$here/../002_MelmeRen/db"
+db="$here/../MelmeRen/db"
 ftpRoot=${MELMEREN_FTP_ROOT:-/tmp/melmeren-ftp}
 python=/usr/bin/python3   # Debian's, which has pyftpdlib and pymysql
 
