@@ -16,13 +16,11 @@ namespace SyncUploader
         {
             try
             {
-                Mutex ret = Mutex.OpenExisting(mutexName);
-                return ret;
+                return Mutex.OpenExisting(mutexName);
             }
             catch
             {
-                Mutex ret = new Mutex(false, mutexName);
-                return ret;
+                return new Mutex(false, mutexName);
             }
         }
 

@@ -81,7 +81,6 @@ namespace SyncUploader
 
             foreach (string file in files)
             {
-                String ext = Path.GetExtension(file);
                 // A failed file does not stop the loop; the remaining files are still tried and
                 // only the overall result turns false.
                 if (!uploadTestFile(test_name, test_id, ftpPath, file))
@@ -152,7 +151,7 @@ namespace SyncUploader
                 string targetDir = ftpPath + "results/";
 
                 FileInfo fileInf = new FileInfo(localPath);
-                String test_id_and_name = test_name + "_" + test_id;
+                String test_name_and_id = test_name + "_" + test_id;
                 String userDir = targetDir + '/' + User;
 
                 // Both folder levels are created on every upload because MakeDirectory is not
@@ -164,13 +163,13 @@ namespace SyncUploader
                     return false;
                 }
 
-                String userTestDir = targetDir + '/' + User + '/' + test_id_and_name;
+                String userTestDir = targetDir + '/' + User + '/' + test_name_and_id;
                 if (!CreateFTPDirectory(userTestDir, ftpCredentials[0], ftpCredentials[1]))
                 {
                     File.AppendAllText("syncUploader_err.log", Environment.NewLine + "Can't make folder: " + userTestDir);
                     return false;
                 }
-                String target = targetDir + '/' + User + '/' + test_id_and_name + '/' + fileInf.Name;
+                String target = targetDir + '/' + User + '/' + test_name_and_id + '/' + fileInf.Name;
 
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(new Uri(target));
                 request.Credentials = new NetworkCredential(ftpCredentials[0], ftpCredentials[1]);
@@ -242,11 +241,11 @@ namespace SyncUploader
             string targetDir = ftpPath + "results/";
 
             FileInfo fileInf = new FileInfo(localPath);
-            String test_id_and_name = test_name + "_" + test_id;
+            String test_name_and_id = test_name + "_" + test_id;
 
             // This target path is built the same way as in uploadTestFile, so both must change
             // together or the check looks in the wrong place.
-            String target = targetDir + '/' + User + '/' + test_id_and_name + '/' + fileInf.Name;
+            String target = targetDir + '/' + User + '/' + test_name_and_id + '/' + fileInf.Name;
 
             FtpWebRequest request = (FtpWebRequest)WebRequest.Create(new Uri(target));
             request.Credentials = new NetworkCredential(ftpCredentials[0], ftpCredentials[1]);
