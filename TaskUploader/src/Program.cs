@@ -25,13 +25,11 @@ namespace TaskUploader
         {
             try
             {
-                Mutex ret = Mutex.OpenExisting(mutexName);
-                return ret;
+                return Mutex.OpenExisting(mutexName);
             }
             catch
             {
-                Mutex ret = new Mutex(false, mutexName);
-                return ret;
+                return new Mutex(false, mutexName);
             }
         }
 
