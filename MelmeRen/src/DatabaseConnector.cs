@@ -103,10 +103,10 @@ namespace MelmeRen
 
         public string responseTo(string queryToExecute, params object[] values)
         {
-            var mutipart = new Dictionary<string, string>();
-            mutipart.Add("query0", queryToExecute);
-            if (values.Length > 0) mutipart.Add("params0", JsonConvert.SerializeObject(values));
-            FormUrlEncodedContent content = new FormUrlEncodedContent(mutipart);
+            var formData = new Dictionary<string, string>();
+            formData.Add("query0", queryToExecute);
+            if (values.Length > 0) formData.Add("params0", JsonConvert.SerializeObject(values));
+            FormUrlEncodedContent content = new FormUrlEncodedContent(formData);
 
             var response = client.PostAsync(urlLaravel, content).Result;
 
@@ -192,32 +192,26 @@ namespace MelmeRen
 
         public string getInsightCode(string usr)
         {
-            string insight_code = "";
             string queryToExecute = "SELECT insight_code FROM tester WHERE archived=0 AND username='" + escapeSql(usr) + "'";
             string resp = responseTo(queryToExecute);
             dynamic arrayParsed = JArray.Parse(resp);
-            insight_code = arrayParsed[0]["insight_code"];
-            return insight_code;
+            return arrayParsed[0]["insight_code"];
         }
 
         public int getUserType(string usr)
         {
-            int user_type = 0;
             string queryToExecute = "SELECT aux_user_type_id FROM tester WHERE archived=0 AND username='" + escapeSql(usr) + "'";
             string resp = responseTo(queryToExecute);
             dynamic arrayParsed = JArray.Parse(resp);
-            user_type = Convert.ToInt32(arrayParsed[0]["aux_user_type_id"]);
-            return user_type;
+            return Convert.ToInt32(arrayParsed[0]["aux_user_type_id"]);
         }
 
         public string getLanguage(string usr)
         {
-            string app_language = "";
             string queryToExecute = "SELECT app_language FROM tester WHERE archived=0 AND username='" + escapeSql(usr) + "'";
             string resp = responseTo(queryToExecute);
             dynamic arrayParsed = JArray.Parse(resp);
-            app_language = arrayParsed[0]["app_language"];
-            return app_language;
+            return arrayParsed[0]["app_language"];
         }
 
         public DataRecord[] getDataForUser(string usr)
@@ -236,8 +230,8 @@ namespace MelmeRen
                 data.type = obj["aux_test_type_id"];
                 data.status = obj["aux_test_status_id"];
                 data.duration = obj["duration"];
-                DateTime currentDate = obj["deadline"];
-                data.deadline = currentDate.ToShortDateString();
+                DateTime deadline = obj["deadline"];
+                data.deadline = deadline.ToShortDateString();
                 data.version = obj["version"];
                 data.test_description = obj["description"];
                 data.attempt_count = obj["attempt_count"];
@@ -249,62 +243,50 @@ namespace MelmeRen
 
         public string getType(int type_id)
         {
-            string type = "";
             string queryToExecute = "SELECT type FROM aux_test_type WHERE id = " + type_id;
             string resp = responseTo(queryToExecute);
             dynamic arrayParsed = JArray.Parse(resp);
-            type = arrayParsed[0]["type"];
-            return type;
+            return arrayParsed[0]["type"];
         }
 
         public string getStatus(int status_id)
         {
-            string status = "";
             string queryToExecute = "SELECT name FROM aux_test_status WHERE id = " + status_id;
             string resp = responseTo(queryToExecute);
             dynamic arrayParsed = JArray.Parse(resp);
-            status = arrayParsed[0]["name"];
-            return status;
+            return arrayParsed[0]["name"];
         }
 
         public int getAuxPanelId(string usr)
         {
-            int auxPanelId = -1;
             string queryToExecute = "SELECT aux_panel_id FROM tester WHERE username = '" + escapeSql(usr) + "'";
             string resp = responseTo(queryToExecute);
             dynamic arrayParsed = JArray.Parse(resp);
-            auxPanelId = Convert.ToInt32(arrayParsed[0]["aux_panel_id"]);
-            return auxPanelId;
+            return Convert.ToInt32(arrayParsed[0]["aux_panel_id"]);
         }
 
         public string getPanelLink(string usr)
         {
-            string panelLink = "";
             string queryToExecute = "SELECT panel_link FROM tester WHERE username = '" + escapeSql(usr) + "'";
             string resp = responseTo(queryToExecute);
             dynamic arrayParsed = JArray.Parse(resp);
-            panelLink = arrayParsed[0]["panel_link"];
-            return panelLink;
+            return arrayParsed[0]["panel_link"];
         }
 
         public string getSpeedsterLink(string usr)
         {
-            string speedsterLink = "";
             string queryToExecute = "SELECT speedster_link FROM tester WHERE username = '" + escapeSql(usr) + "'";
             string resp = responseTo(queryToExecute);
             dynamic arrayParsed = JArray.Parse(resp);
-            speedsterLink = arrayParsed[0]["speedster_link"];
-            return speedsterLink;
+            return arrayParsed[0]["speedster_link"];
         }
 
         public string getSurveyArgs(string usr)
         {
-            string surveyArgs = "";
             string queryToExecute = "SELECT survey_args FROM tester WHERE username = '" + escapeSql(usr) + "'";
             string resp = responseTo(queryToExecute);
             dynamic arrayParsed = JArray.Parse(resp);
-            surveyArgs = arrayParsed[0]["survey_args"];
-            return surveyArgs;
+            return arrayParsed[0]["survey_args"];
         }
 
         public string getTesterBrowser(string usr)
@@ -320,22 +302,18 @@ namespace MelmeRen
 
         public DateTime getDeadline(string usr, int test_id)
         {
-            DateTime deadline = DateTime.MinValue;
             string queryToExecute = "SELECT deadline FROM tester_has_test WHERE tester_username = '" + escapeSql(usr) + "' AND test_id = " + test_id;
             string resp = responseTo(queryToExecute);
             dynamic arrayParsed = JArray.Parse(resp);
-            deadline = Convert.ToDateTime(arrayParsed[0]["deadline"]);
-            return deadline;
+            return Convert.ToDateTime(arrayParsed[0]["deadline"]);
         }
 
         public int getStatusForUser(string usr, int test_id)
         {
-            int status = -1;
             string queryToExecute = "SELECT aux_test_status_id FROM tester_has_test WHERE tester_username = ? AND test_id = ?";
             string resp = responseTo(queryToExecute, usr, test_id);
             dynamic arrayParsed = JArray.Parse(resp);
-            status = Convert.ToInt32(arrayParsed[0]["aux_test_status_id"]);
-            return status;
+            return Convert.ToInt32(arrayParsed[0]["aux_test_status_id"]);
         }
 
         public bool setStatus(string usr, int test_id, int status)
@@ -457,12 +435,10 @@ namespace MelmeRen
 
         public string getStimuliName(int stimuli_id)
         {
-            string stimuliName = "";
             string queryToExecute = "SELECT name FROM stimuli WHERE id = " + stimuli_id;
             string resp = responseTo(queryToExecute);
             dynamic arrayParsed = JArray.Parse(resp);
-            stimuliName = arrayParsed[0]["name"];
-            return stimuliName;
+            return arrayParsed[0]["name"];
         }
 
         public int[] getGroupStimuliIds(int test_id, string username)
@@ -483,12 +459,10 @@ namespace MelmeRen
 
         private int getLastStimuliId()
         {
-            var lastInsertId = 0;
             string queryToExecute = "SELECT MAX(id) AS max_id FROM stimuli";
             string resp = responseTo(queryToExecute);
             dynamic arrayParsed = JArray.Parse(resp);
-            lastInsertId = arrayParsed[0]["max_id"];
-            return lastInsertId;
+            return arrayParsed[0]["max_id"];
         }
 
         private int getStimuliIdByUrlAndTaskName(int test_id, string url, string task_name)
@@ -528,13 +502,13 @@ namespace MelmeRen
                     string query2 = "INSERT INTO test_has_stimuli(`test_id`, `stimuli_id`, `task_name`) VALUES (" + test_id + "," + stimuli_id + ", '" + escapeSql(task_name) + "')";
                     string query3 = "INSERT INTO `tester_has_stimuli`(`tester_username`, `stimuli_id`, `aux_stimuli_usability_id`, `stimuli_results_path`, `stimuli_corrected_results_path`, `ordinal_no`) "+
                         "VALUES ('" + escapeSql(username) + "'," + stimuli_id + ",  0, '', '',"+ ordinal_no +")";
-                    var dict = new List<KeyValuePair<string, string>>
+                    var formData = new List<KeyValuePair<string, string>>
                         {
                             new KeyValuePair<string, string>("query0", query1),
                             new KeyValuePair<string, string>("query1", query2),
                             new KeyValuePair<string, string>("query2", query3)
                         };
-                    FormUrlEncodedContent content = new FormUrlEncodedContent((IEnumerable<KeyValuePair<string, string>>)dict);
+                    FormUrlEncodedContent content = new FormUrlEncodedContent(formData);
                     if (Convert.ToInt32(responseToMultiple(content)) > 0)
                     {
                         return stimuli_id;

@@ -210,7 +210,7 @@ namespace MelmeRen
         /// "12.zip" and "7.zip" give 12. Returns -1 when none parse. All occurrences of ".zip" are
         /// removed, not only a trailing one.
         /// </summary>
-        private static int getUpdateFileNameWithoutExtension(string url)
+        private static int getLatestUpdateNumber(string url)
         {
             List<string> updFiles = listFiles(url);
 

@@ -416,7 +416,6 @@ namespace MelmeRen
       // Uploading goes on after a failed file. The result is false if any single upload failed.
       foreach (string file in testFiles)
       {
-        string ext = Path.GetExtension(file);
         if (uploadTestFile(key, file) == false)
           ok = false;
       }
@@ -673,15 +672,15 @@ namespace MelmeRen
             using (FileStream tFileStream = File.Create(filePathToSave))
             {
               //Copy file from zip to working directory
-              int buffSize = 2048;
-              byte[] daBuffer = new byte[2048];
+              int bytesRead;
+              byte[] buffer = new byte[2048];
 
               while (true)
               {
-                buffSize = tZipInputStream.Read(daBuffer, 0, daBuffer.Length);
-                if (buffSize <= 0)
+                bytesRead = tZipInputStream.Read(buffer, 0, buffer.Length);
+                if (bytesRead <= 0)
                   break;
-                tFileStream.Write(daBuffer, 0, buffSize);
+                tFileStream.Write(buffer, 0, bytesRead);
               }
             }
           }
