@@ -162,8 +162,7 @@ namespace MelmeRen
 						System.Drawing.Font boldFont = new System.Drawing.Font(testInfoItem.Font, System.Drawing.FontStyle.Bold);
 						testInfoItem.SubItems[0].Font = boldFont;
 						testInfoItem.SubItems.Add(universalTestReader.GetTestStatusString(testInfo.status));
-						int type = testInfo.type;
-						testInfoItem.SubItems.Add(universalTestReader.GetTestTypeString(type));
+						testInfoItem.SubItems.Add(universalTestReader.GetTestTypeString(testInfo.type));
 						testInfoItem.SubItems.Add(testInfo.duration);
 						testInfoItem.SubItems.Add(testInfo.deadline);
 						testListView.Items.Add(testInfoItem);
@@ -309,7 +308,7 @@ namespace MelmeRen
 			aboutBox1.ShowDialog(this);
 		}		
 
-		void startBrowserProccess(String browser, String url)
+		void startBrowserProcess(String browser, String url)
 		{
 			ProcessStartInfo proc = new ProcessStartInfo();
             proc.UseShellExecute = true;
@@ -357,7 +356,7 @@ namespace MelmeRen
 				// Status 0 means not downloaded yet. Leftovers from an earlier attempt are removed
 				// first so that the archive unpacks into an empty folder. Status 1 is set only
 				// after the download dialog returns OK and the archive is unzipped.
-				if (testStatus == 0)
+				if (testStatus == UniversalTestReader.STATUS_NEW)
 				{
 
 					if (files.Length > 0)
@@ -379,13 +378,13 @@ namespace MelmeRen
 					if (dialog.ShowDialog(this) == DialogResult.OK)
 					{
 						universalTestReader.UnzipFile(fileZipPath);
-						universalTestReader.SetTestStatus(selectedIndex, 1);
+						universalTestReader.SetTestStatus(selectedIndex, UniversalTestReader.STATUS_READY);
 						refreshListView(selectedIndex);
 						universalTestReader.SetTestStartDate(selectedIndex);
 					}
 					dialog.Dispose();
 				}
-				else if (testStatus == 1)
+				else if (testStatus == UniversalTestReader.STATUS_READY)
 				{
 					// A status 1 test with an empty folder is downloaded again; its status does
 					// not change.
@@ -411,22 +410,22 @@ namespace MelmeRen
 					// completed.
 					String fileAllStimuliIds = "stimuliIds_" + universalTestReader.DbData[selectedIndex].test_id + ".bin";
 
-                    bool SyncUploaderExixts = false;
-                    Process[] proccesList = Process.GetProcesses();
+                    bool syncUploaderExists = false;
+                    Process[] processList = Process.GetProcesses();
                     
-                    foreach(Process tmpProc in proccesList)
+                    foreach(Process tmpProc in processList)
                     {
                         	// Only one uploader is started; if a process with this name is already
                         	// running, none is started for this test.
-                        	SyncUploaderExixts = (tmpProc.ProcessName.CompareTo("SyncUploader.exe") == 0 || tmpProc.ProcessName.CompareTo("SyncUploader") == 0);
+                        	syncUploaderExists = (tmpProc.ProcessName.CompareTo("SyncUploader.exe") == 0 || tmpProc.ProcessName.CompareTo("SyncUploader") == 0);
                         
-                            if (SyncUploaderExixts)
+                            if (syncUploaderExists)
                             {
                                 break;
                             }
                     }
 
-                    if (!SyncUploaderExixts)
+                    if (!syncUploaderExists)
                     {
                         Process syncUploader = new Process();
                         syncUploader.StartInfo.FileName = "SyncUploader.exe";
@@ -458,7 +457,7 @@ namespace MelmeRen
 						// For user type 1 the attempt count and start task are not written back.
 						// The local record is still updated so that a reopen in this session
 						// resumes from the same task.
-						if(universalTestReader.UserType != 1){
+						if(universalTestReader.UserType != UniversalTestReader.LIVE_USER){
 							universalTestReader.SetAttemptCount(selectedIndex, infoDialog.AttemptCount);
 							universalTestReader.SetStartTask(selectedIndex, infoDialog.StartTaskName);
 							
@@ -469,7 +468,7 @@ namespace MelmeRen
 					}
 					else
 					{
-						if(universalTestReader.UserType != 1){
+						if(universalTestReader.UserType != UniversalTestReader.LIVE_USER){
 							universalTestReader.SetAttemptCount(selectedIndex, infoDialog.AttemptCount);
 							universalTestReader.SetStartTask(selectedIndex, infoDialog.StartTaskName);
 						}
@@ -498,7 +497,7 @@ namespace MelmeRen
 					if(dialogOK == true){
 						// Only user type 0 uploads results and marks the test done; for other
 						// types the status stays 1.
-						if (universalTestReader.UserType == 0)
+						if (universalTestReader.UserType == UniversalTestReader.BASIC_USER)
                         {
                         	System.Threading.Thread.Sleep(100);
                         	
@@ -513,7 +512,7 @@ namespace MelmeRen
 							
                             // Status 3 means done. Reopening the test afterwards only shows the
                             // completion message.
-                            universalTestReader.SetTestStatus(selectedIndex, 3);
+                            universalTestReader.SetTestStatus(selectedIndex, UniversalTestReader.STATUS_DONE);
                             refreshListView(selectedIndex);
 
                             universalTestReader.SetStimuliOrder(stimuliIds);
@@ -563,34 +562,34 @@ namespace MelmeRen
 											// branch and reaches the Opera check.
 											if (testerBrowser.ToLower().Contains("msie") && !testerBrowser.ToLower().Contains("opera"))
 											{
-												startBrowserProccess("iexplore",webPageLink);
+												startBrowserProcess("iexplore",webPageLink);
 												linkOpened = true;
 												
 											}
 											else if (testerBrowser.ToLower().Contains("firefox"))
 											{
-												startBrowserProccess("firefox",webPageLink);
+												startBrowserProcess("firefox",webPageLink);
 												linkOpened = true;
 											}
 											else if (testerBrowser.ToLower().Contains("chrome"))
 											{
-												 startBrowserProccess("chrome",webPageLink);
+												 startBrowserProcess("chrome",webPageLink);
 												 linkOpened = true;
 												
 											}
 											else if (testerBrowser.ToLower().Contains("safari"))
 											{
-												startBrowserProccess("safari",webPageLink);
+												startBrowserProcess("safari",webPageLink);
 												linkOpened = true;
 											}
 											else if (testerBrowser.ToLower().Contains("opera"))
 											{
-												startBrowserProccess("opera",webPageLink);
+												startBrowserProcess("opera",webPageLink);
 												linkOpened = true;
 											}
 											else if (testerBrowser.ToLower().Contains("netscape"))
 											{
-												startBrowserProccess("netscape",webPageLink);
+												startBrowserProcess("netscape",webPageLink);
 												linkOpened = true;
 											}
 											else
@@ -612,7 +611,7 @@ namespace MelmeRen
 											    }
 											    if (iExplorerExist)
 											    {
-											        startBrowserProccess("iexplore",webPageLink);
+											        startBrowserProcess("iexplore",webPageLink);
 											        linkOpened = true;
 											    }
 											    else
@@ -660,7 +659,7 @@ namespace MelmeRen
 											{
 												if (!iExplorerIsOpen)
 												{
-				                                    startBrowserProccess("iexplore",webPageLink);
+				                                    startBrowserProcess("iexplore",webPageLink);
 				                                    
 													linkOpened = true;
 													iExplorerIsOpen = true;
@@ -672,7 +671,7 @@ namespace MelmeRen
 											{
 												if (!firefoxIsOpen)
 												{
-													startBrowserProccess("firefox",webPageLink);
+													startBrowserProcess("firefox",webPageLink);
 		                                            
 													linkOpened = true;
 													firefoxIsOpen = true;
@@ -684,7 +683,7 @@ namespace MelmeRen
 											{
 												if (!chromeIsOpen)
 												{
-													startBrowserProccess("chrome",webPageLink);
+													startBrowserProcess("chrome",webPageLink);
 		                                            
 													linkOpened = true;
 													chromeIsOpen = true;
@@ -696,7 +695,7 @@ namespace MelmeRen
 											{
 												if (!operaIsOpen)
 												{
-													startBrowserProccess("opera",webPageLink);
+													startBrowserProcess("opera",webPageLink);
 		                                            
 													linkOpened = true;
 													operaIsOpen = true;
@@ -708,7 +707,7 @@ namespace MelmeRen
 											{
 												if (!safariIsOpen)
 												{
-		                                            startBrowserProccess("safari",webPageLink);
+		                                            startBrowserProcess("safari",webPageLink);
 		                                            
 													linkOpened = true;
 													safariIsOpen = true;
@@ -723,7 +722,7 @@ namespace MelmeRen
 										{
 											try
 											{
-												startBrowserProccess("iexplore",webPageLink);
+												startBrowserProcess("iexplore",webPageLink);
 												
 												linkOpened = true;
 											}
@@ -733,7 +732,7 @@ namespace MelmeRen
 		
 											try
 											{
-												startBrowserProccess("firefox",webPageLink);
+												startBrowserProcess("firefox",webPageLink);
 												
 												linkOpened = true;
 											}
@@ -743,7 +742,7 @@ namespace MelmeRen
 		
 											try
 											{
-												startBrowserProccess("chrome",webPageLink);
+												startBrowserProcess("chrome",webPageLink);
 												
 												linkOpened = true;
 											}
@@ -753,7 +752,7 @@ namespace MelmeRen
 		
 											try
 											{
-												startBrowserProccess("opera",webPageLink);
+												startBrowserProcess("opera",webPageLink);
 												
 												linkOpened = true;
 											}
@@ -763,7 +762,7 @@ namespace MelmeRen
 											
 											try
 											{
-												startBrowserProccess("safari",webPageLink);
+												startBrowserProcess("safari",webPageLink);
 												
 												linkOpened = true;
 											}
@@ -814,7 +813,7 @@ namespace MelmeRen
 						File.AppendAllText(errorsLogPath, DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + " Info: " + Properties.Resources.form1_info2 + Environment.NewLine);
 						// An interrupted run still uploads whatever results exist, but the status
 						// stays 1 so the test can be resumed.
-						if (universalTestReader.UserType == 0)
+						if (universalTestReader.UserType == UniversalTestReader.BASIC_USER)
                         {	
                         	// FileMode.Create overwrites the ids saved by any earlier interruption
                         	// of the same test.
@@ -833,7 +832,7 @@ namespace MelmeRen
                         }
 					}
 				}
-				else if (testStatus == 3)
+				else if (testStatus == UniversalTestReader.STATUS_DONE)
 				{
 					MessageBox.Show(this, Properties.Resources.form1_info1,
                                     Properties.Resources.info_caption,
@@ -1027,10 +1026,10 @@ namespace MelmeRen
 			// Autostart always works on the first row, so its status decides whether closing needs
 			// confirmation.
 			// A tester with no tests has no first row; nothing then needs confirmation.
-			int testStatus = universalTestReader.DbData.Length > 0 ? universalTestReader.DbData[0].status : 3;
+			int testStatus = universalTestReader.DbData.Length > 0 ? universalTestReader.DbData[0].status : UniversalTestReader.STATUS_DONE;
 			// The user is asked only in autostart mode, while that test is not done (status 3).
 			// Answering No cancels the close.
-			if(autoStart && testStatus!=3 && e.CloseReason == CloseReason.UserClosing){
+			if(autoStart && testStatus!=UniversalTestReader.STATUS_DONE && e.CloseReason == CloseReason.UserClosing){
 				DialogResult result = MessageBox.Show(Properties.Resources.form1CloseWarning, 
 			                                          Properties.Resources.warning_caption,
 			                                          MessageBoxButtons.YesNo,
