@@ -243,7 +243,7 @@ namespace MelmeRen
             InitializeComponent();
 
             // The designer sizes and positions are captured before anything is resized.
-            // InfoMediaDialog_ResizeXXX scales from these baselines and restores them when scaling
+            // scaleControlsToForm scales from these baselines and restores them when scaling
             // fails.
             formSize = this.Size;
             clientSizeRect = this.ClientRectangle.Size;
@@ -261,15 +261,15 @@ namespace MelmeRen
             testName = tstName;
             // There is one id file per test id, kept in the working directory. Without it, the
             // list starts empty.
-            string path2 = "stimuliIds_" + testId + ".bin";
-            if(File.Exists(path2)){
+            string stimuliIdsPath = "stimuliIds_" + testId + ".bin";
+            if(File.Exists(stimuliIdsPath)){
                         
-                System.IO.Stream openFileStream = File.Open(path2, FileMode.Open);
-                var objectFs = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                System.IO.Stream openFileStream = File.Open(stimuliIdsPath, FileMode.Open);
+                var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                 // The binder limits deserialization to a List<int>, int or int[]. Any other type
                 // makes Deserialize throw SerializationException, which leaves this constructor.
-                objectFs.Binder = new StimuliIdsBinder();
-                allStimuliIds = (List<int>)objectFs.Deserialize(openFileStream);
+                formatter.Binder = new StimuliIdsBinder();
+                allStimuliIds = (List<int>)formatter.Deserialize(openFileStream);
                 openFileStream.Close();
 
             }else{
@@ -301,10 +301,10 @@ namespace MelmeRen
                 this.screenHeight = 600;
             }
 
-            // The form is set to the screen size first, because InfoMediaDialog_ResizeXXX lays out
+            // The form is set to the screen size first, because scaleControlsToForm lays out
             // from the current form size.
-            this.Size = new System.Drawing.Size(Convert.ToInt32(screenWidth), Convert.ToInt32(screenHeight));
-            InfoMediaDialog_ResizeXXX();
+            this.Size = new System.Drawing.Size(screenWidth, screenHeight);
+            scaleControlsToForm();
 
             // Captured after InitializeComponent. By then a control exists on this thread, so
             // Windows Forms has installed its synchronization context if this runs on the UI
@@ -624,49 +624,49 @@ namespace MelmeRen
         /// gridW and gridH. If either is missing, its attribute lookup is null and reading its
         /// value throws.
         /// </summary>
-        private List<XmlElement> processTestCalibtaskElement(XmlElement watchtaskElement, out string output, out Point gridDimension,
+        private List<XmlElement> processTestCalibtaskElement(XmlElement testCalibrationElement, out string output, out Point gridDimension,
             out Boolean onlineAnalysis, out Boolean recordVideo, out Boolean recordAudio, out Boolean eyeGaze, out Boolean emotionDetection, out Boolean shuffle)
         {
-            if (watchtaskElement.HasAttribute("output"))
+            if (testCalibrationElement.HasAttribute("output"))
             {
-                output = watchtaskElement.Attributes["output"].Value;
+                output = testCalibrationElement.Attributes["output"].Value;
                 gridDimension = new Point(0, 0);
-                gridDimension.X = Int32.Parse(watchtaskElement.Attributes["gridW"].Value);
-                gridDimension.Y = Int32.Parse(watchtaskElement.Attributes["gridH"].Value);
+                gridDimension.X = Int32.Parse(testCalibrationElement.Attributes["gridW"].Value);
+                gridDimension.Y = Int32.Parse(testCalibrationElement.Attributes["gridH"].Value);
 
-                if (watchtaskElement.HasAttribute("online_analysis"))
-                    onlineAnalysis = (watchtaskElement.GetAttribute("online_analysis").Trim().CompareTo("true") == 0) ? true : false;
+                if (testCalibrationElement.HasAttribute("online_analysis"))
+                    onlineAnalysis = (testCalibrationElement.GetAttribute("online_analysis").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     onlineAnalysis = false;
 
-                if(watchtaskElement.HasAttribute("record_video"))
-                    recordVideo = (watchtaskElement.GetAttribute("record_video").Trim().CompareTo("true") == 0) ? true : false;
+                if(testCalibrationElement.HasAttribute("record_video"))
+                    recordVideo = (testCalibrationElement.GetAttribute("record_video").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     recordVideo = false;
 
-                if(watchtaskElement.HasAttribute("record_audio"))
-                    recordAudio = (watchtaskElement.GetAttribute("record_audio").Trim().CompareTo("true") == 0) ? true : false;
+                if(testCalibrationElement.HasAttribute("record_audio"))
+                    recordAudio = (testCalibrationElement.GetAttribute("record_audio").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     recordAudio = false;
 
-                if (watchtaskElement.HasAttribute("eye_gaze"))
-                    eyeGaze = (watchtaskElement.GetAttribute("eye_gaze").Trim().CompareTo("true") == 0) ? true : false;
+                if (testCalibrationElement.HasAttribute("eye_gaze"))
+                    eyeGaze = (testCalibrationElement.GetAttribute("eye_gaze").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     eyeGaze = false;
 
-                if(watchtaskElement.HasAttribute("emotion_detection"))
-                    emotionDetection = (watchtaskElement.GetAttribute("emotion_detection").Trim().CompareTo("true") == 0) ? true : false;
+                if(testCalibrationElement.HasAttribute("emotion_detection"))
+                    emotionDetection = (testCalibrationElement.GetAttribute("emotion_detection").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     emotionDetection = false;
 
-                if (watchtaskElement.HasAttribute("shuffle"))
-                    shuffle = (watchtaskElement.GetAttribute("shuffle").Trim().CompareTo("true") == 0) ? true : false;
+                if (testCalibrationElement.HasAttribute("shuffle"))
+                    shuffle = (testCalibrationElement.GetAttribute("shuffle").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     shuffle = false;
 
-                if (watchtaskElement.HasChildNodes)
+                if (testCalibrationElement.HasChildNodes)
                 {
-                    List<XmlElement> ret = readXmlElements(watchtaskElement);
+                    List<XmlElement> ret = readXmlElements(testCalibrationElement);
                     if (shuffle)
                         return shuffleList(ret);
                     return ret;
@@ -757,51 +757,51 @@ namespace MelmeRen
             return null;
         }
 
-        private List<XmlElement> processClicktaskElement(XmlElement watchtaskElement, out string output, out Boolean onlineAnalysis,
+        private List<XmlElement> processClicktaskElement(XmlElement clicktaskElement, out string output, out Boolean onlineAnalysis,
             out Boolean recordVideo, out Boolean recordAudio, out Boolean recordScreen, out Boolean eyeGaze, out Boolean emotionDetection, out Boolean shuffle)
         {
-            if (watchtaskElement.HasAttribute("output"))
+            if (clicktaskElement.HasAttribute("output"))
             {
-                output = watchtaskElement.Attributes["output"].Value;
+                output = clicktaskElement.Attributes["output"].Value;
 
-                if (watchtaskElement.HasAttribute("online_analysis"))
-                    onlineAnalysis = (watchtaskElement.GetAttribute("online_analysis").Trim().CompareTo("true") == 0) ? true : false;
+                if (clicktaskElement.HasAttribute("online_analysis"))
+                    onlineAnalysis = (clicktaskElement.GetAttribute("online_analysis").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     onlineAnalysis = false;
 
-                if(watchtaskElement.HasAttribute("record_video"))
-                    recordVideo = (watchtaskElement.GetAttribute("record_video").Trim().CompareTo("true") == 0) ? true : false;
+                if(clicktaskElement.HasAttribute("record_video"))
+                    recordVideo = (clicktaskElement.GetAttribute("record_video").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     recordVideo = false;
 
-                if(watchtaskElement.HasAttribute("record_audio"))
-                    recordAudio = (watchtaskElement.GetAttribute("record_audio").Trim().CompareTo("true") == 0) ? true : false;
+                if(clicktaskElement.HasAttribute("record_audio"))
+                    recordAudio = (clicktaskElement.GetAttribute("record_audio").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     recordAudio = false;
 
-                if(watchtaskElement.HasAttribute("record_screen"))
-                    recordScreen = (watchtaskElement.GetAttribute("record_screen").Trim().CompareTo("true") == 0) ? true : false;
+                if(clicktaskElement.HasAttribute("record_screen"))
+                    recordScreen = (clicktaskElement.GetAttribute("record_screen").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     recordScreen = false;
 
-                if (watchtaskElement.HasAttribute("eye_gaze"))
-                    eyeGaze = (watchtaskElement.GetAttribute("eye_gaze").Trim().CompareTo("true") == 0) ? true : false;
+                if (clicktaskElement.HasAttribute("eye_gaze"))
+                    eyeGaze = (clicktaskElement.GetAttribute("eye_gaze").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     eyeGaze = false;
 
-                if(watchtaskElement.HasAttribute("emotion_detection"))
-                    emotionDetection = (watchtaskElement.GetAttribute("emotion_detection").Trim().CompareTo("true") == 0) ? true : false;
+                if(clicktaskElement.HasAttribute("emotion_detection"))
+                    emotionDetection = (clicktaskElement.GetAttribute("emotion_detection").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     emotionDetection = false;
 
-                if (watchtaskElement.HasAttribute("shuffle"))
-                    shuffle = (watchtaskElement.GetAttribute("shuffle").Trim().CompareTo("true") == 0) ? true : false;
+                if (clicktaskElement.HasAttribute("shuffle"))
+                    shuffle = (clicktaskElement.GetAttribute("shuffle").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     shuffle = false;
 
-                if (watchtaskElement.HasChildNodes)
+                if (clicktaskElement.HasChildNodes)
                 {
-                    List<XmlElement> ret = readXmlElements(watchtaskElement);
+                    List<XmlElement> ret = readXmlElements(clicktaskElement);
                     if (shuffle)
                         return shuffleList(ret);
                     return ret;
@@ -822,51 +822,51 @@ namespace MelmeRen
             return null;
         }
 
-        private List<XmlElement> processVideotaskElement(XmlElement watchtaskElement, out string output, out Boolean onlineAnalysis,
+        private List<XmlElement> processVideotaskElement(XmlElement videotaskElement, out string output, out Boolean onlineAnalysis,
             out Boolean recordVideo, out Boolean recordAudio, out Boolean eyeGaze, out Boolean emotionDetection, out Boolean shuffle, out Boolean showCursor)
         {
-            if (watchtaskElement.HasAttribute("output"))
+            if (videotaskElement.HasAttribute("output"))
             {
-                output = watchtaskElement.Attributes["output"].Value;
+                output = videotaskElement.Attributes["output"].Value;
 
-                if (watchtaskElement.HasAttribute("online_analysis"))
-                    onlineAnalysis = (watchtaskElement.GetAttribute("online_analysis").Trim().CompareTo("true") == 0) ? true : false;
+                if (videotaskElement.HasAttribute("online_analysis"))
+                    onlineAnalysis = (videotaskElement.GetAttribute("online_analysis").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     onlineAnalysis = false;
 
-                if(watchtaskElement.HasAttribute("record_video"))
-                    recordVideo = (watchtaskElement.GetAttribute("record_video").Trim().CompareTo("true") == 0) ? true : false;
+                if(videotaskElement.HasAttribute("record_video"))
+                    recordVideo = (videotaskElement.GetAttribute("record_video").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     recordVideo = false;
 
-                if(watchtaskElement.HasAttribute("record_audio"))
-                    recordAudio = (watchtaskElement.GetAttribute("record_audio").Trim().CompareTo("true") == 0) ? true : false;
+                if(videotaskElement.HasAttribute("record_audio"))
+                    recordAudio = (videotaskElement.GetAttribute("record_audio").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     recordAudio = false;
 
-                if (watchtaskElement.HasAttribute("eye_gaze"))
-                    eyeGaze = (watchtaskElement.GetAttribute("eye_gaze").Trim().CompareTo("true") == 0) ? true : false;
+                if (videotaskElement.HasAttribute("eye_gaze"))
+                    eyeGaze = (videotaskElement.GetAttribute("eye_gaze").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     eyeGaze = false;
 
-                if(watchtaskElement.HasAttribute("emotion_detection"))
-                    emotionDetection = (watchtaskElement.GetAttribute("emotion_detection").Trim().CompareTo("true") == 0) ? true : false;
+                if(videotaskElement.HasAttribute("emotion_detection"))
+                    emotionDetection = (videotaskElement.GetAttribute("emotion_detection").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     emotionDetection = false;
 
-                if (watchtaskElement.HasAttribute("shuffle"))
-                    shuffle = (watchtaskElement.GetAttribute("shuffle").Trim().CompareTo("true") == 0) ? true : false;
+                if (videotaskElement.HasAttribute("shuffle"))
+                    shuffle = (videotaskElement.GetAttribute("shuffle").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     shuffle = false;
 
-                if (watchtaskElement.HasAttribute("showCursor"))
-                    showCursor = (watchtaskElement.GetAttribute("showCursor").Trim().CompareTo("true") == 0) ? true : false;
+                if (videotaskElement.HasAttribute("showCursor"))
+                    showCursor = (videotaskElement.GetAttribute("showCursor").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     showCursor = false;
 
-                if (watchtaskElement.HasChildNodes)
+                if (videotaskElement.HasChildNodes)
                 {
-                    List<XmlElement> ret = readXmlElements(watchtaskElement);
+                    List<XmlElement> ret = readXmlElements(videotaskElement);
                     if (shuffle)
                         return shuffleList(ret);
                     return ret;
@@ -887,73 +887,73 @@ namespace MelmeRen
             return null;
         }
 
-        private List<XmlElement> processWebtaskElement(XmlElement watchtaskElement, out string output, out Boolean onlineAnalysis,
+        private List<XmlElement> processWebtaskElement(XmlElement webtaskElement, out string output, out Boolean onlineAnalysis,
             out Boolean recordVideo, out Boolean recordAudio, out Boolean recordScreen, out Boolean eyeGaze, out Boolean emotionDetection, out Boolean shuffle,
             out Boolean manualNavigation, out Boolean freeBrowsing, out Boolean useChromium, out Boolean virtualShopping, out Boolean timelineMockup, out int speedsterTimeout)
         {
-            if (watchtaskElement.HasAttribute("output"))
+            if (webtaskElement.HasAttribute("output"))
             {
-                output = watchtaskElement.Attributes["output"].Value;
+                output = webtaskElement.Attributes["output"].Value;
 
-                if (watchtaskElement.HasAttribute("online_analysis"))
-                    onlineAnalysis = (watchtaskElement.GetAttribute("online_analysis").Trim().CompareTo("true") == 0) ? true : false;
+                if (webtaskElement.HasAttribute("online_analysis"))
+                    onlineAnalysis = (webtaskElement.GetAttribute("online_analysis").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     onlineAnalysis = false;
 
-                if(watchtaskElement.HasAttribute("record_video"))
-                    recordVideo = (watchtaskElement.GetAttribute("record_video").Trim().CompareTo("true") == 0) ? true : false;
+                if(webtaskElement.HasAttribute("record_video"))
+                    recordVideo = (webtaskElement.GetAttribute("record_video").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     recordVideo = false;
 
-                if(watchtaskElement.HasAttribute("record_audio"))
-                    recordAudio = (watchtaskElement.GetAttribute("record_audio").Trim().CompareTo("true") == 0) ? true : false;
+                if(webtaskElement.HasAttribute("record_audio"))
+                    recordAudio = (webtaskElement.GetAttribute("record_audio").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     recordAudio = false;
 
-                if(watchtaskElement.HasAttribute("record_screen"))
-                    recordScreen = (watchtaskElement.GetAttribute("record_screen").Trim().CompareTo("true") == 0) ? true : false;
+                if(webtaskElement.HasAttribute("record_screen"))
+                    recordScreen = (webtaskElement.GetAttribute("record_screen").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     recordScreen = false;
 
-                if (watchtaskElement.HasAttribute("eye_gaze"))
-                    eyeGaze = (watchtaskElement.GetAttribute("eye_gaze").Trim().CompareTo("true") == 0) ? true : false;
+                if (webtaskElement.HasAttribute("eye_gaze"))
+                    eyeGaze = (webtaskElement.GetAttribute("eye_gaze").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     eyeGaze = false;
 
-                if(watchtaskElement.HasAttribute("emotion_detection"))
-                    emotionDetection = (watchtaskElement.GetAttribute("emotion_detection").Trim().CompareTo("true") == 0) ? true : false;
+                if(webtaskElement.HasAttribute("emotion_detection"))
+                    emotionDetection = (webtaskElement.GetAttribute("emotion_detection").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     emotionDetection = false;
 
-                if (watchtaskElement.HasAttribute("shuffle"))
-                    shuffle = (watchtaskElement.GetAttribute("shuffle").Trim().CompareTo("true") == 0) ? true : false;
+                if (webtaskElement.HasAttribute("shuffle"))
+                    shuffle = (webtaskElement.GetAttribute("shuffle").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     shuffle = false;
 
-                if (watchtaskElement.HasAttribute("manualNavigation"))
-                    manualNavigation = (watchtaskElement.GetAttribute("manualNavigation").Trim().CompareTo("true") == 0) ? true : false;
+                if (webtaskElement.HasAttribute("manualNavigation"))
+                    manualNavigation = (webtaskElement.GetAttribute("manualNavigation").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     manualNavigation = false;
 
-                if (watchtaskElement.HasAttribute("freeBrowsing"))
-                    freeBrowsing = (watchtaskElement.GetAttribute("freeBrowsing").Trim().CompareTo("true") == 0) ? true : false;
+                if (webtaskElement.HasAttribute("freeBrowsing"))
+                    freeBrowsing = (webtaskElement.GetAttribute("freeBrowsing").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     freeBrowsing = false;
 
                 // Unlike the other flags, useChromium defaults to true when the attribute is
                 // absent.
-                if (watchtaskElement.HasAttribute("useChromium"))
-                    useChromium = (watchtaskElement.GetAttribute("useChromium").Trim().CompareTo("true") == 0) ? true : false;
+                if (webtaskElement.HasAttribute("useChromium"))
+                    useChromium = (webtaskElement.GetAttribute("useChromium").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     useChromium = true;
 
-                if (watchtaskElement.HasAttribute("virtualShopping"))
-                    virtualShopping = (watchtaskElement.GetAttribute("virtualShopping").Trim().CompareTo("true") == 0) ? true : false;
+                if (webtaskElement.HasAttribute("virtualShopping"))
+                    virtualShopping = (webtaskElement.GetAttribute("virtualShopping").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     virtualShopping = false;
 
-                if (watchtaskElement.HasAttribute("timelineMockup"))
-                    timelineMockup = (watchtaskElement.GetAttribute("timelineMockup").Trim().CompareTo("true") == 0) ? true : false;
+                if (webtaskElement.HasAttribute("timelineMockup"))
+                    timelineMockup = (webtaskElement.GetAttribute("timelineMockup").Trim().CompareTo("true") == 0) ? true : false;
                 else
                     timelineMockup = false;
 
@@ -961,19 +961,19 @@ namespace MelmeRen
                 // falls back to 5000.
                 try
                 {
-                    if (!watchtaskElement.HasAttribute("speedsterTimeout"))
+                    if (!webtaskElement.HasAttribute("speedsterTimeout"))
                         speedsterTimeout = 5000;
                     else
-                        speedsterTimeout = Int32.Parse(watchtaskElement.GetAttribute("speedsterTimeout"));
+                        speedsterTimeout = Int32.Parse(webtaskElement.GetAttribute("speedsterTimeout"));
                 }
                 catch
                 {
                     speedsterTimeout = 5000;
                 }
 
-                if (watchtaskElement.HasChildNodes)
+                if (webtaskElement.HasChildNodes)
                 {
-                    List<XmlElement> ret = readXmlElements(watchtaskElement);
+                    List<XmlElement> ret = readXmlElements(webtaskElement);
                     if (shuffle)
                         return shuffleList(ret);
                     return ret;
@@ -1008,9 +1008,7 @@ namespace MelmeRen
             if (surveyElement.HasAttribute("src"))
             {
                 output = surveyElement.Attributes["output"].Value;
-                string src = surveyElement.Attributes["src"].Value;
-
-                return src;
+                return surveyElement.Attributes["src"].Value;
             }
             else
             {
@@ -1106,7 +1104,7 @@ namespace MelmeRen
         /// </summary>
         private string[] getAuthUserAndPass()
         {
-            string[] resul = new string[2];
+            string[] result = new string[2];
             string user_res = "";
             string pass_res = "";
 
@@ -1134,10 +1132,10 @@ namespace MelmeRen
                 }
             }
 
-            resul[0] = user_res;
-            resul[1] = pass_res;
+            result[0] = user_res;
+            result[1] = pass_res;
 
-            return resul;
+            return result;
         }
         #endregion
 
@@ -1376,7 +1374,7 @@ namespace MelmeRen
                         // warning checks, and the tester then accepts or rejects the result by its
                         // color. Other tester types check first, run processing only on success,
                         // and upload the folder zipped.
-                        if (testerType == 1)
+                        if (testerType == UniversalTestReader.LIVE_USER)
                         {
                             Thread.Sleep(20);
                             ProgressBarDialog prg = new ProgressBarDialog(dlg, curFolderPath);
@@ -1524,7 +1522,7 @@ namespace MelmeRen
                         string curFilesPath = "";
                         // Tester type 1 writes straight into the results folder. Other tester
                         // types get a subfolder named after the task output.
-                        if (testerType == 1)
+                        if (testerType == UniversalTestReader.LIVE_USER)
                         {
                             curFilesPath = localResultsPath;
                         }
@@ -1643,7 +1641,7 @@ namespace MelmeRen
                     if (imageElements != null)
                     {
                         string curFilesPath = "";
-                        if (testerType == 1)
+                        if (testerType == UniversalTestReader.LIVE_USER)
                         {
                             curFilesPath = localResultsPath;
                         }
@@ -1743,7 +1741,7 @@ namespace MelmeRen
                     if (imageElements != null)
                     {
                         string curFilesPath = "";
-                        if (testerType == 1)
+                        if (testerType == UniversalTestReader.LIVE_USER)
                         {
                             curFilesPath = localResultsPath;
                         }
@@ -1857,7 +1855,7 @@ namespace MelmeRen
                     if (imageElements != null)
                     {
                         string curFilesPath = "";
-                        if (testerType == 1)
+                        if (testerType == UniversalTestReader.LIVE_USER)
                         {
                             curFilesPath = localResultsPath;
                         }
@@ -1960,7 +1958,7 @@ namespace MelmeRen
                     if (imageElements != null)
                     {
                         string curFilesPath = "";
-                        if (testerType == 1)
+                        if (testerType == UniversalTestReader.LIVE_USER)
                         {
                             curFilesPath = localResultsPath;
                         }
@@ -2121,8 +2119,7 @@ namespace MelmeRen
             {
                 //media initialization
                 int divx_mac = 0x58564944;
-                string filename = recPath;
-                int rez = OpenCVCamera.createVideoWriter(filename, divx_mac, fps, w, h);
+                int rez = OpenCVCamera.createVideoWriter(recPath, divx_mac, fps, w, h);
                 if (rez != 0)
                 {
                     throw new Exception(Properties.Resources.createVideoException);
@@ -2132,8 +2129,7 @@ namespace MelmeRen
             {
                 //media initialization
                 int xvid_mac = 0x64697678;
-                string filename = recPath;
-                int rez = OpenCVCamera.createVideoWriter(filename, xvid_mac, fps, w, h);
+                int rez = OpenCVCamera.createVideoWriter(recPath, xvid_mac, fps, w, h);
                 if (rez != 0)
                 {
                     throw new Exception(Properties.Resources.createVideoException);
@@ -2542,37 +2538,37 @@ namespace MelmeRen
         /// not below 1080*800/600 = 1440, so the height decides: the panel becomes 1152x864, placed
         /// at (384, 108).
         /// </summary>
-        private void InfoMediaDialog_ResizeXXX()
+        private void scaleControlsToForm()
         {
             try
             {
                 if (this.Width < this.Height * panel1Size.Width / panel1Size.Height)
                 {
                     panel1.Size = new Size(Convert.ToInt32(this.Width * 0.8), Convert.ToInt32(this.Width * 0.8 * panel1Size.Height / panel1Size.Width));//the size of panel 
-                    panel1.Location = new Point(Convert.ToInt32((this.Size.Width - panel1.Size.Width) / 2), Convert.ToInt32((this.Size.Height - panel1.Size.Height) / 2));
-                    pictureBox1.Size = new Size(Convert.ToInt32(panel1.Width * pictureBox1Size.Width / panel1Size.Width), Convert.ToInt32(panel1.Width * pictureBox1Size.Width / panel1Size.Width * pictureBox1Size.Height / pictureBox1Size.Width));
+                    panel1.Location = new Point((this.Size.Width - panel1.Size.Width) / 2, (this.Size.Height - panel1.Size.Height) / 2);
+                    pictureBox1.Size = new Size(panel1.Width * pictureBox1Size.Width / panel1Size.Width, panel1.Width * pictureBox1Size.Width / panel1Size.Width * pictureBox1Size.Height / pictureBox1Size.Width);
                     // The picture box keeps a top margin of 3 designer pixels, scaled with the
                     // panel.
-                    pictureBox1.Location = new Point(Convert.ToInt32((panel1.Size.Width - pictureBox1.Size.Width) / 2), Convert.ToInt32((3) * panel1.Size.Height / panel1Size.Height));
-                    prevButton.Width = Convert.ToInt32(panel1.Width * prevButtonSize.Width / panel1Size.Width);
-                    prevButton.Height = Convert.ToInt32(panel1.Height * prevButtonSize.Height / panel1Size.Height);
-                    nextButton.Width = Convert.ToInt32(panel1.Width * nextButtonSize.Width / panel1Size.Width);
-                    nextButton.Height = Convert.ToInt32(panel1.Height * nextButtonSize.Height / panel1Size.Height);
+                    pictureBox1.Location = new Point((panel1.Size.Width - pictureBox1.Size.Width) / 2, 3 * panel1.Size.Height / panel1Size.Height);
+                    prevButton.Width = panel1.Width * prevButtonSize.Width / panel1Size.Width;
+                    prevButton.Height = panel1.Height * prevButtonSize.Height / panel1Size.Height;
+                    nextButton.Width = panel1.Width * nextButtonSize.Width / panel1Size.Width;
+                    nextButton.Height = panel1.Height * nextButtonSize.Height / panel1Size.Height;
                     //enlarged image dimensions are already taken into account, because we use panel1 size (which is already scaled)
-                    prevButton.Location = new Point(pictureBox1.Location.X, Convert.ToInt32(prevButtonLoc.Y * panel1.Height / panel1Size.Height));
-                    nextButton.Location = new Point(pictureBox1.Location.X + pictureBox1.Width - nextButton.Width, Convert.ToInt32(nextButtonLoc.Y * panel1.Height / panel1Size.Height));
+                    prevButton.Location = new Point(pictureBox1.Location.X, prevButtonLoc.Y * panel1.Height / panel1Size.Height);
+                    nextButton.Location = new Point(pictureBox1.Location.X + pictureBox1.Width - nextButton.Width, nextButtonLoc.Y * panel1.Height / panel1Size.Height);
                 }
                 else
                 {
                     panel1.Size = new Size(Convert.ToInt32(this.Height * 0.8 * panel1Size.Width / panel1Size.Height), Convert.ToInt32(this.Height * 0.8));//the size of panel 
-                    panel1.Location = new Point(Convert.ToInt32((this.Size.Width - panel1.Size.Width) / 2), Convert.ToInt32((this.Size.Height - panel1.Size.Height) / 2));
-                    pictureBox1.Size = new Size(Convert.ToInt32(panel1.Width * pictureBox1Size.Width / panel1Size.Width), Convert.ToInt32(panel1.Width * pictureBox1Size.Width / panel1Size.Width * pictureBox1Size.Height / pictureBox1Size.Width));
-                    pictureBox1.Location = new Point(Convert.ToInt32((panel1.Size.Width - pictureBox1.Size.Width) / 2), Convert.ToInt32((3) * panel1.Size.Height / panel1Size.Height));
-                    prevButton.Size = new Size(Convert.ToInt32(panel1.Width * prevButtonSize.Width / panel1Size.Width), Convert.ToInt32(panel1.Height * prevButtonSize.Height / panel1Size.Height));
-                    nextButton.Size = new Size(Convert.ToInt32(panel1.Width * nextButtonSize.Width / panel1Size.Width), Convert.ToInt32(panel1.Height * nextButtonSize.Height / panel1Size.Height));
+                    panel1.Location = new Point((this.Size.Width - panel1.Size.Width) / 2, (this.Size.Height - panel1.Size.Height) / 2);
+                    pictureBox1.Size = new Size(panel1.Width * pictureBox1Size.Width / panel1Size.Width, panel1.Width * pictureBox1Size.Width / panel1Size.Width * pictureBox1Size.Height / pictureBox1Size.Width);
+                    pictureBox1.Location = new Point((panel1.Size.Width - pictureBox1.Size.Width) / 2, 3 * panel1.Size.Height / panel1Size.Height);
+                    prevButton.Size = new Size(panel1.Width * prevButtonSize.Width / panel1Size.Width, panel1.Height * prevButtonSize.Height / panel1Size.Height);
+                    nextButton.Size = new Size(panel1.Width * nextButtonSize.Width / panel1Size.Width, panel1.Height * nextButtonSize.Height / panel1Size.Height);
                     //enlarged image dimensions are already taken into account, because we use panel1 size (which is already scaled)
-                    prevButton.Location = new Point(pictureBox1.Location.X, Convert.ToInt32(prevButtonLoc.Y * panel1.Height / panel1Size.Height));
-                    nextButton.Location = new Point(pictureBox1.Location.X + pictureBox1.Width - nextButton.Width, Convert.ToInt32(nextButtonLoc.Y * panel1.Height / panel1Size.Height));
+                    prevButton.Location = new Point(pictureBox1.Location.X, prevButtonLoc.Y * panel1.Height / panel1Size.Height);
+                    nextButton.Location = new Point(pictureBox1.Location.X + pictureBox1.Width - nextButton.Width, nextButtonLoc.Y * panel1.Height / panel1Size.Height);
                 }
                 this.Refresh();
             }
@@ -2582,7 +2578,7 @@ namespace MelmeRen
                 // throw. The layout then falls back to the designer sizes and positions in an
                 // 862x719 form.
                 this.Size = new Size(862, 719);
-                prevButton.Size = prevButtonSize = prevButtonSize;
+                prevButton.Size = prevButtonSize;
                 nextButton.Size = nextButtonSize;
                 panel1.Size = panel1Size;
                 pictureBox1.Size = pictureBox1Size;
@@ -2633,7 +2629,6 @@ namespace MelmeRen
                 string csvFilePath;
                 List<Int32> csvTimes = new List<Int32>();
                 List<Point> csvData = new List<Point>();
-                List<Point> csvHorData = new List<Point>();
                 int csvDuration = 0;
                 int gazePointsNo = 0;
                 Boolean gazeNoSuccess = false;
@@ -2660,7 +2655,6 @@ namespace MelmeRen
                 for(int t=0;t<stimuliInfo.Count;t++){
                     csvFilePath = stimuliInfo[t].csvOutput;
                     csvData.Clear();
-                    csvHorData.Clear();
                     csvTimes.Clear();
                     gazePointsNo = 0;
                     gazeNoSuccess = false;
@@ -2747,8 +2741,7 @@ namespace MelmeRen
                             }
                             // With no points this is 0/0, which in double arithmetic gives NaN
                             // rather than an exception.
-                            double inRatio = ((double)gazePointsInRatio) / ((double)csvData.Count);
-                            ratioInRatio = inRatio;
+                            ratioInRatio = ((double)gazePointsInRatio) / ((double)csvData.Count);
                             if (ratioInRatio < Properties.Settings.Default.dataCleaning_minInRatio)
                             {
                                 ratio0Success = false;
@@ -2759,10 +2752,8 @@ namespace MelmeRen
                             }
                             double medianX = 0;
                             double medianY = 0;
-                            List<Point> sortedDataX = new List<Point>();
-                            List<Point> sortedDataY = new List<Point>();
-                            sortedDataX = csvData.OrderBy(p => p.X).ThenBy(p => p.Y).ToList();
-                            sortedDataY = csvData.OrderBy(p => p.Y).ThenBy(p => p.X).ToList();
+                            List<Point> sortedDataX = csvData.OrderBy(p => p.X).ThenBy(p => p.Y).ToList();
+                            List<Point> sortedDataY = csvData.OrderBy(p => p.Y).ThenBy(p => p.X).ToList();
                             // An even count averages the middle pair. An empty gaze file keeps
                             // the medians and means at 0.
                             if (csvData.Count > 0 && csvData.Count % 2 == 0)

@@ -267,7 +267,7 @@ namespace MelmeRen
                 Location = new Point (Location.X, Location.Y - Convert.ToInt32(this.Height * 0.25));
             }
             // Keep in step with WebCamCheckDialog_Resize; the two bodies are the same.
-            this.WebCamCheckDialog_ResizeXXX();
+            this.scaleControlsToForm();
             this.Refresh();
 
             //start webcam thread
@@ -300,7 +300,6 @@ namespace MelmeRen
 
             //log errors
             string logErrorFilePath = ((InfoMediaDialog)Owner).LocalResultsPath + "\\" + Settings.Default.warningsLogFileName;
-            string webCamShotPath = ((InfoMediaDialog)Owner).LocalResultsPath + "\\" + "webcamShot.jpg";
 
             // One line per red light, appended to the warnings file (created if missing); nothing
             // is written when all four are green. The panels reflect the last frame painted before
@@ -331,7 +330,7 @@ namespace MelmeRen
         /// </summary>
         private void setMaxLabelFontSize(Label label, int labHeight, Size defaultSize, Font defaultFont)
         {
-            float fontSize = (float)( labHeight * defaultFont.Size / defaultSize.Height );
+            float fontSize = labHeight * defaultFont.Size / defaultSize.Height;
             // Font throws on a size of zero or less, so the size is clamped to 1.
             if (fontSize <= 0) fontSize = 1;
             label.Font = new Font(defaultFont.FontFamily, fontSize, defaultFont.Style);
@@ -343,7 +342,7 @@ namespace MelmeRen
         /// </summary>
         private void setMaxButtonFontSize(Button button, Size defaultSize, Font defaultFont)
         {
-            float fontSize = (float)((button.Height - 4) * defaultFont.Size / (defaultSize.Height - 4));
+            float fontSize = (button.Height - 4) * defaultFont.Size / (defaultSize.Height - 4);
             if (fontSize <= 0) fontSize = 1;
             button.Font = new Font(defaultFont.FontFamily, fontSize, defaultFont.Style);
         }
@@ -463,7 +462,7 @@ namespace MelmeRen
         /// Same body as WebCamCheckDialog_Resize, callable without event arguments; Shown calls it
         /// after setting Size.
         /// </summary>
-        private void WebCamCheckDialog_ResizeXXX()
+        private void scaleControlsToForm()
         {
             Size newClientSize = this.ClientRectangle.Size;
             try
