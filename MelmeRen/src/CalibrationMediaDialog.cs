@@ -221,7 +221,7 @@ namespace MelmeRen
                                 throw new Exception(Properties.Resources.webCamException);
                             }
 
-                            int shad = TesterAlgo.addCalibrationFrame(imagePtr, calibPointX, calibPointY, log_errors,
+                            int status = TesterAlgo.addCalibrationFrame(imagePtr, calibPointX, calibPointY, log_errors,
                                 ref image_quality, ref head_movement, ref head_size_ratio);
 
                             // Collect data for logging; every analysed frame counts, whatever the
@@ -250,9 +250,9 @@ namespace MelmeRen
                                 head_size_ratio_max = Math.Abs(1.0 - head_size_ratio);
                             }
 
-                            if (shad != 0)
+                            if (status != 0)
                             {
-                                throw new TesterAlgoException(shad);
+                                throw new TesterAlgoException(status);
                             }
                             creditCount++;
                         }

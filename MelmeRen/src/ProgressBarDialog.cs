@@ -71,7 +71,6 @@ namespace MelmeRen
         /// </summary>
         private Mutex createMutex(string mutexName)
         {
-            Mutex mutex;
             try
             {
                 // try to open it - if another process has it, then we will get an exception
@@ -79,7 +78,7 @@ namespace MelmeRen
             }
             catch
             {
-                return mutex = new Mutex(false, mutexName);
+                return new Mutex(false, mutexName);
             }
         }
 
@@ -253,8 +252,8 @@ namespace MelmeRen
             // the work begins.
             ftpMutex = createMutex("FTP_MUTEX");
 
-            Thread progressThead = new Thread(new ThreadStart(this.runProgress));
-            progressThead.IsBackground = true; //closes the thread when the form is closed
+            Thread progressThread = new Thread(new ThreadStart(this.runProgress));
+            progressThread.IsBackground = true; //closes the thread when the form is closed
 
             if (universalTestReader != null)
             {
@@ -266,12 +265,12 @@ namespace MelmeRen
                 if (selected_language.CompareTo("default") != 0)
                 {
                     System.Globalization.CultureInfo ci = new System.Globalization.CultureInfo(selected_language);
-                    progressThead.CurrentCulture = ci;
-                    progressThead.CurrentUICulture = ci;
+                    progressThread.CurrentCulture = ci;
+                    progressThread.CurrentUICulture = ci;
                 }
             }
 
-            progressThead.Start();
+            progressThread.Start();
         }
 
         private Rectangle getScaledRectangle(Image img, int w, int h)
@@ -377,30 +376,30 @@ namespace MelmeRen
                 int offsetTimestamp = 0;
 
                 int i = 1;
-                string newFilePath2 = "";
+                string numberedFilePath = "";
 
                 if (isVirtualShopping)
                 {
                     if (File.Exists(newFilePath))
                     {
-                        newFilePath2 = newFilePath;
+                        numberedFilePath = newFilePath;
 
                         // Each round appends "_i" to the previous candidate, so "a.csv" becomes
                         // "a_1.csv", then "a_1_2.csv", until a name is free. The offset comes from
                         // the last existing file in that chain.
                         do
                         {
-                            offsetTimestamp = getLastNormalizedTimestampInFile(normalizedStartTimestamp, newFilePath2);
+                            offsetTimestamp = getLastNormalizedTimestampInFile(normalizedStartTimestamp, numberedFilePath);
 
-                            int positionBeforeExtensionName = newFilePath2.LastIndexOf(".");
+                            int positionBeforeExtensionName = numberedFilePath.LastIndexOf(".");
                             if (positionBeforeExtensionName > 0)
                             {
-                                String beforeExt = newFilePath2.Substring(0, positionBeforeExtensionName);
-                                String ext = newFilePath2.Substring(positionBeforeExtensionName);
-                                newFilePath2 = beforeExt + "_" + i + ext;
+                                String beforeExt = numberedFilePath.Substring(0, positionBeforeExtensionName);
+                                String ext = numberedFilePath.Substring(positionBeforeExtensionName);
+                                numberedFilePath = beforeExt + "_" + i + ext;
                                 i++;
                             }
-                        } while (File.Exists(newFilePath2));
+                        } while (File.Exists(numberedFilePath));
                     }
                 }
                 else
@@ -430,9 +429,9 @@ namespace MelmeRen
                         File.AppendAllText(newFilePath, line + Environment.NewLine);
                         // In virtual shopping every line goes both into the original path and into
                         // the new numbered file.
-                        if (newFilePath2 != "")
+                        if (numberedFilePath != "")
                         {
-                            File.AppendAllText(newFilePath2, line + Environment.NewLine);
+                            File.AppendAllText(numberedFilePath, line + Environment.NewLine);
                         }
                         line = streamReader.ReadLine();
                     }

@@ -90,7 +90,7 @@ namespace MelmeRen {
         private string csvFilePrefix;
         private string csvFilePath;
 
-        private List<Point> PointErrors;
+        private List<Point> gazePoints;
 
         protected override CreateParams CreateParams {
             get {
@@ -208,10 +208,10 @@ namespace MelmeRen {
             calib_success_non_corrected = false;
             calib_success_corrected = false;
             
-            PointErrors = new List<Point>();
+            gazePoints = new List<Point>();
         }
 
-        #region THREAD_SAMCT_CALLBACKS
+        #region THREAD_CALLBACKS
         private void CloseForm(object state) {
             lock (this) {
                 Close();
@@ -285,14 +285,14 @@ namespace MelmeRen {
             int timeout = 0;
 
             int frameCount = 0;
-            int shad = 0;
+            int status = 0;
 
-            int faceX = -1, faceY = -1;
+            int correctedX = -1, correctedY = -1;
             int w = -1, z = -1;
             int recX = -1, recY = -1;
             int eX = 0, eY = 0;
 
-            double image_quality = 0.0, head_movement = 0.0, head_count = 0.0;
+            double image_quality = 0.0, head_movement = 0.0, head_size_ratio = 0.0;
             double happinessness = 0.0, surpriseness = 0.0, angryness = 0.0, neutralness = 0.0;
             double sadness = 0.0, fearness = 0.0, disgustness = 0.0;
 
@@ -354,7 +354,7 @@ namespace MelmeRen {
                         {
                             //- - - -obtaining feedback from the algorithm- - - -
                         
-                                 shad = TesterAlgo.analyzeImageEmo(imagePtr, 1, 0, 1, ref recX, ref recY, ref w, ref z, log_errors, ref image_quality, ref head_movement, ref head_count, ref happinessness, ref surpriseness, ref angryness, ref neutralness, ref sadness, ref fearness, ref disgustness);
+                                 status = TesterAlgo.analyzeImageEmo(imagePtr, 1, 0, 1, ref recX, ref recY, ref w, ref z, log_errors, ref image_quality, ref head_movement, ref head_size_ratio, ref happinessness, ref surpriseness, ref angryness, ref neutralness, ref sadness, ref fearness, ref disgustness);
 
                             if (debugTCwithTriangulation == true)
                             {
@@ -365,9 +365,9 @@ namespace MelmeRen {
                                 // 2√3 and √3, so the two upper vertices sit d/(2√3) above the
                                 // target and the lower one d/√3 below it. With d = 100 the
                                 // vertices are (cx-50, cy-29), (cx+50, cy-29) and (cx, cy+58).
-                                shad = TesterAlgo.testCalibration(imagePtr, Convert.ToInt32(calibPointX - calibDistance / 2.0), Convert.ToInt32(calibPointY - calibDistance / 3.464), log_errors, ref image_quality, ref head_movement, ref head_count, ref dist1);
-                                shad = TesterAlgo.testCalibration(imagePtr, Convert.ToInt32(calibPointX + calibDistance / 2.0), Convert.ToInt32(calibPointY - calibDistance / 3.464), log_errors, ref image_quality, ref head_movement, ref head_count, ref dist2);
-                                shad = TesterAlgo.testCalibration(imagePtr, Convert.ToInt32(calibPointX), Convert.ToInt32(calibPointY + calibDistance / 1.732), log_errors, ref image_quality, ref head_movement, ref head_count, ref dist3);
+                                status = TesterAlgo.testCalibration(imagePtr, Convert.ToInt32(calibPointX - calibDistance / 2.0), Convert.ToInt32(calibPointY - calibDistance / 3.464), log_errors, ref image_quality, ref head_movement, ref head_size_ratio, ref dist1);
+                                status = TesterAlgo.testCalibration(imagePtr, Convert.ToInt32(calibPointX + calibDistance / 2.0), Convert.ToInt32(calibPointY - calibDistance / 3.464), log_errors, ref image_quality, ref head_movement, ref head_size_ratio, ref dist2);
+                                status = TesterAlgo.testCalibration(imagePtr, Convert.ToInt32(calibPointX), Convert.ToInt32(calibPointY + calibDistance / 1.732), log_errors, ref image_quality, ref head_movement, ref head_size_ratio, ref dist3);
                                 eX = 0; eY = 0;
 
                                 // When d1 < |x|, Math.Sqrt returns NaN and Convert.ToInt32 throws
@@ -421,17 +421,17 @@ namespace MelmeRen {
                                 head_movement_max = head_movement;
                             }
 
-                            // Deviation of head_count from 1.0; for example, 0.8 gives 0.2. The
-                            // maximum skips head_count 0, but the sum does not, so each zero
+                            // Deviation of head_size_ratio from 1.0; for example, 0.8 gives 0.2. The
+                            // maximum skips head_size_ratio 0, but the sum does not, so each zero
                             // reading adds 1.0 to the mean.
-                            head_size_ratio_sum += Math.Abs(1.0 - head_count);
+                            head_size_ratio_sum += Math.Abs(1.0 - head_size_ratio);
                             head_size_ratio_count++;
-                            if (head_size_ratio_max < Math.Abs(1.0 - head_count) && head_count != 0)
+                            if (head_size_ratio_max < Math.Abs(1.0 - head_size_ratio) && head_size_ratio != 0)
                             {
-                                head_size_ratio_max = Math.Abs(1.0 - head_count);
+                                head_size_ratio_max = Math.Abs(1.0 - head_size_ratio);
                             }
 
-                            if (shad == 0)
+                            if (status == 0)
                             {
                                 lock (this) { 
                                     // Line format is "ms;x;y", with milliseconds since the current
@@ -449,17 +449,17 @@ namespace MelmeRen {
                                 {
                                     // Alpha 50 of 255 keeps the 30 px dot translucent over the
                                     // target.
-                                    System.Drawing.Color semiTransRed = System.Drawing.Color.FromArgb(50, System.Drawing.Color.Blue);
-                                    System.Drawing.Brush semiTransRedBrush = new System.Drawing.SolidBrush(semiTransRed);
-                                    g.FillEllipse(semiTransRedBrush, recX - 15, recY - 15, 30, 30);
-                                    semiTransRedBrush.Dispose();
+                                    System.Drawing.Color semiTransBlue = System.Drawing.Color.FromArgb(50, System.Drawing.Color.Blue);
+                                    System.Drawing.Brush semiTransBlueBrush = new System.Drawing.SolidBrush(semiTransBlue);
+                                    g.FillEllipse(semiTransBlueBrush, recX - 15, recY - 15, 30, 30);
+                                    semiTransBlueBrush.Dispose();
 
                                     if (debugTCwithTriangulation == true)
                                     {
-                                        System.Drawing.Color semiTransRed2 = System.Drawing.Color.FromArgb(50, System.Drawing.Color.Red);
-                                        System.Drawing.Brush semiTransRedBrush2 = new System.Drawing.SolidBrush(semiTransRed2);
-                                        g.FillEllipse(semiTransRedBrush2, eX - 15, eY - 15, 30, 30);
-                                        semiTransRedBrush2.Dispose();
+                                        System.Drawing.Color semiTransRed = System.Drawing.Color.FromArgb(50, System.Drawing.Color.Red);
+                                        System.Drawing.Brush semiTransRedBrush = new System.Drawing.SolidBrush(semiTransRed);
+                                        g.FillEllipse(semiTransRedBrush, eX - 15, eY - 15, 30, 30);
+                                        semiTransRedBrush.Dispose();
                                     }
                                 }
 
@@ -486,7 +486,7 @@ namespace MelmeRen {
                             {
                                 // Any non-zero status from the analyser ends the run for every
                                 // remaining target.
-                                throw new TesterAlgoException(shad);
+                                throw new TesterAlgoException(status);
                             }
                         }
                         else
@@ -538,8 +538,7 @@ namespace MelmeRen {
                     if (dist > screenHeight * Properties.Settings.Default.testCalibrationScreenHeightPercentTh)
                     {
                         errorRegularPoint = true;
-                        Bitmap tmpBmp = new Bitmap(new MemoryStream(buffer));
-                        heatMasks.Add(tmpBmp);
+                        heatMasks.Add(new Bitmap(new MemoryStream(buffer)));
                         TesterAlgo.resetHeatMap();
                         if (Properties.Settings.Default.debug_mode)
                         {
@@ -555,8 +554,7 @@ namespace MelmeRen {
                     }
                     else
                     {
-                        Bitmap tmpBmp = new Bitmap(new MemoryStream(buffer));
-                        heatMasks.Add(tmpBmp);
+                        heatMasks.Add(new Bitmap(new MemoryStream(buffer)));
                         TesterAlgo.resetHeatMap();
                         if (Properties.Settings.Default.debug_mode)
                         {
@@ -582,18 +580,18 @@ namespace MelmeRen {
 
                         for (int i = 0; i < heatMasks.Count; i++)
                         {
-                            TesterAlgo.returnCorrectedHomographyPoints(i, ref faceX, ref faceY);
+                            TesterAlgo.returnCorrectedHomographyPoints(i, ref correctedX, ref correctedY);
 
 
                             // A corrected point of exactly (0, 0) is read as a homography failure
                             // and marks the corrected check as failed.
-                            if (faceX != 0 || faceY != 0)
+                            if (correctedX != 0 || correctedY != 0)
                             {
                                 // v_calibPointX/Y only grow for elements that carry both
                                 // calibPointX and calibPointY. Indexing them by i assumes every
                                 // element has both attributes, which keeps them aligned with
                                 // heatMasks.
-                                double dist = Math.Sqrt((faceX - v_calibPointX[i]) * (faceX - v_calibPointX[i]) + (faceY - v_calibPointY[i]) * (faceY - v_calibPointY[i]));
+                                double dist = Math.Sqrt((correctedX - v_calibPointX[i]) * (correctedX - v_calibPointX[i]) + (correctedY - v_calibPointY[i]) * (correctedY - v_calibPointY[i]));
                                 if (calib_max_dist_corrected < dist)
                                 {
                                     calib_max_dist_corrected = dist;
@@ -704,7 +702,7 @@ namespace MelmeRen {
                 calibTestPanelColor = System.Drawing.Color.Red;
                 // Tester type 1 gets no text for exceptions flagged as bad-calibration warnings;
                 // the panel still turns red.
-                if (testerType != 1 || !ex.isBadCalibrationWarning())
+                if (testerType != UniversalTestReader.LIVE_USER || !ex.isBadCalibrationWarning())
                 {
                     warningMessage += Environment.NewLine + ex.Message;
                 }
@@ -769,12 +767,12 @@ namespace MelmeRen {
             int timeout = 0;
 
             int frameCount = 0;
-            int shad = 0;
+            int status = 0;
 
-            int faceX = -1, faceY = -1;
+            int correctedX = -1, correctedY = -1;
             int recX = 0, recY = 0;
             double dist1 = 0, dist2 = 0, dist3 = 0;
-            double image_quality = 0.0, head_movement = 0.0, head_count = 0.0;
+            double image_quality = 0.0, head_movement = 0.0, head_size_ratio = 0.0;
             IntPtr imagePtr = IntPtr.Zero;
             Point prevPoint = new Point(0, 0);
 
@@ -822,11 +820,11 @@ namespace MelmeRen {
 
                         File.WriteAllText(csvFilePath, "");
                     }
-                    // PointErrors holds only the current target's stored points. They are fed to
+                    // gazePoints holds only the current target's stored points. They are fed to
                     // the heat map once its time is up.
-                    if (PointErrors.Count > 0)
+                    if (gazePoints.Count > 0)
                     {
-                        PointErrors.Clear();
+                        gazePoints.Clear();
                     }
                     DateTime testCalibrationStartTime = DateTime.Now;
                     // set new start timer
@@ -844,12 +842,12 @@ namespace MelmeRen {
                                 //------------- Triangulation TEST ------
                                 
                             
-                                shad = TesterAlgo.testCalibration(imagePtr, Convert.ToInt32(calibPointX - calibDistance / 2.0), Convert.ToInt32(calibPointY - calibDistance / 3.464), log_errors, ref image_quality, ref head_movement, ref head_count, ref dist1);
-                                // Each call overwrites shad, image_quality, head_movement and
-                                // head_count. The status check and the logged statistics therefore
+                                status = TesterAlgo.testCalibration(imagePtr, Convert.ToInt32(calibPointX - calibDistance / 2.0), Convert.ToInt32(calibPointY - calibDistance / 3.464), log_errors, ref image_quality, ref head_movement, ref head_size_ratio, ref dist1);
+                                // Each call overwrites status, image_quality, head_movement and
+                                // head_size_ratio. The status check and the logged statistics therefore
                                 // use the third call's values.
-                                shad = TesterAlgo.testCalibration(imagePtr, Convert.ToInt32(calibPointX + calibDistance / 2.0), Convert.ToInt32(calibPointY - calibDistance / 3.464), log_errors, ref image_quality, ref head_movement, ref head_count, ref dist2);
-                                shad = TesterAlgo.testCalibration(imagePtr, Convert.ToInt32(calibPointX), Convert.ToInt32(calibPointY + calibDistance / 1.732), log_errors, ref image_quality, ref head_movement, ref head_count, ref dist3);
+                                status = TesterAlgo.testCalibration(imagePtr, Convert.ToInt32(calibPointX + calibDistance / 2.0), Convert.ToInt32(calibPointY - calibDistance / 3.464), log_errors, ref image_quality, ref head_movement, ref head_size_ratio, ref dist2);
+                                status = TesterAlgo.testCalibration(imagePtr, Convert.ToInt32(calibPointX), Convert.ToInt32(calibPointY + calibDistance / 1.732), log_errors, ref image_quality, ref head_movement, ref head_size_ratio, ref dist3);
                                 recX = 0; recY = 0;
 
                                 storeTriangulationData = false;
@@ -902,14 +900,14 @@ namespace MelmeRen {
                             {
                                 head_movement_max = head_movement;
                             }
-                            head_size_ratio_sum += Math.Abs(1.0 - head_count);
+                            head_size_ratio_sum += Math.Abs(1.0 - head_size_ratio);
                             head_size_ratio_count++;
-                            if (head_size_ratio_max < Math.Abs(1.0 - head_count) && head_count != 0)
+                            if (head_size_ratio_max < Math.Abs(1.0 - head_size_ratio) && head_size_ratio != 0)
                             {
-                                head_size_ratio_max = Math.Abs(1.0 - head_count);
+                                head_size_ratio_max = Math.Abs(1.0 - head_size_ratio);
                             }
 
-                            if (shad == 0)
+                            if (status == 0)
                             {
                                 if(storeTriangulationData == true){
                                     lock (this) {
@@ -921,17 +919,17 @@ namespace MelmeRen {
                                         File.AppendAllText(csvFilePath, DateTime.Now.Subtract(StimuliStartTimeSync).TotalSeconds + ";" + recX.ToString() + ";" + recY.ToString() + Environment.NewLine);
                                     }
 
-                                    PointErrors.Add(new Point(recX, recY));
+                                    gazePoints.Add(new Point(recX, recY));
 
                                     //------------------------
                                     if (Properties.Settings.Default.draw_gaze == true)
                                     {
-                                        System.Drawing.Color semiTransRed = System.Drawing.Color.FromArgb(50, System.Drawing.Color.Blue);
-                                        System.Drawing.Brush semiTransRedBrush = new System.Drawing.SolidBrush(semiTransRed);
+                                        System.Drawing.Color semiTransBlue = System.Drawing.Color.FromArgb(50, System.Drawing.Color.Blue);
+                                        System.Drawing.Brush semiTransBlueBrush = new System.Drawing.SolidBrush(semiTransBlue);
                                        
                                       
-                                        g.FillEllipse(semiTransRedBrush, recX - 15, recY - 15, 30, 30);
-                                        semiTransRedBrush.Dispose();
+                                        g.FillEllipse(semiTransBlueBrush, recX - 15, recY - 15, 30, 30);
+                                        semiTransBlueBrush.Dispose();
 
                                     }
 
@@ -954,7 +952,7 @@ namespace MelmeRen {
                             }
                             else
                             {
-                                throw new TesterAlgoException(shad);
+                                throw new TesterAlgoException(status);
                             }
                         }
                         else
@@ -973,9 +971,9 @@ namespace MelmeRen {
 
                     // Because these points are added after the sampling loop, this target's heat
                     // map holds only samples that passed the ignore period and the triangulation.
-                    for (int s = 0; s < PointErrors.Count; s++)
+                    for (int s = 0; s < gazePoints.Count; s++)
                     {
-                        TesterAlgo.addPointToHeatMap(PointErrors[s].X, PointErrors[s].Y);
+                        TesterAlgo.addPointToHeatMap(gazePoints[s].X, gazePoints[s].Y);
 
                     }
 
@@ -998,8 +996,7 @@ namespace MelmeRen {
                     if (dist > screenHeight * Properties.Settings.Default.testCalibrationScreenHeightPercentThTriangulation)
                     {
                         errorRegularPoint = true;
-                        Bitmap tmpBmp = new Bitmap(new MemoryStream(buffer));
-                        heatMasks.Add(tmpBmp);
+                        heatMasks.Add(new Bitmap(new MemoryStream(buffer)));
                         TesterAlgo.resetHeatMap();
                         if (Properties.Settings.Default.debug_mode)
                         {
@@ -1015,8 +1012,7 @@ namespace MelmeRen {
                     }
                     else
                     {
-                        Bitmap tmpBmp = new Bitmap(new MemoryStream(buffer));
-                        heatMasks.Add(tmpBmp);
+                        heatMasks.Add(new Bitmap(new MemoryStream(buffer)));
                         TesterAlgo.resetHeatMap();
                         if (Properties.Settings.Default.debug_mode)
                         {
@@ -1042,12 +1038,12 @@ namespace MelmeRen {
 
                     for (int i = 0; i < heatMasks.Count; i++)
                     {
-                        TesterAlgo.returnCorrectedHomographyPoints(i, ref faceX, ref faceY);
+                        TesterAlgo.returnCorrectedHomographyPoints(i, ref correctedX, ref correctedY);
 
 
-                       if (faceX != 0 || faceY != 0)
+                       if (correctedX != 0 || correctedY != 0)
                        {
-                           double dist = Math.Sqrt((faceX - v_calibPointX[i]) * (faceX - v_calibPointX[i]) + (faceY - v_calibPointY[i]) * (faceY - v_calibPointY[i]));
+                           double dist = Math.Sqrt((correctedX - v_calibPointX[i]) * (correctedX - v_calibPointX[i]) + (correctedY - v_calibPointY[i]) * (correctedY - v_calibPointY[i]));
 
                             if (calib_max_dist_corrected < dist)
                             {
@@ -1152,7 +1148,7 @@ namespace MelmeRen {
             catch (TesterAlgoException ex)
             {
                 calibTestPanelColor = System.Drawing.Color.Red;
-                if (testerType != 1 || !ex.isBadCalibrationWarning())
+                if (testerType != UniversalTestReader.LIVE_USER || !ex.isBadCalibrationWarning())
                 {
                     warningMessage += Environment.NewLine + ex.Message;
                 }
@@ -1204,10 +1200,7 @@ namespace MelmeRen {
             int deltaX = pictureBox1.Width / calibGridDimension.X;
             int deltaY = pictureBox1.Height / calibGridDimension.Y;
 
-            int halfDX = deltaX / 2;
-            int halfDY = deltaY / 2;
-
-            return new Point(deltaX * x + halfDX, deltaY * y + halfDY);
+            return new Point(deltaX * x + deltaX / 2, deltaY * y + deltaY / 2);
         }
       
         /// <summary>
@@ -1219,7 +1212,7 @@ namespace MelmeRen {
         private Image processWatchscreenElement(XmlElement watchtaskImageElement, out int timeout) {
             string path;
             Image resImg;
-            int xOffset, yOffset;
+            int cellX, cellY;
             // Only testcalibrationImage elements are accepted; any other element name aborts the
             // run.
             if (watchtaskImageElement.Name.Trim().CompareTo("testcalibrationImage") == 0) {
@@ -1234,15 +1227,12 @@ namespace MelmeRen {
                     timeout = Int32.Parse(watchtaskImageElement.GetAttribute("timeout")) * 1000;
 
                     if (watchtaskImageElement.HasAttribute("calibPointX") && watchtaskImageElement.HasAttribute("calibPointY")) {
-                        xOffset = Int32.Parse(watchtaskImageElement.GetAttribute("calibPointX"));
-                        yOffset = Int32.Parse(watchtaskImageElement.GetAttribute("calibPointY"));
-                        Point calibrationPoint = calculateCalibrationPoint(xOffset, yOffset);
+                        cellX = Int32.Parse(watchtaskImageElement.GetAttribute("calibPointX"));
+                        cellY = Int32.Parse(watchtaskImageElement.GetAttribute("calibPointY"));
+                        Point calibrationPoint = calculateCalibrationPoint(cellX, cellY);
 
-                        int locX = calibrationPoint.X;
-                        int locY = calibrationPoint.Y;
-
-                        calibPointX = locX;
-                        calibPointY = locY;
+                        calibPointX = calibrationPoint.X;
+                        calibPointY = calibrationPoint.Y;
 
                         v_calibPointX.Add(calibPointX);
                         v_calibPointY.Add(calibPointY);

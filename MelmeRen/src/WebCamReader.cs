@@ -119,9 +119,9 @@ namespace MelmeRen
 
                 if (webCamName.Length > 0)
                 {
-                    WebCamSelectDialog testDialog = new WebCamSelectDialog(webCamName);
-                    if (testDialog.ShowDialog() == DialogResult.OK)
-                        webCamId = testDialog.SelectedWebcamId;
+                    WebCamSelectDialog selectDialog = new WebCamSelectDialog(webCamName);
+                    if (selectDialog.ShowDialog() == DialogResult.OK)
+                        webCamId = selectDialog.SelectedWebcamId;
                     else
                         throw new WebCamReaderException(Properties.Resources.noWebcamError, 1);
                 }
@@ -223,9 +223,6 @@ namespace MelmeRen
         {
             if (!isDummyWebCam)
             {
-                int width = Properties.Settings.Default.rec_image_width;
-                int height = Properties.Settings.Default.rec_image_height;
-
                 lock (this)
                 {
                     if (recStarted)
@@ -259,7 +256,7 @@ namespace MelmeRen
                 Bitmap tmpBmp;
                 lock (this)
                 {
-                    tmpBmp = new Bitmap(width, height, (width * 3), System.Drawing.Imaging.PixelFormat.Format24bppRgb, (IntPtr)currentImagePtr);
+                    tmpBmp = new Bitmap(width, height, (width * 3), System.Drawing.Imaging.PixelFormat.Format24bppRgb, currentImagePtr);
                 }
                     return tmpBmp;
             }
@@ -366,7 +363,7 @@ namespace MelmeRen
                     lock (this)  { camOk = false;  }
                     Form emptyForm = new Form();
                     emptyForm.TopMost = true;
-                    if (wcr.MessageType == 0)
+                    if (wcr.MessageType == WebCamReaderException.ErrorType.WARNING)
                         MessageBox.Show(emptyForm, wcr.Message, Properties.Resources.warning_caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     else
                         MessageBox.Show(emptyForm, wcr.Message, Properties.Resources.error_caption, MessageBoxButtons.OK, MessageBoxIcon.Error);

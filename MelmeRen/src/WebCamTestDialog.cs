@@ -138,7 +138,7 @@ namespace MelmeRen
             try
             {
 
-                webCamReader = new WebCamReader((int)Properties.Settings.Default.webCamId);
+                webCamReader = new WebCamReader(Properties.Settings.Default.webCamId);
 
                 Bitmap bmp = null;
                 bool isWebCameraStreamingTmp = webCamReader.WebCamStarted;
@@ -167,7 +167,7 @@ namespace MelmeRen
             }
             catch (WebCamReaderException e)
             {
-                if (e.MessageType == 0)
+                if (e.MessageType == WebCamReaderException.ErrorType.WARNING)
                     MessageBox.Show(e.Message, Properties.Resources.warning_caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 else
                     MessageBox.Show(e.Message, Properties.Resources.error_caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
