@@ -57,7 +57,7 @@ namespace MelmeRen
         /// </summary>
         private WebCamReader webCamReaderSync
         {
-            get { bool cm =false; try { Monitor.Enter(this, ref cm); return webCamReader; } finally { if (cm) { Monitor.Exit(this); } } }
+            get { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); return webCamReader; } finally { if (lockTaken) { Monitor.Exit(this); } } }
         }
 
         private SynchronizationContext synchronizationContext;
@@ -75,12 +75,12 @@ namespace MelmeRen
         /// </summary>
         private int newPicBoxYSync
         {
-            get { bool cm =false; try { Monitor.Enter(this, ref cm); return newPicBoxLocation.Y; } finally { if (cm) { Monitor.Exit(this); } } }
+            get { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); return newPicBoxLocation.Y; } finally { if (lockTaken) { Monitor.Exit(this); } } }
         }
 
         private int newPicBoxXSync
         {
-            get { bool cm =false; try { Monitor.Enter(this, ref cm); return newPicBoxLocation.X; } finally { if (cm) { Monitor.Exit(this); } } }
+            get { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); return newPicBoxLocation.X; } finally { if (lockTaken) { Monitor.Exit(this); } } }
         }
         private string localPath;
         private string taskName;
@@ -113,22 +113,22 @@ namespace MelmeRen
         private bool analysisStarted;
         private bool analysisStartedSync
         {
-            get { bool cm =false; try { Monitor.Enter(this, ref cm); return analysisStarted; } finally { if (cm) { Monitor.Exit(this); } } }
-            set { bool cm =false; try { Monitor.Enter(this, ref cm); analysisStarted = value; } finally { if (cm) { Monitor.Exit(this); } } }
+            get { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); return analysisStarted; } finally { if (lockTaken) { Monitor.Exit(this); } } }
+            set { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); analysisStarted = value; } finally { if (lockTaken) { Monitor.Exit(this); } } }
         }
 
         private string errMessage;
         public string errorMessage
         {
-            get { bool cm =false; try { Monitor.Enter(this, ref cm); return errMessage; } finally { if (cm) { Monitor.Exit(this); } } }
-            set { bool cm =false; try { Monitor.Enter(this, ref cm); errMessage = value; } finally { if (cm) { Monitor.Exit(this); } } }
+            get { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); return errMessage; } finally { if (lockTaken) { Monitor.Exit(this); } } }
+            set { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); errMessage = value; } finally { if (lockTaken) { Monitor.Exit(this); } } }
         }
 
         private string warnMessage;
         public string warningMessage
         {
-            get { bool cm =false; try { Monitor.Enter(this, ref cm); return warnMessage; } finally { if (cm) { Monitor.Exit(this); } } }
-            set { bool cm =false; try { Monitor.Enter(this, ref cm); warnMessage = value; } finally { if (cm) { Monitor.Exit(this); } } }
+            get { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); return warnMessage; } finally { if (lockTaken) { Monitor.Exit(this); } } }
+            set { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); warnMessage = value; } finally { if (lockTaken) { Monitor.Exit(this); } } }
         }
 
         private string csvFilePrefix;
@@ -163,32 +163,32 @@ namespace MelmeRen
             get { return activeImageIndex; }
         }
 
-        private bool writeEyegazeToXml;
-        private bool writeEyegazeToXmlSync
+        private bool writeEyegazeToCsv;
+        private bool writeEyegazeToCsvSync
         {
-            get { bool cm =false; try { Monitor.Enter(this, ref cm); return writeEyegazeToXml; } finally { if (cm) { Monitor.Exit(this); } } }
-            set { bool cm =false; try { Monitor.Enter(this, ref cm); writeEyegazeToXml = value; } finally { if (cm) { Monitor.Exit(this); } } }
+            get { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); return writeEyegazeToCsv; } finally { if (lockTaken) { Monitor.Exit(this); } } }
+            set { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); writeEyegazeToCsv = value; } finally { if (lockTaken) { Monitor.Exit(this); } } }
         }
 
         private DateTime stimuliStartTime;
         public DateTime StimuliStartTimeSync
         {
-            get { bool cm =false; try { Monitor.Enter(this, ref cm); return stimuliStartTime; } finally { if (cm) { Monitor.Exit(this); } } }
-            set { bool cm =false; try { Monitor.Enter(this, ref cm); stimuliStartTime = value; } finally { if (cm) { Monitor.Exit(this); } } }
+            get { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); return stimuliStartTime; } finally { if (lockTaken) { Monitor.Exit(this); } } }
+            set { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); stimuliStartTime = value; } finally { if (lockTaken) { Monitor.Exit(this); } } }
         }
 
         private bool recScreenStarted;
         private bool recScreenStartedSync
         {
-            get { bool cm =false; try { Monitor.Enter(this, ref cm); return recScreenStarted; } finally { if (cm) { Monitor.Exit(this); } } }
-            set { bool cm =false; try { Monitor.Enter(this, ref cm); recScreenStarted = value; } finally { if (cm) { Monitor.Exit(this); } } }
+            get { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); return recScreenStarted; } finally { if (lockTaken) { Monitor.Exit(this); } } }
+            set { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); recScreenStarted = value; } finally { if (lockTaken) { Monitor.Exit(this); } } }
         }
 
         private DateTime lastRecScreenTime;
         private DateTime lastRecScreenTimeSync
         {
-            get { bool cm =false; try { Monitor.Enter(this, ref cm); return lastRecScreenTime; } finally { if (cm) { Monitor.Exit(this); } } }
-            set { bool cm =false; try { Monitor.Enter(this, ref cm); lastRecScreenTime = value; } finally { if (cm) { Monitor.Exit(this); } } }
+            get { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); return lastRecScreenTime; } finally { if (lockTaken) { Monitor.Exit(this); } } }
+            set { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); lastRecScreenTime = value; } finally { if (lockTaken) { Monitor.Exit(this); } } }
         }
 
         /// <summary>
@@ -232,8 +232,8 @@ namespace MelmeRen
 
         public List<InfoMediaDialog.StimuliInfo> StimuliInfo
         {
-            get { bool cm =false; try { Monitor.Enter(this, ref cm); return stimuliInfo; } finally { if (cm) { Monitor.Exit(this); } } }
-            set { bool cm =false; try { Monitor.Enter(this, ref cm); stimuliInfo = value; } finally { if (cm) { Monitor.Exit(this); } } }
+            get { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); return stimuliInfo; } finally { if (lockTaken) { Monitor.Exit(this); } } }
+            set { bool lockTaken =false; try { Monitor.Enter(this, ref lockTaken); stimuliInfo = value; } finally { if (lockTaken) { Monitor.Exit(this); } } }
         }
         #endregion
 
@@ -326,7 +326,7 @@ namespace MelmeRen
             heatMasks = new List<Bitmap>();
             images = new List<Image>();
             imageNames = new List<string>();
-            writeEyegazeToXml = false;
+            writeEyegazeToCsv = false;
 
             isNewStimuli = true;
 
@@ -368,30 +368,30 @@ namespace MelmeRen
 
         /// <summary>
         /// This maps a point in picture-box coordinates to image pixels, assuming the image is
-        /// fitted with its aspect kept and centred. The variable names are swapped: picBoxRatio is
-        /// the height ratio and imageRatio the width ratio. The smaller ratio is the fit scale, and
+        /// fitted with its aspect kept and centred. heightRatio and widthRatio are the box-to-image
+        /// ratios of each axis. The smaller ratio is the fit scale, and
         /// the other axis gets a centred band.
         /// </summary>
         private Point scaleGaze(Point inPoint, int imageW, int imageH, int picBoxW, int picBoxH)
         {
             Point outPoint = Point.Empty;
 
-            double picBoxRatio = (double) picBoxH / (double) imageH;
-            double imageRatio = (double) picBoxW / (double) imageW;
+            double heightRatio = (double) picBoxH / (double) imageH;
+            double widthRatio = (double) picBoxW / (double) imageW;
 
             // Example: image 1000x500 in a 1920x1080 box gives a width ratio of 1.92 and a height
             // ratio of 2.16. moveUp = (1080 - 960) / 2 = 60, so (960, 600) maps to (500, 281). A
             // point inside a band maps below 0 or past the image size.
-            int moveUp = (int) ((picBoxH - (imageH * imageRatio)) / 2), moveRight = (int) ((picBoxW - (imageW * picBoxRatio)) / 2);
-            if (imageRatio < picBoxRatio)
+            int moveUp = (int) ((picBoxH - (imageH * widthRatio)) / 2), moveRight = (int) ((picBoxW - (imageW * heightRatio)) / 2);
+            if (widthRatio < heightRatio)
             {
-                outPoint.X = (int) (inPoint.X / imageRatio);
-                outPoint.Y = (int) ((inPoint.Y - moveUp) / imageRatio);
+                outPoint.X = (int) (inPoint.X / widthRatio);
+                outPoint.Y = (int) ((inPoint.Y - moveUp) / widthRatio);
             }
             else
             {
-                outPoint.X = (int) ((inPoint.X - moveRight) / picBoxRatio);
-                outPoint.Y = (int) (inPoint.Y / picBoxRatio);
+                outPoint.X = (int) ((inPoint.X - moveRight) / heightRatio);
+                outPoint.Y = (int) (inPoint.Y / heightRatio);
             }
 
             return outPoint;
@@ -404,18 +404,18 @@ namespace MelmeRen
         /// </summary>
         private Rectangle getScaledRectangle(Image img, PictureBox picBox, int x, int y, int w, int h)
         {
-            double picBoxRatio = (double) picBox.Height / (double) img.Height;
-            double imageRatio = (double) picBox.Width / (double) img.Width;
+            double heightRatio = (double) picBox.Height / (double) img.Height;
+            double widthRatio = (double) picBox.Width / (double) img.Width;
 
-            int moveUp = (int) ((picBox.Height - (img.Height * imageRatio)) / 2), moveRight = (int) ((picBox.Width - (img.Width * picBoxRatio)) / 2);
+            int moveUp = (int) ((picBox.Height - (img.Height * widthRatio)) / 2), moveRight = (int) ((picBox.Width - (img.Width * heightRatio)) / 2);
             Rectangle resultRect;
-            if (imageRatio < picBoxRatio)
+            if (widthRatio < heightRatio)
             {
-                resultRect = new Rectangle((int) (x * imageRatio), (int) (y * imageRatio) + moveUp, (int) (w * imageRatio), (int) (h * imageRatio));
+                resultRect = new Rectangle((int) (x * widthRatio), (int) (y * widthRatio) + moveUp, (int) (w * widthRatio), (int) (h * widthRatio));
             }
             else
             {
-                resultRect = new Rectangle((int) (x * picBoxRatio) + moveRight, (int) (y * picBoxRatio), (int) (w * picBoxRatio), (int) (h * picBoxRatio));
+                resultRect = new Rectangle((int) (x * heightRatio) + moveRight, (int) (y * heightRatio), (int) (w * heightRatio), (int) (h * heightRatio));
             }
             return resultRect;
         }
@@ -760,7 +760,7 @@ namespace MelmeRen
                         // CSV timestamps are milliseconds since this moment. It is set before
                         // writing is enabled so no row refers to the previous screen's start.
                         StimuliStartTimeSync = DateTime.Now;
-                        writeEyegazeToXmlSync = true;
+                        writeEyegazeToCsvSync = true;
                         // This wakes analyzeOnline for the first screen. A pulse only reaches a
                         // thread already waiting; otherwise analyzeOnline waits out its 100-second
                         // timeout.
@@ -803,12 +803,12 @@ namespace MelmeRen
 
                         // Writing stops before the next screen's file paths are set, so rows are
                         // not written into files of the wrong screen.
-                        writeEyegazeToXmlSync = false;
+                        writeEyegazeToCsvSync = false;
 
                         ((InfoMediaDialog) Owner).addStimuliId(stimuli_id);
 
                         // Basic test delete shuffle stimuli file records
-                        if ((stimuli_id > 0) && (((InfoMediaDialog) Owner).TesterType == 0) && (((InfoMediaDialog) Owner).BasicUserAttemptCount >= Properties.Settings.Default.basic_user_max_attempt_count))
+                        if ((stimuli_id > 0) && (((InfoMediaDialog) Owner).TesterType == UniversalTestReader.BASIC_USER) && (((InfoMediaDialog) Owner).BasicUserAttemptCount >= Properties.Settings.Default.basic_user_max_attempt_count))
                         {
                             ((InfoMediaDialog) Owner).UniversalTestRdr.SetDummyStimuli(stimuli_id);
 
@@ -989,18 +989,18 @@ namespace MelmeRen
                             // pixels.
                             if (scrollable > NONE_SCROLL)
                             {
-                                int widthScroll = 0;
-                                int heightScroll = 0;
+                                int picBoxWidth = 0;
+                                int picBoxHeight = 0;
                                 lock (this)
                                 {
-                                    widthScroll = pictureBox1.Width;
-                                    heightScroll = pictureBox1.Height;
+                                    picBoxWidth = pictureBox1.Width;
+                                    picBoxHeight = pictureBox1.Height;
                                 }
 
                                 result = TesterAlgo.analyzeImageScrollEmo(imagePtr, _eyeGaze, _emotionDetection, frameCount, ref leftEyeX, ref leftEyeY, ref rightEyeX, ref rightEyeY,
-                                    widthScroll, heightScroll, Math.Abs(newPicBoxXSync), Math.Abs(newPicBoxYSync), log_errors, ref image_quality, ref head_movement, ref head_size_ratio_temp, ref neut, ref happy, ref angry, ref disgust, ref fear, ref sad, ref surprise);
-                                new_gaze = scaleGaze(new Point(leftEyeX, leftEyeY), this.imageWidth, this.imageHeight, widthScroll, heightScroll);
-                                corrected_gaze = scaleGaze(new Point(rightEyeX, rightEyeY), this.imageWidth, this.imageHeight, widthScroll, heightScroll);
+                                    picBoxWidth, picBoxHeight, Math.Abs(newPicBoxXSync), Math.Abs(newPicBoxYSync), log_errors, ref image_quality, ref head_movement, ref head_size_ratio_temp, ref neut, ref happy, ref angry, ref disgust, ref fear, ref sad, ref surprise);
+                                new_gaze = scaleGaze(new Point(leftEyeX, leftEyeY), this.imageWidth, this.imageHeight, picBoxWidth, picBoxHeight);
+                                corrected_gaze = scaleGaze(new Point(rightEyeX, rightEyeY), this.imageWidth, this.imageHeight, picBoxWidth, picBoxHeight);
 
                                 image_quality_sum = image_quality_sum + image_quality;
                                 image_quality_count++;
@@ -1035,7 +1035,7 @@ namespace MelmeRen
                             // analysis with a warning.
                             if (result == 0)
                             {
-                                if (writeEyegazeToXmlSync)
+                                if (writeEyegazeToCsvSync)
                                 {
                                     lock (this)
                                     {
@@ -1345,9 +1345,9 @@ namespace MelmeRen
                     Point p = (Point) location;
                     int x = p.X - diameter / 2;
                     int y = p.Y - diameter / 2;
-                    Pen blackPen = new Pen(Color.Blue, 2);
-                    g.DrawEllipse(blackPen, new Rectangle(x, y, diameter, diameter));
-                    blackPen.Dispose();
+                    Pen bluePen = new Pen(Color.Blue, 2);
+                    g.DrawEllipse(bluePen, new Rectangle(x, y, diameter, diameter));
+                    bluePen.Dispose();
                     diameter += 10;
                     Thread.Sleep(100);
                     pictureBox1.Refresh();

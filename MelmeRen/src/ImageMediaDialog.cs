@@ -155,18 +155,18 @@ namespace MelmeRen
 		private string csvFilePath;
 		private string csvCorrectedFilePath;
 		private string csvEmotionFilePath;
-		private bool writeEyegazeToXml;
-		private bool writeEyegazeToXmlSync
+		private bool writeEyegazeToCsv;
+		private bool writeEyegazeToCsvSync
 		{
 			get
 			{
 				lock (this)
-				{ return writeEyegazeToXml; }
+				{ return writeEyegazeToCsv; }
 			}
 			set
 			{
 				lock (this)
-				{ writeEyegazeToXml = value; }
+				{ writeEyegazeToCsv = value; }
 			}
 		}
 
@@ -295,7 +295,7 @@ namespace MelmeRen
 			images = new List<Image>();
 			imageNames = new List<string>();
 
-			writeEyegazeToXml = false;
+			writeEyegazeToCsv = false;
 
 			if (Properties.Settings.Default.debug_mode)
 			{
@@ -344,24 +344,24 @@ namespace MelmeRen
 
 			// Maps a point on the picture box back to image pixels, assuming the image is scaled
 			// to fit with equal bands on two sides. k is the vertical scale and k1 the horizontal
-			// one. dX holds the vertical band and dY the horizontal band, whatever their names
-			// suggest. For example, 1000x500 on 1920x1080 gives k1=1.92, k=2.16 and dX=60, so
+			// one. verticalBand and horizontalBand hold the two bands. For example, 1000x500 on
+			// 1920x1080 gives k1=1.92, k=2.16 and verticalBand=60, so
 			// screen (960,540) becomes image (500,250).
 			double k = ((double)(picBoxH)) / ((double)(imageH));
 			double k1 = ((double)(picBoxW)) / ((double)(imageW));
 
 			// get scale factor
-			int dX = (int)((picBoxH - (imageH * k1)) / (2));
-			int dY = (int)((picBoxW - (imageW * k)) / (2));
+			int verticalBand = (int)((picBoxH - (imageH * k1)) / (2));
+			int horizontalBand = (int)((picBoxW - (imageW * k)) / (2));
 
 			if (k1 < k)
 			{
 				point.X = (int)(inPoint.X / k1);
-				point.Y = (int)((inPoint.Y - dX) / k1);
+				point.Y = (int)((inPoint.Y - verticalBand) / k1);
 			}
 			else
 			{
-				point.X = (int)((inPoint.X - dY) / k);
+				point.X = (int)((inPoint.X - horizontalBand) / k);
 				point.Y = (int)(inPoint.Y / k);
 			}
 			return point;
@@ -397,14 +397,14 @@ namespace MelmeRen
 			}
 		}
 
-		private void SetImage(object calibImg)
+		private void SetImage(object image)
 		{
 			lock (this)
 			{
-				pictureBox1.Image = (Bitmap)calibImg;
+				pictureBox1.Image = (Bitmap)image;
 				pictureBox1.Refresh();
 			}
-		} // private void SetImage(object calibImg)
+		} // private void SetImage(object image)
 
 		private void playImages(object xmlList)
 		{
@@ -480,7 +480,7 @@ namespace MelmeRen
 
 						// analyzeOnline writes CSV rows only while this flag is set, that is,
 						// while the current image is on screen.
-						writeEyegazeToXmlSync = true;
+						writeEyegazeToCsvSync = true;
 
 						// wait for timeout and write gaze details
 						lock (sleeper)
@@ -490,13 +490,13 @@ namespace MelmeRen
 							Monitor.Wait(sleeper, timeout);
 						}
 
-						writeEyegazeToXmlSync = false;
+						writeEyegazeToCsvSync = false;
 
 						((InfoMediaDialog)Owner).addStimuliId(stimuli_id);
 						// With the attempt limit reached for tester type 0, a positive id is
 						// marked dummy and its result files are removed. Delete failures are
 						// ignored.
-						if (stimuli_id > 0 && ((InfoMediaDialog)Owner).TesterType == 0 && ((InfoMediaDialog)Owner).BasicUserAttemptCount >= Properties.Settings.Default.basic_user_max_attempt_count)
+						if (stimuli_id > 0 && ((InfoMediaDialog)Owner).TesterType == UniversalTestReader.BASIC_USER && ((InfoMediaDialog)Owner).BasicUserAttemptCount >= Properties.Settings.Default.basic_user_max_attempt_count)
 						{
 							((InfoMediaDialog)Owner).UniversalTestRdr.SetDummyStimuli(stimuli_id);
 							try
@@ -572,7 +572,7 @@ namespace MelmeRen
 			
 			try
 			{
-				int a = 0;
+				int result = 0;
 				int nImages = 0;
 
 				int left_pupil_x = -1;
@@ -636,7 +636,7 @@ namespace MelmeRen
 							// the session with an error.
 							if (currentImagePtr != IntPtr.Zero)
 							{
-								a = TesterAlgo.analyzeImageEmo(currentImagePtr, _eyeGaze, _emotionDetection, 0,
+								result = TesterAlgo.analyzeImageEmo(currentImagePtr, _eyeGaze, _emotionDetection, 0,
 								   ref left_pupil_x, ref left_pupil_y, ref right_pupil_x, ref right_pupil_y, log_errors,
 								   ref image_quality, ref head_movement, ref head_size_ratio,
 								   ref emotion_happy, ref emotion_angry, ref emotion_sad, ref emotion_surprise,
@@ -671,9 +671,9 @@ namespace MelmeRen
 									head_size_ratio_max = Math.Abs(1.0 - head_size_ratio);
 								}
 
-								if (a == 0)
+								if (result == 0)
 								{
-									if (writeEyegazeToXmlSync)
+									if (writeEyegazeToCsvSync)
 									{
 										lock (this)
 										{
@@ -728,8 +728,8 @@ namespace MelmeRen
 									}
 									// Raised as TesterAlgoException, so it is reported as a
 									// warning rather than an error.
-									throw new TesterAlgoException(a);
-								} // if (a == 0)
+									throw new TesterAlgoException(result);
+								} // if (result == 0)
 							}
 							else
 							{

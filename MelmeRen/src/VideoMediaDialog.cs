@@ -34,7 +34,7 @@ namespace MelmeRen
 
         private Thread videosThread;
 
-        public VideoMediaDialog(List<XmlElement> imageElements, string path, string resultsPath, int startIndex, string outputName,
+        public VideoMediaDialog(List<XmlElement> videoElements, string path, string resultsPath, int startIndex, string outputName,
             WebCamReader camReader, bool recordVideo, bool recordAudio, bool eyeGaze, bool emotionDetection,
             int _screenWidth, int _screenHeight, bool showCursor)
             : base(resultsPath, startIndex, camReader, recordVideo, recordAudio, eyeGaze, emotionDetection, _screenWidth, _screenHeight)
@@ -45,7 +45,7 @@ namespace MelmeRen
             pictureBox1.Size = new Size(screenWidth, screenHeight);
 
             localPath = path;
-            videoElementList = imageElements;
+            videoElementList = videoElements;
         }
         /// <summary>
         /// Maps a screen point to video pixels, the video being scaled to fit the screen with
@@ -157,14 +157,14 @@ namespace MelmeRen
 
                     // Origin of the millisecond column in every CSV row.
                     StimuliStartTimeSync = DateTime.Now;
-                    writeEyegazeToXmlSync = true;
+                    writeEyegazeToCsvSync = true;
                     try
                     {
                         playVideo(w, h, fps);
                     }
                     finally
                     {
-                        writeEyegazeToXmlSync = false;
+                        writeEyegazeToCsvSync = false;
                         OpenCVCamera.disposeCaptureVideo();
                     }
 
@@ -172,7 +172,7 @@ namespace MelmeRen
                     owner.addStimuliId(stimuli_id);
                     // With the attempt limit reached for tester type 0, a positive id is marked
                     // dummy and its result files are removed.
-                    if (stimuli_id > 0 && owner.TesterType == 0 && owner.BasicUserAttemptCount >= Properties.Settings.Default.basic_user_max_attempt_count)
+                    if (stimuli_id > 0 && owner.TesterType == UniversalTestReader.BASIC_USER && owner.BasicUserAttemptCount >= Properties.Settings.Default.basic_user_max_attempt_count)
                     {
                         owner.UniversalTestRdr.SetDummyStimuli(stimuli_id);
                         deleteResultFiles();

@@ -99,11 +99,11 @@ namespace MelmeRen
             set { lock (this) { analysisStarted = value; } }
         }
 
-        private bool writeEyegazeToXml;
-        protected bool writeEyegazeToXmlSync
+        private bool writeEyegazeToCsv;
+        protected bool writeEyegazeToCsvSync
         {
-            get { lock (this) { return writeEyegazeToXml; } }
-            set { lock (this) { writeEyegazeToXml = value; } }
+            get { lock (this) { return writeEyegazeToCsv; } }
+            set { lock (this) { writeEyegazeToCsv = value; } }
         }
 
         protected DateTime stimuliStartTime;
@@ -272,7 +272,7 @@ namespace MelmeRen
                 throw new Exception(Properties.Resources.webCamException);
             }
 
-            int a = TesterAlgo.analyzeImageEmo(currentImagePtr, _eyeGaze, _emotionDetection, 0,
+            int result = TesterAlgo.analyzeImageEmo(currentImagePtr, _eyeGaze, _emotionDetection, 0,
                 ref gaze1x, ref gaze1y, ref gaze2x, ref gaze2y, log_errors,
                 ref image_quality, ref head_movement, ref head_size_ratio,
                 ref emotion_happy, ref emotion_angry, ref emotion_sad, ref emotion_surprise,
@@ -299,14 +299,14 @@ namespace MelmeRen
                 head_size_ratio_max = Math.Abs(1.0 - head_size_ratio);
             }
 
-            if (a != 0)
+            if (result != 0)
             {
                 deleteResultFiles();
                 // Reported as a warning by the caller.
-                throw new TesterAlgoException(a);
+                throw new TesterAlgoException(result);
             }
 
-            if (writeEyegazeToXmlSync)
+            if (writeEyegazeToCsvSync)
             {
                 lock (this)
                 {

@@ -84,7 +84,7 @@ namespace MelmeRen
         private string recAudioFilePath; // with extension
         private int imageStartIndex;
         private int activeImageIndex; // equals list index on the actual showed image
-        private bool writeEyegazeToXml; // Set true when browser is loaded and stimuli is displayed an vice versa in other cases
+        private bool writeEyegazeToCsv; // Set true when browser is loaded and stimuli is displayed an vice versa in other cases
         private DateTime stimuliStartTime; // Start time scratched from algorithm lasting
         private bool recScreenStarted; // Contains information whether rec screen in thread was started
         private DateTime lastRecScreenTime; // Used to determine time for next frame
@@ -247,7 +247,7 @@ namespace MelmeRen
             activeImageIndex = startIndex;
 
             // Initialize thread fields
-            writeEyegazeToXml = false;
+            writeEyegazeToCsv = false;
             recScreenStarted = false;
             lastRecScreenTime = DateTime.MinValue;   // determines the minimum value for System.DateTime.
             #region Recognizing debug mode
@@ -481,18 +481,18 @@ namespace MelmeRen
                                 if (webtaskElement.ChildNodes[i].NodeType == XmlNodeType.Element && 
                                     webtaskElement.ChildNodes[i].Name.CompareTo("target") == 0) 
                                 {
-                                    XmlElement es = webtaskElement.ChildNodes[i] as XmlElement;                                                
-                                    t_x = Int32.Parse(es.GetAttribute("targetX"));
-                                    t_y = Int32.Parse(es.GetAttribute("targetY"));
-                                    t_width = Int32.Parse(es.GetAttribute("targetW"));
-                                    t_height = Int32.Parse(es.GetAttribute("targetH"));
+                                    XmlElement targetElement = webtaskElement.ChildNodes[i] as XmlElement;                                                
+                                    t_x = Int32.Parse(targetElement.GetAttribute("targetX"));
+                                    t_y = Int32.Parse(targetElement.GetAttribute("targetY"));
+                                    t_width = Int32.Parse(targetElement.GetAttribute("targetW"));
+                                    t_height = Int32.Parse(targetElement.GetAttribute("targetH"));
                                     // The sticker image file is read fully into memory, and the
                                     // MemoryStream is left open because GDI+ needs the source
                                     // stream for the Image's lifetime. An empty or missing
                                     // targetSrc gives a sticker with no image.
-                                    t_image_src = es.HasAttribute("targetSrc") ? es.GetAttribute("targetSrc").Trim() : "";
-                                    t_href = es.GetAttribute("targetHref");
-                                    t_scrollable = es.HasAttribute("scrollable") ? es.GetAttribute("scrollable") : "";
+                                    t_image_src = targetElement.HasAttribute("targetSrc") ? targetElement.GetAttribute("targetSrc").Trim() : "";
+                                    t_href = targetElement.GetAttribute("targetHref");
+                                    t_scrollable = targetElement.HasAttribute("scrollable") ? targetElement.GetAttribute("scrollable") : "";
                                     
                                     // Note: in the following line some attribute which may not exist are parsed. No attribute or an empty string may be the consequence
                                     System.Drawing.Image t_image = (t_image_src.Trim().Length > 0) ? System.Drawing.Image.FromStream(new MemoryStream(File.ReadAllBytes(localPath + "\\" + t_image_src))) : null;               
@@ -510,8 +510,7 @@ namespace MelmeRen
                         }
                     }
 
-                    Uri imageUri = new Uri(strUri);
-                    return imageUri;
+                    return new Uri(strUri);
                 }
                 catch (Exception)
                 {
@@ -531,7 +530,6 @@ namespace MelmeRen
         private void setMainWebscreen(PtWebBrowser activeBrowser)
         {
             int tmptimeout = 0;
-            int tmpHelptimeout = 0;
             string tmpHelpMessage = "";
             int tmpHelpWidth = 0;
             int tmpHelpHeight = 0;
@@ -563,7 +561,6 @@ namespace MelmeRen
                 PtWebBrowser b = webTaskBrowsers[0];
              
                 tmptimeout = b.timeout;
-                tmpHelptimeout = b.helpTimeout;
                 tmpHelpMessage = b.helpMessage;
                 tmpHelpWidth = b.helpWidth;
                 tmpHelpHeight = b.helpHeight;
@@ -573,7 +570,6 @@ namespace MelmeRen
 
                 stimuli_output = b.stimuli_output;
                 stimuli_id = b.stimuli_id;
-                bool targetIsSet = b.finalTarget;
 
                 // Browser initialization and reset
 
@@ -642,7 +638,7 @@ namespace MelmeRen
                 }
 
                 // Reset writeEyeGaze
-                writeEyegazeToXmlSync = false;
+                writeEyegazeToCsvSync = false;
 
                 // CSV output open
                 csvBrowsingLinksFilePath = csvFilePrefix + stimuli_output + "_urls" + ".csv";
@@ -726,7 +722,7 @@ namespace MelmeRen
 
 
                 // We can go on parsing new data
-                writeEyegazeToXmlSync = true;
+                writeEyegazeToCsvSync = true;
 
                 // Creae main thread + set language as parameter
                 string language = ((InfoMediaDialog)Owner).UniversalTestRdr.GetLanguage();               
@@ -803,9 +799,7 @@ namespace MelmeRen
             // Polls with "UNDEFINED" in either value are ignored.
             if(videoId != "UNDEFINED" && innerVideoTime != "UNDEFINED")
             {
-                DateTime now = DateTime.Now;
-                TimeSpan span = now.Subtract(StimuliStartTimeSync);
-                int timestamp = (int) span.TotalMilliseconds;
+                int timestamp = (int)DateTime.Now.Subtract(StimuliStartTimeSync).TotalMilliseconds;
 
                 if (freeBrowsing && virtualShopping && csvBrowsingLinksFilePath != null && File.Exists(csvBrowsingLinksFilePath))
                 {
@@ -816,11 +810,11 @@ namespace MelmeRen
                     urlTimestamps.Add(timestamp);
                     urls.Add(lastUrlValue);
 
-                    double ds = 0;
+                    double innerVideoSeconds = 0;
                     // The page reports the inner video time in seconds with a dot, whatever the
                     // culture; an unparsable value becomes 0. Example: "12.5" becomes 12500 ms.
-                    Double.TryParse(innerVideoTime, NumberStyles.Float, CultureInfo.InvariantCulture, out ds);
-                    urlNormalizedStartTimestamps.Add((int) (ds*1000)); // milliseconds
+                    Double.TryParse(innerVideoTime, NumberStyles.Float, CultureInfo.InvariantCulture, out innerVideoSeconds);
+                    urlNormalizedStartTimestamps.Add((int) (innerVideoSeconds*1000)); // milliseconds
                 }
 
                 // The click time is updated even when no line was written above.
@@ -920,7 +914,6 @@ namespace MelmeRen
             // configured src. Returns HREF_FINAL for a final target and HREF_OK for another
             // configured page. When no page matches it returns HREF_FORBIDDEN and changes nothing.
             int tmptimeout = 0;
-            int tmpHelptimeout = 0;
             stimuli_output = "";
             int stimuli_id = -1;
             bool isTargetFinal = false;
@@ -939,7 +932,6 @@ namespace MelmeRen
                     }
 
                     tmptimeout = p.timeout;
-                    tmpHelptimeout = p.helpTimeout;
                     stimuli_output = p.stimuli_output;
                     stimuli_id = p.stimuli_id;
 
@@ -967,7 +959,7 @@ namespace MelmeRen
             }
             if(foundWebTaskBrowser == true) {
                 // Reset writeEyeGaze
-                writeEyegazeToXmlSync = false;
+                writeEyegazeToCsvSync = false;
                 // Sample writing is off from just above until the end of this branch. The analysis
                 // thread therefore appends nothing while the output paths are being switched.
                 lock(this)
@@ -1044,7 +1036,7 @@ namespace MelmeRen
                 StimuliStartTimeSync = DateTime.Now;
 
                 // We can go on parsing new data
-                writeEyegazeToXmlSync = true;
+                writeEyegazeToCsvSync = true;
 
                 // If target was correct!
                 if(isTargetFinal)
@@ -1551,20 +1543,20 @@ namespace MelmeRen
             System.Drawing.Point result = System.Drawing.Point.Empty;
             // Fits the image into the box keeping aspect ratio, then maps a box point back to
             // image pixels, removing the margin on the padded side. Example: an image of 1280x720
-            // in a 1920x720 box gives scale 1 and scaleW 1.5. The else branch runs with xMax (1920
+            // in a 1920x720 box gives scale 1 and scaleW 1.5. The else branch runs with xMargin (1920
             // - 1280) / 2 = 320, so a gaze at X 960 maps to 640.
             double scale = (double)picBoxH / (double)imageH;
             double scaleW = (double)picBoxW / (double)imageW;
-            int yMax = (int)((picBoxH - imageH * scaleW) / 2.0);
-            int xMax = (int)((picBoxW - imageW * scale) / 2.0);
+            int yMargin = (int)((picBoxH - imageH * scaleW) / 2.0);
+            int xMargin = (int)((picBoxW - imageW * scale) / 2.0);
             if (scaleW < scale)
             {
                 result.X = (int)((float)inPoint.X / scaleW);
-                result.Y = (int)((float)(inPoint.Y - yMax) / scaleW);
+                result.Y = (int)((float)(inPoint.Y - yMargin) / scaleW);
             }
             else
             {
-                result.X = (int)((float)(inPoint.X - xMax) / scale);
+                result.X = (int)((float)(inPoint.X - xMargin) / scale);
                 result.Y = (int)((float)inPoint.Y / scale);
             }
             return result;
@@ -1737,7 +1729,7 @@ namespace MelmeRen
                             //Validity check
                             if (status == 0)
                             {
-                                if (writeEyegazeToXmlSync)
+                                if (writeEyegazeToCsvSync)
                                 {
                                     lock (this)
                                     {
@@ -2136,18 +2128,18 @@ namespace MelmeRen
             }
         }
 
-        private bool writeEyegazeToXmlSync {
+        private bool writeEyegazeToCsvSync {
             get
             {
                 bool tmp;
                 lock (this) {
-                    tmp = writeEyegazeToXml;
+                    tmp = writeEyegazeToCsv;
                 }
                 return tmp;
             }
             set {
                 lock (this) {
-                    writeEyegazeToXml = value;
+                    writeEyegazeToCsv = value;
                 }
             }
         }

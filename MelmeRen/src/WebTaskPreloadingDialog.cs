@@ -32,7 +32,7 @@ namespace MelmeRen
 
         private SynchronizationContext synchronizationContext;
         private object sleeper;
-        private Thread t;
+        private Thread preloadingThread;
 
         private IContainer components = null;
         private WebBrowser webBrowser1;
@@ -228,9 +228,8 @@ namespace MelmeRen
 
             try
             {
-                int BEFORE_NAVIGATE_COST = FEATURE_DISABLE_NAVIGATION_SOUNDS;
                 // Silences navigation click sounds for the whole process while pages load.
-                CoInternetSetFeatureEnabled(BEFORE_NAVIGATE_COST, SET_FEATURE_ON_PROCESS, true);
+                CoInternetSetFeatureEnabled(FEATURE_DISABLE_NAVIGATION_SOUNDS, SET_FEATURE_ON_PROCESS, true);
 
                 // Captured in the constructor, so the dialog must be built on the UI thread for
                 // Send to marshal the calls back to it.
@@ -291,9 +290,9 @@ namespace MelmeRen
             {
                 // Started on Shown so the handle and Owner exist. As a background thread it does
                 // not keep the process alive.
-                t = new Thread(new ThreadStart(startPreloading));
-                t.IsBackground = true;
-                t.Start();
+                preloadingThread = new Thread(new ThreadStart(startPreloading));
+                preloadingThread.IsBackground = true;
+                preloadingThread.Start();
             }
             catch
             {

@@ -133,7 +133,7 @@ namespace MelmeRen
 
             // Origin of the millisecond column in every CSV row.
             StimuliStartTimeSync = DateTime.Now;
-            writeEyegazeToXmlSync = true;
+            writeEyegazeToCsvSync = true;
 
             if (browser == null)
             {
@@ -161,7 +161,7 @@ namespace MelmeRen
         private void endPage(string endMarker)
         {
             timeoutTimer.Stop();
-            writeEyegazeToXmlSync = false;
+            writeEyegazeToCsvSync = false;
             try
             {
                 lock (this)
