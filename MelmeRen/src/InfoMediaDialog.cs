@@ -197,7 +197,7 @@ namespace MelmeRen
         /// </summary>
         public UniversalTestReader UniversalTestRdr
         {
-            get { return ((Form1)Owner).UniversalTestReadr; }
+            get { return ((Form1)Owner).UniversalTestReader; }
         }
 
         public int ScreenWidth

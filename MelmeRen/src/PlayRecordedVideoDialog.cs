@@ -200,7 +200,7 @@ namespace MelmeRen
                 // A finished Thread cannot be started again, so resuming creates a new one.
                 recVideoThread = new Thread(playVideo);
                 recVideoThread.IsBackground = true;
-                string lang =((Form1)this.Owner).UniversalTestReadr.GetLanguage();
+                string lang =((Form1)this.Owner).UniversalTestReader.GetLanguage();
                 // The owner must be a Form1; its language, unless "default", is applied to the new
                 // thread.
                 if (lang.CompareTo("default") != 0)

@@ -133,7 +133,7 @@ namespace MelmeRen
             }
         }
 
-        public void DettachOnFrameLoadStart(EventHandler<FrameLoadStartEventArgs> cefHandler, WebBrowserNavigatingEventHandler ieHandler)
+        public void DetachOnFrameLoadStart(EventHandler<FrameLoadStartEventArgs> cefHandler, WebBrowserNavigatingEventHandler ieHandler)
         {
             if (chromiumBrowser != null)
             {
@@ -159,7 +159,7 @@ namespace MelmeRen
             }
         }
 
-        public void DettachOnFrameLoadEnd(EventHandler<FrameLoadEndEventArgs> cefHandler, WebBrowserDocumentCompletedEventHandler ieCompleted, WebBrowserNavigatedEventHandler ieNavigated)
+        public void DetachOnFrameLoadEnd(EventHandler<FrameLoadEndEventArgs> cefHandler, WebBrowserDocumentCompletedEventHandler ieCompleted, WebBrowserNavigatedEventHandler ieNavigated)
         {
             if (chromiumBrowser != null)
             {
@@ -208,7 +208,7 @@ namespace MelmeRen
             }
         }
 
-        public void DettachScroll(HtmlElementEventHandler handler)
+        public void DetachScroll(HtmlElementEventHandler handler)
         {
             if (chromiumBrowser != null)
             {

@@ -203,7 +203,7 @@ namespace MelmeRen
 
             // Owner must be Form1. The thread gets the selected culture so the resource texts it
             // shows match the chosen language. "default" keeps the system culture.
-            string currLang = ((Form1)Owner).UniversalTestReadr.GetLanguage();
+            string currLang = ((Form1)Owner).UniversalTestReader.GetLanguage();
             if (currLang.CompareTo("default") != 0)
             {
                 

@@ -380,8 +380,8 @@ namespace MelmeRen
                 // Handlers are removed before Dispose, so no load event reaches this form with a
                 // disposed browser. The flag is set under the same lock that isBrowserDisposed
                 // reads.
-                activeBrowser.browser.DettachOnFrameLoadStart(browser_FrameLoadStart, browser_Navigating);
-                activeBrowser.browser.DettachOnFrameLoadEnd(browser_FrameLoadEnd, browser_DocumentCompleted, browser_Navigated);
+                activeBrowser.browser.DetachOnFrameLoadStart(browser_FrameLoadStart, browser_Navigating);
+                activeBrowser.browser.DetachOnFrameLoadEnd(browser_FrameLoadEnd, browser_DocumentCompleted, browser_Navigated);
                 activeBrowser.browser.Dispose();
 
                 browserDisposed = true;
@@ -1208,7 +1208,7 @@ namespace MelmeRen
                     // same address completes again.
                     lock(this) {
                         // detach old event attachment from last URL
-                        activeBrowser.browser.DettachScroll(browser_documentScroll);
+                        activeBrowser.browser.DetachScroll(browser_documentScroll);
 
                         // attach again after page has loaded
                         activeBrowser.browser.AttachScroll(browser_documentScroll);

@@ -361,7 +361,7 @@ namespace MelmeRen
         {
             if (browser != null)
             {
-                browser.DettachOnFrameLoadEnd(browser_FrameLoadEnd, null, null);
+                browser.DetachOnFrameLoadEnd(browser_FrameLoadEnd, null, null);
                 browser.Dispose();
             }
         }

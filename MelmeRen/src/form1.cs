@@ -21,7 +21,7 @@ namespace MelmeRen
 
         private LoginDialog loginDialog;
 
-        public UniversalTestReader UniversalTestReadr
+        public UniversalTestReader UniversalTestReader
         {
             get { return universalTestReader; }
         }
