@@ -369,8 +369,8 @@ namespace MelmeRen
         /// <summary>
         /// This maps a point in picture-box coordinates to image pixels, assuming the image is
         /// fitted with its aspect kept and centred. heightRatio and widthRatio are the box-to-image
-        /// ratios of each axis. The smaller ratio is the fit scale, and
-        /// the other axis gets a centred band.
+        /// ratios of each axis. The smaller ratio is the fit scale, and the other axis gets a
+        /// centred band.
         /// </summary>
         private Point scaleGaze(Point inPoint, int imageW, int imageH, int picBoxW, int picBoxH)
         {

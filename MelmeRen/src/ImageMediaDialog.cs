@@ -344,9 +344,9 @@ namespace MelmeRen
 
 			// Maps a point on the picture box back to image pixels, assuming the image is scaled
 			// to fit with equal bands on two sides. k is the vertical scale and k1 the horizontal
-			// one. verticalBand and horizontalBand hold the two bands. For example, 1000x500 on
-			// 1920x1080 gives k1=1.92, k=2.16 and verticalBand=60, so
-			// screen (960,540) becomes image (500,250).
+			// one. verticalBand is the band above and below the image, horizontalBand the one left
+			// and right of it. For example, 1000x500 on 1920x1080 gives k1=1.92, k=2.16 and
+			// verticalBand=60, so screen (960,540) becomes image (500,250).
 			double k = ((double)(picBoxH)) / ((double)(imageH));
 			double k1 = ((double)(picBoxW)) / ((double)(imageW));
 
